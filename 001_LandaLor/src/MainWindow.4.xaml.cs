@@ -24,7 +24,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandaLor.Models;
-using LandaLor.Models.TemplateEditor;
 using LandaLor.Services;
 using LandaLor.Views;
 using QRCoder;
@@ -37,6 +36,11 @@ namespace LandaLor
         // =========================
         // DNP HARDWARE MONITOR
         // =========================
+
+        private DnpPrinterStatusService? _dnpStatusService;
+        private DnpStatusSnapshot? _dnpLatestSnapshot;
+        private DispatcherTimer? _dnpIdlePollTimer;
+        private bool _isDnpRefreshing;
 
         public Brush DnpStatusBadgeBg
         {
@@ -365,26 +369,26 @@ namespace LandaLor
 
                 // Toast order: a read deferred while printing, then a found primary printer with
                 // its remaining count, then the service's error message, and finally the not-found
-                // message. For a found printer, intentJustOccurred is true unless its effective
+                // message. For a found printer, isSuccess is true unless its effective
                 // severity is Error.
                 if (showToast)
                 {
                     if (snap.IsDeferredWhilePrinting)
                     {
-                        ShowPrintingToast("Máy in đang in — hệ thống sẽ tự cập nhật số ảnh DNP ngay khi in xong", intentJustOccurred: true);
+                        ShowPrintingToast("Máy in đang in — hệ thống sẽ tự cập nhật số ảnh DNP ngay khi in xong", isSuccess: true);
                     }
                     else if (snap.PrimaryPrinter != null)
                     {
                         var p = snap.PrimaryPrinter;
-                        ShowPrintingToast($"{p.ModelName}: Còn {p.MediaRemaining} ảnh ({p.StatusTextVi})", intentJustOccurred: p.EffectiveSeverity != DnpAlertSeverity.Error);
+                        ShowPrintingToast($"{p.ModelName}: Còn {p.MediaRemaining} ảnh ({p.StatusTextVi})", isSuccess: p.EffectiveSeverity != DnpAlertSeverity.Error);
                     }
                     else if (!string.IsNullOrWhiteSpace(snap.ErrorMessage))
                     {
-                        ShowPrintingToast("Không đọc được DNP: " + snap.ErrorMessage, intentJustOccurred: false);
+                        ShowPrintingToast("Không đọc được DNP: " + snap.ErrorMessage, isSuccess: false);
                     }
                     else
                     {
-                        ShowPrintingToast("Chưa phát hiện máy in DNP (RX1/DS) đang cắm USB", intentJustOccurred: false);
+                        ShowPrintingToast("Chưa phát hiện máy in DNP (RX1/DS) đang cắm USB", isSuccess: false);
                     }
                 }
             }
