@@ -26,7 +26,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Xml.Linq;
-using FlashCap;
 using LandaLor.Models;
 using LandaLor.Services;
 using Microsoft.Win32;

@@ -28,7 +28,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FlashCap;
 using LandaLor.Controls;
 using LandaLor.Models;
 using LandaLor.Services;

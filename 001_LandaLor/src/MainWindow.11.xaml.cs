@@ -36,7 +36,6 @@ using System.Windows.Xps.Packaging;
 using System.Xml.Serialization;
 using System.Windows.Threading;
 using LandaLor.Models;
-using LandaLor.Dialogs;
 using LandaLor.Services;
 using LandaLor.Views;
 

@@ -28,14 +28,9 @@ using System.Windows.Threading;
 using System.IO.Compression;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using LandaLor.Admin;
-using LandaLor.Camera;
-using LandaLor.Core;
 using LandaLor.Models;
-using LandaLor.Printing;
 using LandaLor.Services;
 using QRCoder;
-using FlashCap;
 using System.Windows.Media.Media3D;
 
 namespace LandaLor;

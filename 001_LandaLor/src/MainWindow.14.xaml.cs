@@ -28,6 +28,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using LandaLor.Models;
 using LandaLor.Services;
+using Brush = System.Windows.Media.Brush;
 
 namespace LandaLor
 {

@@ -26,13 +26,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using LandaLor.Devices;
 using LandaLor.Models;
 using LandaLor.Services;
-using LandaLor.Shooting;
-using LandaLor.Utilities;
 using System.Runtime.Versioning;
-using FlashCap;
 using Windows.Graphics.Printing;
 
 namespace LandaLor;

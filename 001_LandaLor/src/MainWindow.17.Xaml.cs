@@ -130,14 +130,12 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     /// UpdatePrintModalState always sets the warning text and its visibility together, and an empty
     /// text is paired with Collapsed there.
     /// </summary>
-    private string _printModalWarningText = "";
     public string PrintModalWarningText
     {
         get => _printModalWarningText;
         set => SetProperty(ref _printModalWarningText, value);
     }
 
-    private WpfVisibility _printModalWarningVisibility = WpfVisibility.Collapsed;
     public WpfVisibility PrintModalWarningVisibility
     {
         get => _printModalWarningVisibility;

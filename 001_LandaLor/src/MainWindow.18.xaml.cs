@@ -26,7 +26,6 @@ using System.Windows.Threading;
 using System.Windows.Ink;
 using LandaLor.Models;
 using LandaLor.Services;
-using LandaLor.Win32;
 
 namespace LandaLor;
 
@@ -51,7 +50,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             CurrentFrameRawShotRows.Add(new GalleryPhotoRow(c1, c2, c3));
         }
     }
-    private bool _isGalleryViewingRawShots = false;
     /// <summary>
     /// Switches the gallery between finished frames and the selected frame's raw shots. Only on a
     /// real change does it flip both panels, retitle the header and reload the preview from the
@@ -344,21 +342,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         set => SetProperty(ref _qrModalImage, value);
     }
 
-    private string _qrModalShareUrl = "Đang tạo QR...";
     public string QrModalShareUrl
     {
         get => _qrModalShareUrl;
         set => SetProperty(ref _qrModalShareUrl, value);
     }
 
-    private string _qrModalSessionTitle = "Mã QR Tải Ảnh";
     public string QrModalSessionTitle
     {
         get => _qrModalSessionTitle;
         set => SetProperty(ref _qrModalSessionTitle, value);
     }
 
-    private int _qrModalCountdown = 30;
     /// <summary>
     /// A change to the countdown also refreshes the sentence that shows the remaining seconds.
     /// </summary>
@@ -769,7 +764,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         catch { }
     }
 
-    private int _selectedFilterIntensity = 100;
     /// <summary>
     /// Clamped to 0..100, so 120 is stored as 100. The live view updates immediately, while the
     /// review image waits for the debounce timer.

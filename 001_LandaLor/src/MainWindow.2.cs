@@ -47,7 +47,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FlashCap;
 using Microsoft.Win32;
 using QRCoder;
 using MediaBrush = System.Windows.Media.Brush;

@@ -23,7 +23,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using FlashCap;
 using Drawing = System.Drawing;
 using WpfColors = System.Windows.Media.Color;
 using QRCoder;

@@ -129,7 +129,6 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private string _selectedBackupSort = "Theo ngày tổ chức (Mới nhất)";
 
     // ── [VideoWelcome] welcome-editor fields ───────────────────────────────
-    private bool _welcomeSnapEnabled = true;
     /// <summary>
     /// Resize direction signs, +1 or -1 per axis; both start at +1 with a default box of 200 by 60.
     /// </summary>
@@ -250,6 +249,16 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private int _customTemplateExtraShots = 1;
     private string _activeScreen = "EventAdmin";
     /// <summary>
+    /// The keys _activeScreen holds, one per screen; each is the screen's name without "ScreenKey".
+    /// </summary>
+    private const string EventMenuScreenKey = "EventMenu";
+    private const string EventAdminScreenKey = "EventAdmin";
+    private const string WelcomeScreenKey = "Welcome";
+    private const string TemplateSelectionScreenKey = "TemplateSelection";
+    private const string BoothScreenKey = "Booth";
+    private const string PhotoLayoutEditorScreenKey = "PhotoLayoutEditor";
+    private const string LegacyAdminScreenKey = "LegacyAdmin";
+    /// <summary>
     /// Starts at CameraConnectionSnapshot.Empty rather than null, so reading the snapshot before
     /// the first camera check needs no null test.
     /// </summary>
@@ -273,7 +282,6 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private string _printColorPresetCloudStatusText = "";
 
     private readonly ObservableCollection<LandaLor.Models.TemplateCard> _filteredLibraryTemplateCards = new();
-    private string _librarySearchText = "";
 
     // ── [FlipCapture] ──
     private string _flipOriginalPath = "";
@@ -551,9 +559,7 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     public ObservableCollection<GallerySessionRow> RecentSessionRows { get; } = [];
     public ObservableCollection<GalleryPhotoItem> CurrentFrameRawShots { get; } = [];
     public ObservableCollection<GalleryPhotoRow> CurrentFrameRawShotRows { get; } = [];
-    private int _galleryPhotoPrintQuantity = 1;
     public ObservableCollection<RawSessionPhotoItem> SessionRawPhotos { get; } = [];
-    private int _rawPhotoPrintQuantity = 1;
     private string _qrModalShareUrl = "";
     private string _qrModalSessionTitle = "";
     /// <summary>
@@ -561,15 +567,12 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     /// </summary>
     private int _qrModalCountdown = 45;
     private string _securityPinInput = "";
-    private string _securityPinErrorMessage = "";
     /// <summary>
     /// One bool per PIN dot, exposed as an observable collection so the XAML updates when dots are
     /// added or changed.
     /// </summary>
     public ObservableCollection<bool> SecurityPinDots { get; } = [];
-    private string _beautyCountdownText = "";
     private string _beautySampleName = "Ảnh mẫu chuẩn";
-    private string _beautySubTab = "Beauty";
     /// <summary>
     /// Filter intensity and the editing intensity both start at 100, alongside the base algorithm
     /// "normal".
@@ -580,7 +583,6 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private string _editingFilterDescription = "";
     private int _editingFilterIntensity = 100;
     private string _editingFilterBaseAlgo = "normal";
-    private Visibility _filterOverlayPanelVisibility = Visibility.Collapsed;
     private readonly ObservableCollection<FilterPreviewItem> _filterPreviewItems = new();
     private Visibility _filterEditModalVisibility = Visibility.Collapsed;
     public ObservableCollection<CaptureSlotProgressItem> CaptureSlotItems { get; } = [];
@@ -615,7 +617,6 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     /// UI side without extra locking.
     /// </summary>
     private readonly System.Collections.Concurrent.ConcurrentDictionary<uint, ulong> _pendingCameraProperties = new();
-    private string _xmpCloudStatusText = "Lưu preset .XMP lên Cloud riêng của tài khoản";
 
     private bool _editingFilterShowOnKiosk = true;
 

@@ -8,7 +8,6 @@
  * NullReferenceException. Because the fields are internal, any type in the same assembly can reach
  * them, not only this window.
  */
-using LandaLor.ViewModels;
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Windows;
@@ -30,8 +29,6 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
-using LandaLor.Helpers;
-using FlashCap;
 using System.Drawing.Text;
 using System.ComponentModel.Design;
 using WpfBrushes = System.Windows.Media.Brushes;

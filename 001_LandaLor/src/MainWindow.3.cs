@@ -15,7 +15,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Text.Json;
 using System.Threading;
-using FlashCap;
 using LandaLor.Models;
 using LandaLor.Services;
 using QRCoder;
@@ -24,33 +23,6 @@ namespace LandaLor;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private readonly EventRepository _eventRepository;
-    private readonly List<EventDefinition> _allEvents;
-
-    public string SharingPreviewMode { get; set; } = "Sharing";
-
-    public BitmapImage? TemplateSelectionBackgroundImage =>
-        !string.IsNullOrEmpty(SelectedEvent?.TemplateSelectionBackgroundPath)
-            ? LoadBitmap(SelectedEvent.TemplateSelectionBackgroundPath!)
-            : null;
-
-    public Visibility TemplateSelectionCustomBackgroundVisibility =>
-        !string.IsNullOrEmpty(SelectedEvent?.TemplateSelectionBackgroundPath) ? Visibility.Visible : Visibility.Collapsed;
-
-    public Visibility TemplateSelectionDefaultBackgroundVisibility =>
-        string.IsNullOrEmpty(SelectedEvent?.TemplateSelectionBackgroundPath) ? Visibility.Visible : Visibility.Collapsed;
-
-    public BitmapImage? SharingBackgroundImage =>
-        !string.IsNullOrEmpty(SelectedEvent?.SharingBackgroundPath)
-            ? LoadBitmap(SelectedEvent.SharingBackgroundPath!)
-            : null;
-
-    public Visibility SharingCustomBackgroundVisibility =>
-        !string.IsNullOrEmpty(SelectedEvent?.SharingBackgroundPath) ? Visibility.Visible : Visibility.Collapsed;
-
-    public Visibility SharingLiveBackgroundVisibility =>
-        string.IsNullOrEmpty(SelectedEvent?.SharingBackgroundPath) ? Visibility.Visible : Visibility.Collapsed;
-
     internal static BitmapSource LoadExifOrientedBitmap(string path, int decodePixelWidth = 0)
     {
         try
@@ -174,25 +146,4 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         "video" => "Video",
         _ => mode
     };
-
-    public EventDefinition? SelectedEvent { get; set; }
-    public int PrintQuantity { get; set; } = 1;
-    public Visibility PrintQuantityModalVisibility { get; set; } = Visibility.Collapsed;
-
-    public ImageSource? PrintModalPreviewImage
-    {
-        get
-        {
-            if (SelectedSharingButton == null || SelectedEvent == null)
-            {
-                return null;
-            }
-            if (SelectedSharingButton.Id == "frame" || SelectedSharingButton.Id == "template" || SelectedSharingButton.Id == "edit") return MainPreviewImage.Source;
-            if (SelectedSharingButton.Id == "qr") return FinalQrPreview.Source;
-            return null;
-        }
-    }
-
-    public SharingButtonConfig? SelectedSharingButton { get; set; }
-    public string StatusText { get; set; } = "Sẵn sàng.";
 }

@@ -18,10 +18,7 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Printing;
 using System.Printing.Interop;
-using FlashCap;
-using FlashCap.Utilities;
 using LandaLor.Models;
-using CoreMediaScreenCapturer = WinCoreMediaCapture.CoreMediaScreenCapturer;
 using LandaLor.Services;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -31,7 +28,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
-using VideoCaptureDevice = LandaLor.Services.VideoCaptureDevice;
 using QRCoder;
 
 namespace LandaLor;
@@ -65,7 +61,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // One of two branches fills these. Gallery prints resolve a profile from the file path
         // alone. Session prints resolve the template first and pick the profile from it. For
         // gallery prints printTemplate stays null until the frame branch tries to match one.
-        CameraDeviceInfo targetProfile = null;
+        PrinterProfile targetProfile = null;
         bool isSecondaryPrinter = false;
         TemplateDefinition printTemplate = null;
         if (!string.IsNullOrWhiteSpace(_pendingGalleryPrintFilePath))

@@ -24,11 +24,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using LandaLor.Models;
-using LandaLor.Models.TemplateEditor;
 using LandaLor.Services;
 using LandaLor.Views;
 using QRCoder;
-using FlashCap;
 
 namespace LandaLor
 {

@@ -6,8 +6,6 @@
  * sits in at most one slot. Confirming passes the slot paths, in slot order, to
  * ComposeCurrentSession, then either prints automatically or moves on to filter choice or review.
  */
-using FlashCap;
-using FlashCap.Devices;
 using Microsoft.Win32;
 using QRCoder;
 using System;

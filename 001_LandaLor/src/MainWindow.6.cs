@@ -6,8 +6,6 @@
  * event's sample. The finally block always cancels any prepared capture, stops live view and
  * restores the earlier preview and flags.
  */
-using FlashCap;
-using LandaLor.Helpers;
 using LandaLor.Services;
 using System;
 using System.IO;

@@ -39,7 +39,6 @@ using Drawing = System.Drawing;
 using Drawing2D = System.Drawing.Drawing2D;
 using LandaLor.Models;
 using LandaLor.Services;
-using FlashCap;
 
 namespace LandaLor;
 

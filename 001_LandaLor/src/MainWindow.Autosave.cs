@@ -20,7 +20,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using FlashCap;
 using LandaLor.Models;
 using LandaLor.Services;
 

@@ -614,7 +614,6 @@ namespace LandaLor
             }
         }
 
-        private int _printQuantity = 1;
         public int PrintQuantity
         {
             get => _printQuantity;
@@ -629,7 +628,6 @@ namespace LandaLor
             }
         }
 
-        private Visibility _printQuantityModalVisibility = Visibility.Collapsed;
         public Visibility PrintQuantityModalVisibility
         {
             get => _printQuantityModalVisibility;
@@ -666,28 +664,24 @@ namespace LandaLor
         /// These text and brush values are stored as given and only raise change notifications;
         /// nothing here derives them.
         /// </summary>
-        private string _printModalTargetPrinterText = "";
         public string PrintModalTargetPrinterText
         {
             get => _printModalTargetPrinterText;
             set => SetProperty(ref _printModalTargetPrinterText, value);
         }
 
-        private Brush _printModalTargetPrinterBg = Brushes.Transparent;
         public Brush PrintModalTargetPrinterBg
         {
             get => _printModalTargetPrinterBg;
             set => SetProperty(ref _printModalTargetPrinterBg, value);
         }
 
-        private Brush _printModalTargetPrinterBorder = Brushes.Transparent;
         public Brush PrintModalTargetPrinterBorder
         {
             get => _printModalTargetPrinterBorder;
             set => SetProperty(ref _printModalTargetPrinterBorder, value);
         }
 
-        private Brush _printModalTargetPrinterFg = Brushes.Transparent;
         public Brush PrintModalTargetPrinterFg
         {
             get => _printModalTargetPrinterFg;

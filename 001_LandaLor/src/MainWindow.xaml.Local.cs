@@ -60,67 +60,6 @@ namespace LandaLor
         /// </summary>
         private bool _isGalleryViewingRawShots;
 
-        public LandaLor.Models.TemplateDefinition? SelectedTemplate { get; set; }
-
-        /// <summary>
-        /// Both album visibilities are computed from RecentSessionFrames on every read, so the
-        /// screen only updates them when their change notification is raised.
-        /// </summary>
-        public Visibility RecentAlbumHasPhotoVisibility => RecentSessionFrames.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility RecentAlbumNoPhotoVisibility => RecentSessionFrames.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
-        public Visibility GalleryModalVisibility => _isGalleryModalOpen ? Visibility.Visible : Visibility.Collapsed;
-
-        public GallerySessionItem? SelectedGalleryFrame { get; set; }
-        public GalleryPhotoItem? SelectedGalleryRawShot { get; set; }
-
-        /// <summary>
-        /// Switches the modal between the frame grid and the raw-shot grid; the setter raises
-        /// notifications only on an actual change, including the header title, which depends on the
-        /// mode.
-        /// </summary>
-        public bool IsGalleryViewingRawShots
-        {
-            get => _isGalleryViewingRawShots;
-            set
-            {
-                if (_isGalleryViewingRawShots != value)
-                {
-                    _isGalleryViewingRawShots = value;
-                    OnPropertyChanged(nameof(IsGalleryViewingRawShots));
-                    OnPropertyChanged(nameof(GalleryFramesViewVisibility));
-                    OnPropertyChanged(nameof(GalleryRawShotsViewVisibility));
-                    OnPropertyChanged(nameof(GalleryHeaderTitle));
-                }
-            }
-        }
-
-        public Visibility GalleryFramesViewVisibility => IsGalleryViewingRawShots ? Visibility.Collapsed : Visibility.Visible;
-        public Visibility GalleryRawShotsViewVisibility => IsGalleryViewingRawShots ? Visibility.Visible : Visibility.Collapsed;
-
-        /// <summary>
-        /// In raw-shot mode the title ends with the selected frame's display time, or with nothing
-        /// when no frame is selected.
-        /// </summary>
-        public string GalleryHeaderTitle => IsGalleryViewingRawShots
-            ? $"ẢNH GỐC TRONG KHUNG: {SelectedGalleryFrame?.DisplayTime ?? ""}"
-            : "THƯ VIỆN ẢNH";
-
-        /// <summary>
-        /// Reset to 0 whenever the album opens or a frame's raw shots are entered.
-        /// </summary>
-        public int GalleryPhotoDisplayAngle { get; set; } = 0;
-
-        /// <summary>
-        /// Reset to 1 each time the album opens.
-        /// </summary>
-        public int GalleryPhotoPrintQuantity { get; set; } = 1;
-
-        /// <summary>
-        /// Its PrintsDirectory, OriginalsDirectory and EventDataRoot are the only folders the
-        /// gallery scans.
-        /// </summary>
-        private readonly LandaLor.Services.SessionStore _sessionStore = new LandaLor.Services.SessionStore(LandaLor.Services.AppPaths.SessionsRoot);
-
         private async void OpenRecentAlbum_Click(object sender, RoutedEventArgs e)
         {
             // Atomically changes the flag from 0 to 1; any returned value other than 0 means

@@ -9,6 +9,7 @@
  * bundle.
  */
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Printing;
 using System.Printing.IndexedProperties;
-using LandaLor.ViewModels;
 
 namespace LandaLor.Services;
 

@@ -4,6 +4,7 @@
  * and paper size. A read error or an empty list at any stage moves on to the next source. Save
  * writes the list to the user path that Load tries first, and any save error is ignored.
  */
+using System.IO;
 using LandaLor.Models;
 
 namespace LandaLor.Services;

@@ -8,6 +8,7 @@
  * _connectionOpLock, while the timer fields and counters are shared between pool threads under
  * _syncRoot or through Interlocked flags.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using LandaLor.Models;
 

@@ -10,6 +10,7 @@
 using System.Runtime.CompilerServices;
 using LandaLor.Services;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
