@@ -27,7 +27,6 @@ using LandaLor.Models;
 using LandaLor.Services;
 using LandaLor.Views;
 using QRCoder;
-using FlashCap;
 
 namespace LandaLor
 {
