@@ -463,6 +463,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
+    /// True while a welcome video is being optimised; the token source cancels that run (a later
+    /// run, closing the window or signing out).
+    /// </summary>
+    private bool _isWelcomeVideoOptimizing;
+    private CancellationTokenSource? _welcomeOptimizeCts;
+
+    /// <summary>
     /// Only one run happens at a time: _isWelcomeVideoOptimizing is checked here and set before the
     /// first await, so a second call during a run returns at once.
     /// </summary>

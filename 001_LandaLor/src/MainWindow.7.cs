@@ -290,15 +290,8 @@ public partial class MainWindow
                     {
                         if (shouldCreateVideo)
                         {
-                            var vid = VideoProfile.VideoRecorder.CreateSessionVideoFromSession(
-                                sessionToSync!.PhotoPaths,
-                                sessionToSync.SessionId,
-                                templateCopy,
-                                printProfileSnapshot,
-                                composite,
-                                application: System.Windows.Application.Current,
-                                frameDurationSeconds: videoDuration,
-                                includeFrame: includeFrameInVideo);
+                            var videoFile = System.IO.Path.Combine(printsDir, $"Video_{sessionToSync!.SessionId}.mp4");
+                            var vid = await SessionVideoService.CreateSessionVideoAsync(sessionToSync.PhotoPaths, composite, videoFile, videoDuration, includeFrameInVideo) ? videoFile : null;
                             if (!string.IsNullOrEmpty(vid) && System.IO.File.Exists(vid))
                             {
                                 sessionToSync.VideoPath = vid;
@@ -386,7 +379,7 @@ public partial class MainWindow
                 // Video creation and sync run fire-and-forget, and only while the event is not
                 // completed (true when no event). A video failure skips the video but sync still
                 // starts; a created video is saved on the UI thread.
-                _ = Task.Run(() =>
+                _ = Task.Run(async () =>
                 {
                     if (canSync)
                     {
@@ -394,15 +387,8 @@ public partial class MainWindow
                         {
                             try
                             {
-                                var vid = VideoProfile.VideoRecorder.CreateSessionVideoFromSession(
-                                    sessionToSync!.PhotoPaths,
-                                    sessionToSync.SessionId,
-                                    templateCopy,
-                                    printProfileSnapshot,
-                                    composite,
-                                    application: System.Windows.Application.Current,
-                                    frameDurationSeconds: videoDuration,
-                                    includeFrame: includeFrameInVideo);
+                                var videoFile = System.IO.Path.Combine(printsDir, $"Video_{sessionToSync!.SessionId}.mp4");
+                                var vid = await SessionVideoService.CreateSessionVideoAsync(sessionToSync.PhotoPaths, composite, videoFile, videoDuration, includeFrameInVideo) ? videoFile : null;
                                 if (!string.IsNullOrEmpty(vid) && System.IO.File.Exists(vid))
                                 {
                                     sessionToSync.VideoPath = vid;

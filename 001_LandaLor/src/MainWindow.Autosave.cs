@@ -348,8 +348,7 @@ public partial class MainWindow
     public Visibility WelcomeVideoOptimizingVisibility => _isWelcomeVideoOptimizing ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
-    /// The setter goes through SetProperty. OptimizeWelcomeVideo_Click instead writes the backing
-    /// field directly and raises the notification itself.
+    /// The setter goes through SetProperty, so the optimiser's progress reaches the bound text.
     /// </summary>
     public string WelcomeVideoOptimizeProgressText
     {
@@ -535,96 +534,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Runs the optimiser on the current background video and, on success, switches the event to
-    /// the produced file. Exceptions are caught here because an async void handler has no caller to
-    /// receive them.
+    /// The optimise button runs OptimizeSelectedEventWelcomeVideoAsync, which converts the current
+    /// background video to 1080p H.264 and, on success, switches the event to the produced file.
     /// </summary>
-    private async void OptimizeWelcomeVideo_Click(object sender, RoutedEventArgs e)
-    {
-        // Acts only on a stored path with a video extension. Images and blank paths return without
-        // feedback.
-        if (SelectedEvent is null || string.IsNullOrWhiteSpace(SelectedEvent.WelcomeMediaPath))
-        {
-            return;
-        }
-
-        var sourcePath = SelectedEvent.WelcomeMediaPath;
-        if (!LandaLor.Services.WelcomeMediaOptimizerService.IsVideoExtension(sourcePath))
-        {
-            return;
-        }
-
-        try
-        {
-            // Thay nút "Tối ưu" bằng thanh trạng thái
-            _isWelcomeVideoOptimizing = true;
-            // The flag and message are set before any notification, so every dependent toggle
-            // flips together. The optimise button and prompt hide, the progress text shows, and
-            // the play button is re-evaluated.
-            _welcomeVideoOptimizeProgressText = "Đang nén & tối ưu video...";
-            OnPropertyChanged(nameof(WelcomeVideoOptimizingVisibility));
-            OnPropertyChanged(nameof(WelcomeVideoOptimizeProgressText));
-            OnPropertyChanged(nameof(WelcomeMediaOptimizeButtonVisibility));
-            OnPropertyChanged(nameof(WelcomeMediaNeedsOptimizeVisibility));
-            OnPropertyChanged(nameof(WelcomeEditorPlayButtonVisibility));
-
-            // Each progress message is passed to the UI thread with Dispatcher.Invoke before the
-            // bound text changes. That way the text is only touched on the UI thread, whatever
-            // thread the service reports from.
-            var optimizedPath = await LandaLor.Services.WelcomeMediaOptimizerService.OptimizeVideoAsync(sourcePath, msg =>
-            {
-                Dispatcher.Invoke(() =>
-                {
-                    _welcomeVideoOptimizeProgressText = msg;
-                    OnPropertyChanged(nameof(WelcomeVideoOptimizeProgressText));
-                });
-            });
-
-            // Dừng phát thử nếu video đang chạy
-            StopWelcomeEditorPreviewVideo();
-
-            // Success means a non-blank result that differs from the source path, compared
-            // case-insensitively. A null result or the unchanged path is treated as failure.
-            if (!string.IsNullOrWhiteSpace(optimizedPath) && !optimizedPath.Equals(sourcePath, StringComparison.OrdinalIgnoreCase))
-            {
-                SelectedEvent.WelcomeMediaPath = optimizedPath;
-                SaveEvents();
-                LoadWelcomeMedia();
-                OnPropertyChanged(nameof(SelectedEventWelcomeMediaLabel));
-
-                StatusText = "Đã nén và tối ưu video nền màn hình chờ thành công: " + Path.GetFileName(optimizedPath);
-                MessageBox.Show("Đã tối ưu video nền thành công!\nVideo mới đã được sửa lỗi khung, tối ưu chuẩn MP4 H.264 mượt mà và hoạt động hoàn hảo trên mọi mẫu máy ảnh DSLR hoặc Sony Mirrorless.",
-                    "Thành công", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-            else
-            {
-                // Failure and error texts stay up for 1.2 s and 1.5 s respectively, so they can be
-                // read before the finally block hides the progress display.
-                _welcomeVideoOptimizeProgressText = "Tối ưu thất bại.";
-                OnPropertyChanged(nameof(WelcomeVideoOptimizeProgressText));
-                await Task.Delay(1200);
-            }
-        }
-        catch (Exception ex)
-        {
-            StatusText = "Lỗi khi nén video nền: " + ex.Message;
-            _welcomeVideoOptimizeProgressText = "Lỗi: " + ex.Message;
-            OnPropertyChanged(nameof(WelcomeVideoOptimizeProgressText));
-            await Task.Delay(1500);
-        }
-        finally
-        {
-            // Khôi phục trạng thái
-            _isWelcomeVideoOptimizing = false;
-            // The finally block always clears the flag and raises the toggles again, even after an
-            // exception. The status badge is refreshed too.
-            OnPropertyChanged(nameof(WelcomeVideoOptimizingVisibility));
-            OnPropertyChanged(nameof(WelcomeMediaOptimizeButtonVisibility));
-            OnPropertyChanged(nameof(WelcomeMediaNeedsOptimizeVisibility));
-            OnPropertyChanged(nameof(WelcomeEditorPlayButtonVisibility));
-            OnPropertyChanged(nameof(WelcomeMediaStatusBadge));
-        }
-    }
+    private void OptimizeWelcomeVideo_Click(object sender, RoutedEventArgs e) => OptimizeSelectedEventWelcomeVideoAsync();
 
     // --- Screen Aspect & Video Preview Logic ---
     public bool IsAspectAutoSelected => string.Equals(_customScreenAspect, "Auto", StringComparison.OrdinalIgnoreCase);

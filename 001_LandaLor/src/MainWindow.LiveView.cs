@@ -2,19 +2,30 @@
  * Handles live-view housekeeping for the booth. It stops the camera's live view when no screen
  * needs it, plays a short white flash for the shutter, and switches the capturing flag while
  * raising the change notifications of every visibility that depends on it. It also cancels a
- * capture and lets staff choose the folder where the event's live-view videos are saved.
+ * capture, starts and stops the live-view recording (the file goes onto the session), and lets
+ * staff choose the folder where the event's live-view videos are saved.
  */
 using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Animation;
+using LandaLor.Services;
 using Microsoft.Win32;
 
 namespace LandaLor
 {
     public partial class MainWindow
     {
+        /// <summary>
+        /// REC badge drag state: the flag, and the pointer position and stored offsets taken when
+        /// the drag began.
+        /// </summary>
+        private bool _isDraggingLiveViewRec;
+        private Point _liveViewRecDragStartMouse;
+        private int _liveViewRecDragStartOffsetX;
+        private int _liveViewRecDragStartOffsetY;
+
         private async Task StopLiveViewIfBackgroundAsync()
         {
             try
@@ -91,6 +102,39 @@ namespace LandaLor
             // runs at once while the video is still being written.
             _ = StopLiveViewRecordingAndSaveAsync();
             HandleBoothEscapeKey();
+        }
+
+        /// <summary>
+        /// The booth's record button and PageUp: a running recording is stopped and kept with the
+        /// session; otherwise recording starts with the event's folder, quality and mirror
+        /// settings, as the automatic start does.
+        /// </summary>
+        private void ToggleLiveViewRecord_Click(object sender, RoutedEventArgs e)
+        {
+            if (LiveViewRecorderService.Current.IsRecording)
+            {
+                _ = StopLiveViewRecordingAndSaveAsync();
+                return;
+            }
+
+            if (SelectedEvent == null)
+            {
+                return;
+            }
+
+            bool mirrorRecording = SelectedEvent.LiveViewRecordMirror && SelectedEvent.MirrorLiveView;
+            LiveViewRecorderService.Current.StartRecording(SelectedEvent.LiveViewRecordDirectory, _currentSession?.SessionId, SelectedEvent.LiveViewRecordQuality, mirrorRecording);
+        }
+
+        /// <summary>
+        /// Stops the recording and attaches the saved file to the current session through
+        /// FlushLiveViewRecordingToEvent. That work runs in the background, so callers never wait
+        /// for the encoder to finish the file.
+        /// </summary>
+        private Task StopLiveViewRecordingAndSaveAsync()
+        {
+            FlushLiveViewRecordingToEvent(_currentSession);
+            return Task.CompletedTask;
         }
 
         private void BrowseLiveViewRecordDirectory_Click(object sender, RoutedEventArgs e)
