@@ -133,7 +133,7 @@ public partial class App : Application
             {
                 // Lets sign-in finish its current frame before the studio window is built; the
                 // IsClosed check after it catches a close during the yield.
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
+                await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
                 if (login.IsClosed) return;
                 // Invisible and unfocused until drawn, placed over sign-in, with a floor of
                 // 1024×640; for example, an 800×600 sign-in window gives 1024×640.
@@ -167,7 +167,7 @@ public partial class App : Application
                 main.Opacity = 1;
                 // ContextIdle lets the now-opaque window settle before checking that it is still
                 // visible.
-                await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ContextIdle);
+                await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.ContextIdle);
                 if (login.IsClosed || !main.IsVisible)
                 {
                     main.Close();

@@ -357,7 +357,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var result = PromptForText("Xác nhận xóa sự kiện", $"Bạn đang yêu cầu XÓA TOÀN BỘ sự kiện '{item.Name}' khỏi máy tính và Cloud Web.\n\nNhập chính xác chữ 'OK' vào ô bên dưới để xác nhận xóa:", "", multiline: false);
+        var result = PromptForText("Xác nhận xóa sự kiện", $"Bạn đang yêu cầu XÓA TOÀN BỘ sự kiện '{item.Name}' khỏi máy tính và Cloud Web.\n\nNhập chính xác chữ 'OK' vào ô bên dưới để xác nhận xóa:", "");
         // A cancelled prompt gives null, which fails the check; any casing of "ok" with
         // surrounding spaces passes.
         if (!string.Equals(result?.Trim(), "OK", StringComparison.OrdinalIgnoreCase))
@@ -488,7 +488,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var result = PromptForText("Xác nhận dọn Cloud", $"Bạn đang yêu cầu DỌN SẠCH toàn bộ ảnh và dữ liệu của sự kiện '{item.Name}' trên Cloud để giải phóng dung lượng.\n\nNhập chính xác chữ 'OK' vào ô bên dưới để xác nhận dọn cloud:", "", multiline: false);
+        var result = PromptForText("Xác nhận dọn Cloud", $"Bạn đang yêu cầu DỌN SẠCH toàn bộ ảnh và dữ liệu của sự kiện '{item.Name}' trên Cloud để giải phóng dung lượng.\n\nNhập chính xác chữ 'OK' vào ô bên dưới để xác nhận dọn cloud:", "");
         if (!string.Equals(result?.Trim(), "OK", StringComparison.OrdinalIgnoreCase))
         {
             StatusText = "Đã hủy dọn cloud: Chưa nhập OK.";

@@ -274,7 +274,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 foreach (var ev in localEvents)
                 {
                     var backupItem = new Models.EventBackupItem { EventId = ev.Id, EventName = ev.Name, DataDirectory = ev.DataDirectory };
-                    if (!await _cloudSyncService.BackupEventFilesAsync(backupItem, null))
+                    if (!await _cloudSyncService.BackupEventFilesAsync(backupItem))
                     {
                         failedEvents++;
                     }

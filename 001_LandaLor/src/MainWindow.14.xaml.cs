@@ -322,7 +322,7 @@ namespace LandaLor
                 // fresh countdown instead of firing again on the next tick.
                 _lastGuestInteractionUtc = DateTime.UtcNow;
                 if (_activeScreen == BoothScreenKey)
-                    ResetBoothSessionState(keepCurrentLayout: true, suppressReturnToLayoutSelection: true);
+                    ResetBoothSessionState(clearTemplateCard: false);
                 if (SelectedEvent.WelcomeScreenEnabled)
                 {
                     SetActiveScreen(WelcomeScreenKey, false);

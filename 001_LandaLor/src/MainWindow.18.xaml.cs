@@ -667,7 +667,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private async void ConfirmFilterSelection_Click(object sender, RoutedEventArgs e)
     {
-        await FinishFilterSelectionAndShowReviewAsync(autoPrint: false);
+        await FinishFilterSelectionAndShowReviewAsync();
     }
 
     /// <summary>
@@ -794,7 +794,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             if (SetProperty(ref _beautyShowSkinMask, value))
             {
-                UpdateBeautyPreview(forceImmediate: true);
+                UpdateBeautyPreview(immediate: true);
                 OnPropertyChanged(nameof(BeautyStatusSummaryText));
                 OnPropertyChanged(nameof(BeautySplitOverlayVisibility));
                 UpdateBeautySplitVisuals();

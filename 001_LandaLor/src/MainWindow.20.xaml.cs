@@ -683,13 +683,13 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
         // Starts the share server on port 8888, after the page-access handler has been attached.
         _photoShareServer.Start(8888);
         _welcomeSlideTimer.Tick += (_, _) => AdvanceWelcomeSlide();
-        _cameraPollTimer.Tick += (_, _) => RefreshCameraConnection(showNoticeWhenChanged: false, reason: "Kiểm tra tự động");
+        _cameraPollTimer.Tick += (_, _) => RefreshCameraConnection(showCurrentStatus: false, reason: "Kiểm tra tự động");
         // One-shot: stops first, then refreshes with whichever reason was stored in
         // _pendingCameraRefreshReason.
         _cameraRescanTimer.Tick += (_, _) =>
         {
             _cameraRescanTimer.Stop();
-            RefreshCameraConnection(showNoticeWhenChanged: false, reason: _pendingCameraRefreshReason);
+            RefreshCameraConnection(showCurrentStatus: false, reason: _pendingCameraRefreshReason);
         };
         // Clears the camera notice 5 s after the timer is started, then stops so it clears only
         // once.

@@ -523,9 +523,9 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
             var size = ReadImageSize(copiedPath);
             CustomFramePath = copiedPath;
             CustomTemplateName = System.IO.Path.GetFileNameWithoutExtension(dialog.FileName);
-            CustomTemplateWidth = size.width;
-            CustomTemplateHeight = size.height;
-            CustomOutputKind = GuessOutputKind(size.width, size.height);
+            CustomTemplateWidth = size.Width;
+            CustomTemplateHeight = size.Height;
+            CustomOutputKind = GuessOutputKind(size.Width, size.Height);
             TemplateBuilderPreviewImage = LoadBitmap(copiedPath, 900);
 
             // Transparent-area detection decides the layout. When no areas are found, a grid

@@ -106,9 +106,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         _isPreparingBooth = true;
         try
         {
-            // resetUserMode is true here, so the restart clears the guest mode just as returning
-            // to the welcome screen does.
-            ResetBoothSessionState(showMainLive: false, resetUserMode: true);
+            // The template card is kept: the restart captures again into SelectedTemplate, which
+            // clearing the card would null.
+            ResetBoothSessionState(clearTemplateCard: false);
             WorkflowStage = "";
             WorkflowStageDetail = "";
             _capturePresentation.ShowLive();
@@ -133,12 +133,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 }
                 catch
                 {
-                    cameraReady = await EnsureSonyLiveViewForBoothAsync();
+                    cameraReady = await EnsureSonyLiveViewForBoothAsync(false);
                 }
             }
             else
             {
-                cameraReady = await EnsureSonyLiveViewForBoothAsync();
+                cameraReady = await EnsureSonyLiveViewForBoothAsync(false);
             }
 
             if (!cameraReady)
@@ -169,9 +169,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // when no workflow is active.
         if (!_captureWorkflowActive)
             _ = Task.Run(async () => { try { await _camera.CancelPreparedCaptureAsync(); } catch { } });
-        // resetUserMode is false, so the guest keeps their mode and template and can choose again
-        // on the template screen.
-        ResetBoothSessionState(showMainLive: true, resetUserMode: false);
+        // clearTemplateCard is false, so the guest keeps their mode and template and can choose
+        // again on the template screen.
+        ResetBoothSessionState(clearTemplateCard: false);
         SetActiveScreen(TemplateSelectionScreenKey, false);
         ClearFocusForKioskScreen();
         WorkflowStage = "Chọn khung ảnh";
@@ -185,8 +185,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         NativeSonyCameraBridge.AbortCapture();
         if (!_captureWorkflowActive)
             _ = Task.Run(async () => { try { await _camera.CancelPreparedCaptureAsync(); } catch { } });
-        // This path resets everything, including the user mode, for the next guest.
-        ResetBoothSessionState(showMainLive: true, resetUserMode: true);
+        // This path resets everything, including the template card, for the next guest.
+        ResetBoothSessionState(clearTemplateCard: true);
         SetActiveScreen(WelcomeScreenKey, false);
         WorkflowStage = "Chạm để bắt đầu";
         WorkflowStageDetail = "Màn chờ đã sẵn sàng cho khách tiếp theo.";
@@ -211,7 +211,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         SetCapturing(true);
         OnPropertyChanged(nameof(BoothManualCapturePromptVisibility));
 
-        ClearLiveViewBuffers(alsoWebcam: true);
+        ClearLiveViewBuffers();
         _capturePresentation.ShowLive();
 
         PreviewImage = null;
@@ -265,7 +265,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
             ResetCaptureSlot(shotNumber);
             ResetCaptureSlot(oldShotNumber);
-            UpdateLiveViewMask(oldShotNumber, clear: true);
+            UpdateLiveViewMask(oldShotNumber, force: true);
             UpdateCaptureSlotActive(oldShotNumber);
             RefreshCaptureSlotProperties();
             NotifyLiveSharingVisibilities();
@@ -281,7 +281,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // passed in is returned unchanged.
         _isRewindPreviousShot = false;
         ResetCaptureSlot(shotNumber);
-        UpdateLiveViewMask(shotNumber, clear: true);
+        UpdateLiveViewMask(shotNumber, force: true);
         UpdateCaptureSlotActive(shotNumber);
         RefreshCaptureSlotProperties();
         NotifyLiveSharingVisibilities();
@@ -327,7 +327,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             try { File.Copy(originalPath, fullPath, true); } catch { }
 
             AddPhoto(fullPath);
-            PreviewImage = LoadBitmap(fullPath, decodeWidth: 1600);
+            PreviewImage = LoadBitmap(fullPath, decodePixelWidth: 1600);
             WorkflowStage = "Đã chụp";
             WorkflowStageDetail = "Xem lại tấm này hoặc chụp tiếp.";
             StatusText = $"Đã chụp thử tấm {shotNumber}.";

@@ -323,7 +323,7 @@ namespace LandaLor
                     if (_deletingEventIds.Contains(imported.Id) || !_allEvents.Contains(imported) || imported.IsCloudOnly || imported.TemplateIds.Count == 0) continue;
                     if (!string.IsNullOrEmpty(imported.CloudOwnerId) && imported.CloudOwnerId != LicenseService.Current.UserId) continue;
                     // An event in backoff is skipped until its retry time.
-                    if (_eventRetries.TryGetValue(imported.Id, out var retry) && retry.Retry > DateTime.UtcNow) continue;
+                    if (_eventRetries.TryGetValue(imported.Id, out var retry) && retry.RetryAfterUtc > DateTime.UtcNow) continue;
                     // The selected event's printers are refreshed from the booth profiles before
                     // NeedsSync, so a printer change alone can make it need an upload.
                     if (imported == SelectedEvent) imported.CloudPrinters = CapturePortablePrinters(imported);
@@ -352,7 +352,7 @@ namespace LandaLor
                     catch (Exception ex)
                     {
                         LicenseService.Current.ClearAssetMemo();
-                        int retryAttempt = _eventRetries.TryGetValue(imported.Id, out var currentRetry) ? currentRetry.Attempt + 1 : 1;
+                        int retryAttempt = _eventRetries.TryGetValue(imported.Id, out var currentRetry) ? currentRetry.Failures + 1 : 1;
                         // Backoff is 10·2^attempt seconds, with the exponent capped at 5 and the
                         // delay at 300. Attempt 1 waits 20 s, 2 waits 40 s, 4 waits 160 s, and 5
                         // or more wait 300 s.

@@ -115,7 +115,7 @@ public partial class MainWindow
                     SelectedEvent.BeautySamplePhotoPath = capturedPath;
                     SaveEvents();
                 }
-                UpdateBeautyPreview(right: true);
+                UpdateBeautyPreview(immediate: true);
                 StatusText = "Đã chụp thật thành công và nạp làm ảnh mẫu làm đẹp!";
             }
             else

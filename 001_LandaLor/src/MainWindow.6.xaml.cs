@@ -195,7 +195,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             StatusText = $"Đã thêm khung '{displayName}' vào sự kiện.";
             // The cloud push runs on a thread-pool task and is not awaited, so the handler returns
             // and updates the screen without waiting for the upload.
-            _ = Task.Run(() => ForcePushEventToCloudAsync(SelectedEvent, backgroundRetry: false));
+            _ = Task.Run(() => ForcePushEventToCloudAsync(SelectedEvent, false));
         }
         else
         {
@@ -583,7 +583,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (_isKioskMode || Topmost)
         {
             StatusText = message.Replace("\n", " ");
-            ShowCameraNotice(message.Replace("\n", " "), isError: true);
+            ShowCameraNotice(message.Replace("\n", " "), isWarning: true);
         }
         else
         {

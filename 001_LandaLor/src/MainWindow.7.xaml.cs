@@ -182,7 +182,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             SelectedEvent.Printer1Limit = val;
             // The quota line is not refreshed here (refreshQuotaLine: false); only the other
             // printing properties are re-raised.
-            NotifyPrintingRedesignProperties(refreshQuotaLine: false);
+            NotifyPrintingRedesignProperties(false);
             ShowPrintingToast(val == 0 ? "Máy in 1: Không giới hạn bản in" : $"Đã đặt hạn mức Máy in 1: {val} bản");
         }
     }
@@ -196,7 +196,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         if (int.TryParse(btn.Tag?.ToString(), out int val))
         {
             SelectedEvent.Printer2Limit = val;
-            NotifyPrintingRedesignProperties(refreshQuotaLine: false);
+            NotifyPrintingRedesignProperties(false);
             ShowPrintingToast(val == 0 ? "Máy in 2: Không giới hạn bản in" : $"Đã đặt hạn mức Máy in 2: {val} bản");
         }
     }

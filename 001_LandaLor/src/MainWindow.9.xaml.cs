@@ -684,8 +684,8 @@ public partial class MainWindow
             newY,
             maxX,
             maxY,
-            overrideCurrentX: _sharingLeftStartSnapX ? null : _sharingTouchStartX,
-            overrideCurrentY: _sharingLeftStartSnapY ? null : _sharingTouchStartY
+            avoidStartX: _sharingLeftStartSnapX ? null : _sharingTouchStartX,
+            avoidStartY: _sharingLeftStartSnapY ? null : _sharingTouchStartY
         );
 
         UpdateSharingMoveHandlePosition();

@@ -661,7 +661,7 @@ public partial class MainWindow
     private void DoneSession_Click(object sender, RoutedEventArgs e)
     {
         // Full reset the session state including Compose, QR modal, Share, and Gallery previews
-        ResetBoothSessionState(clearGalleryPreview: true, stopCameraAndLive: true);
+        ResetBoothSessionState();
         // The album thumbnail is refreshed after the reset so the sidebar shows the session that
         // just finished.
         RefreshRecentAlbumThumbnail();

@@ -309,7 +309,7 @@ public partial class MainWindow
         {
             AttachCameraAdapter(_mockCamera);
             StatusText = $"Chưa kết nối được Sony SDK. Vui lòng kiểm tra thông báo lỗi.";
-            ShowCameraNotice($"Chưa kết nối được Sony SDK.", isDanger: true);
+            ShowCameraNotice($"Chưa kết nối được Sony SDK.", isWarning: true);
             PromptInstallSonyDriverIfSuggested(ex);
         }
     }
@@ -326,7 +326,7 @@ public partial class MainWindow
             WorkflowStage = "Đã ngắt Sony";
             WorkflowStageDetail = "App quay về camera mô phỏng để test layout.";
             StatusText = "Đã ngắt kết nối Sony SDK.";
-            ShowCameraNotice($"Đã ngắt kết nối Sony SDK.", isDanger: true);
+            ShowCameraNotice($"Đã ngắt kết nối Sony SDK.", isWarning: true);
         }
         catch (Exception ex)
         {
@@ -566,7 +566,7 @@ public partial class MainWindow
             }
             if (showNotice)
             {
-                ShowCameraNotice("Chưa tự bật được live view camera.", isDanger: true);
+                ShowCameraNotice("Chưa tự bật được live view camera.", isWarning: true);
             }
             return false;
         }
@@ -594,12 +594,12 @@ public partial class MainWindow
         else if (_cameraSnapshot.IsConnected && !IsWebcamCameraSelected)
         {
             StatusText = $"Windows đã thấy {_cameraSnapshot.DisplayName}, nhưng chưa kết nối Sony SDK. Vui lòng kết nối máy ảnh trước khi chụp.";
-            ShowCameraNotice("Chưa kết nối máy ảnh Sony.", isDanger: true);
+            ShowCameraNotice("Chưa kết nối máy ảnh Sony.", isWarning: true);
         }
         else
         {
             StatusText = "Chưa phát hiện máy ảnh. Vui lòng kết nối máy ảnh trước khi chụp.";
-            ShowCameraNotice("Chưa phát hiện máy ảnh.", isDanger: true);
+            ShowCameraNotice("Chưa phát hiện máy ảnh.", isWarning: true);
         }
     }
 
@@ -713,7 +713,7 @@ public partial class MainWindow
             "Mã PIN quản trị",
             "Nhập mã PIN để mở menu quản trị:",
             string.Empty,
-            isSensitive: true);
+            isPassword: true);
 
         if (pin is null)
         {
@@ -886,7 +886,7 @@ public partial class MainWindow
             // selects card 2.
             int safeIndex = Math.Clamp(_currentCarouselIndex, 0, ActiveTemplateCards.Count - 1);
             SelectedTemplateCard = ActiveTemplateCards[safeIndex];
-            AnimateCarouselToIndex(safeIndex, smooth: true);
+            AnimateCarouselToIndex(safeIndex, immediate: false);
         }
         else
         {

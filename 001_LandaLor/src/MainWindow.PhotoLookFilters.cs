@@ -657,7 +657,7 @@ public partial class MainWindow : INotifyPropertyChanged
             {
                 // Setting a default is pushed as this look's metadata, while clearing it uses a
                 // separate account-level call.
-                var (ok, _, _) = await XmpCloudSyncService.SyncPresetMetadataAsync(effect);
+                var (ok, _) = await XmpCloudSyncService.SyncPresetMetadataAsync(effect);
                 if (ok)
                 {
                     XmpCloudStatusText = $"★ Tự động áp dụng '{effect.Name}' ({effect.DefaultIntensity}%) sau làm đẹp (đã đồng bộ Cloud)";

@@ -546,10 +546,10 @@ public partial class MainWindow
                 SavePrinterSettings();
                 SaveEvents(); // Save to event repository
                 RefreshInstalledWindowsPrintersList();
-                NotifyPrintingRedesignProperties(notifyToggle: false);
+                NotifyPrintingRedesignProperties(false);
                 RefreshLiveDevicesAsync();
                 StatusText = "Đã ngắt kết nối máy in.";
-                ShowPrintingToast("Đã ngắt kết nối máy in đang chọn", success: true);
+                ShowPrintingToast("Đã ngắt kết nối máy in đang chọn", isSuccess: true);
             }
         }
     }
@@ -569,7 +569,7 @@ public partial class MainWindow
             SavePrinterSettings();
             SaveEvents(); // Save to event repository
             StatusText = "Đã đặt lại Scale về 100% và toạ độ lệch về 0.";
-            ShowPrintingToast("Đã đặt lại căn lề về chuẩn 0px · 100%", success: true);
+            ShowPrintingToast("Đã đặt lại căn lề về chuẩn 0px · 100%", isSuccess: true);
         }
     }
 
@@ -587,7 +587,7 @@ public partial class MainWindow
             SaveEvents(); // Save to event repository
             RefreshPrintColorPreview();
             StatusText = "Đã đặt lại thông số màu in về mặc định.";
-            ShowPrintingToast("Đã đặt lại 6 thông số màu in về chuẩn mặc định", success: true);
+            ShowPrintingToast("Đã đặt lại 6 thông số màu in về chuẩn mặc định", isSuccess: true);
         }
     }
 
@@ -602,7 +602,7 @@ public partial class MainWindow
         var profile = ActiveEditingPrinterProfile;
         if (profile == null || !profile.IsConfigured)
         {
-            ShowPrintingToast("Vui lòng chọn máy in Windows trước khi in trang thử nghiệm", success: false);
+            ShowPrintingToast("Vui lòng chọn máy in Windows trước khi in trang thử nghiệm", isSuccess: false);
             return;
         }
 
@@ -610,7 +610,7 @@ public partial class MainWindow
         {
             string paperLabel = profile.DetectedPaperShortName;
             StatusText = $"Đang gửi trang in thử nghiệm ({paperLabel}) tới {profile.WindowsPrinterName}...";
-            ShowPrintingToast($"Đang gửi trang in test ({paperLabel}) tới {profile.WindowsPrinterName}...", success: true);
+            ShowPrintingToast($"Đang gửi trang in test ({paperLabel}) tới {profile.WindowsPrinterName}...", isSuccess: true);
             var tempTestFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"gn_printer_test_{Guid.NewGuid():N}.png");
             try
             {
@@ -633,7 +633,7 @@ public partial class MainWindow
             }
 
             StatusText = $"Đã in trang thử nghiệm ({paperLabel}) trên {profile.WindowsPrinterName}.";
-            ShowPrintingToast($"Đã gửi xong trang test ({paperLabel}) tới {profile.WindowsPrinterName}", success: true);
+            ShowPrintingToast($"Đã gửi xong trang test ({paperLabel}) tới {profile.WindowsPrinterName}", isSuccess: true);
         }
         catch (Exception ex)
         {
@@ -645,9 +645,9 @@ public partial class MainWindow
     {
         SavePrinterSettings();
         SaveEvents(); // Save to event repository
-        NotifyPrintingRedesignProperties(notifyToggle: false);
+        NotifyPrintingRedesignProperties(false);
         StatusText = "Đã lưu cấu hình in thành công.";
-        ShowPrintingToast("Đã lưu thành công cấu hình máy in & thiết lập in ấn", success: true);
+        ShowPrintingToast("Đã lưu thành công cấu hình máy in & thiết lập in ấn", isSuccess: true);
     }
 
     /// <summary>
@@ -857,7 +857,7 @@ public partial class MainWindow
                 System.Diagnostics.Debug.WriteLine($"[Beauty] Failed to save captured image to MyDocuments: {saveEx.Message}");
             }
 
-            UpdateBeautyPreview(require3dBaseline: true);
+            UpdateBeautyPreview();
             StatusText = $"Đã chụp ảnh test thành công (độ phân giải: {source.PixelWidth}x{source.PixelHeight})";
         }
         catch (Exception ex)

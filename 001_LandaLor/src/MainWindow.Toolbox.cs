@@ -459,7 +459,7 @@ namespace LandaLor
             // preview itself is left for separate refresh paths.
             if (prop == "WindowsPrinterName" || prop == "PaperSize" || prop == "TwoInchCut")
             {
-                NotifyPrintingRedesignProperties(refreshPreview: false);
+                NotifyPrintingRedesignProperties(false);
             }
             if (prop.StartsWith("Color", StringComparison.Ordinal))
             {
@@ -538,7 +538,7 @@ namespace LandaLor
                     OnPropertyChanged(nameof(Printer2TabBackground));
                     OnPropertyChanged(nameof(Printer2TabBorder));
                     OnPropertyChanged(nameof(Printer2TabForeground));
-                    NotifyPrintingRedesignProperties(refreshPreview: false);
+                    NotifyPrintingRedesignProperties(false);
                     RefreshPrintColorPreview();
                 }
             }

@@ -275,7 +275,7 @@ namespace LandaLor
 
             // An undo snapshot is taken before the reset so the previous layout of this theme can
             // be restored.
-            PushWelcomeUndoSnapshot($"Đưa mẫu {themeLabel} về mặc định", pushUndo: false);
+            PushWelcomeUndoSnapshot($"Đưa mẫu {themeLabel} về mặc định", coalesce: false);
 
             // The suppress flag keeps the reset edits from triggering
             // ScheduleWelcomePresetCloudSave; finally clears it even if a step throws.
@@ -802,7 +802,7 @@ namespace LandaLor
                 SyncSelectedFilterCardStates();
                 // The forced refresh makes the preview redraw at once with the new effect and
                 // intensity.
-                UpdateBeautyPreview(forceRefresh: true);
+                UpdateBeautyPreview(immediate: true);
                 RequestAutoSaveEvents();
             }
         }

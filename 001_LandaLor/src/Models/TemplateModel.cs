@@ -454,8 +454,8 @@ namespace LandaLor.Models
         /// rounds. For example, a base of 600 wide by 900 high gives a width of 1800 when
         /// horizontal at 600 dpi, and 600 when vertical at 300 dpi.
         /// </summary>
-        public int CanvasWidth => (int)Math.Round((Orientation == "Horizontal" ? PaperSize.BaseHeight : PaperSize.BaseWidth) * (ResolutionDpi == 600 ? 2 : 1));
-        public int CanvasHeight => (int)Math.Round((Orientation == "Horizontal" ? PaperSize.BaseWidth : PaperSize.BaseHeight) * (ResolutionDpi == 600 ? 2 : 1));
+        public int CanvasWidth => (int)Math.Round((Orientation == "Horizontal" ? PaperSize.BaseHeight : PaperSize.BaseWidth) * (ResolutionDpi == 600 ? 2.0 : 1.0));
+        public int CanvasHeight => (int)Math.Round((Orientation == "Horizontal" ? PaperSize.BaseWidth : PaperSize.BaseHeight) * (ResolutionDpi == 600 ? 2.0 : 1.0));
 
         public event PropertyChangedEventHandler? PropertyChanged;
 

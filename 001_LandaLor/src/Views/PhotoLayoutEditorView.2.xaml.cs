@@ -247,7 +247,7 @@ namespace LandaLor.Views
 
             // Zoom is reset and the canvas re-fitted to the view after all items exist.
             _zoomMultiplier = 1.0;
-            UpdateCanvasMetrics(fitView: true);
+            UpdateCanvasMetrics(rebuild: true);
             UpdatePasteOverlayButtonVisual();
         }
 
@@ -258,7 +258,7 @@ namespace LandaLor.Views
             _currentTemplateId = null;
             _design.Name = "Layout mới";
             _design.Items.Clear();
-            RebuildCanvas(fitToView: false);
+            RebuildCanvas();
         }
 
         // ---- Unit conversions & UI synchronizations ----

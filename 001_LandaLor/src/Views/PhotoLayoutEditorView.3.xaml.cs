@@ -107,7 +107,7 @@ namespace LandaLor.Views
             double increment = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control ? 10.0 : 2.0;
             double delta = e.Delta > 0 ? 1.0 : -1.0;
             // Wheel changes are not recorded for undo one notch at a time.
-            SetSelectedTextFontSize(_selectedItem.FontSize + delta * increment, saveUndo: false, moveFocus: true, selectTextInEditor: true);
+            SetSelectedTextFontSize(_selectedItem.FontSize + delta * increment, saveUndo: false, updateTextBox: true, updateSlider: true);
             // Marking the preview event handled stops the wheel from also reaching the controls
             // that would normally receive it.
             e.Handled = true;
@@ -118,7 +118,7 @@ namespace LandaLor.Views
             // Slider moves made by code during a UI sync are ignored through _isUpdatingUi, so
             // syncing does not write the same size back.
             if (_isUpdatingUi || _selectedItem == null || _selectedItem.Type != TemplateElementType.Text) return;
-            SetSelectedTextFontSize(e.NewValue, saveUndo: false, moveFocus: true, selectTextInEditor: false);
+            SetSelectedTextFontSize(e.NewValue, saveUndo: false, updateTextBox: true, updateSlider: false);
         }
 
         private void TextBold_Click(object sender, RoutedEventArgs e)
@@ -131,7 +131,7 @@ namespace LandaLor.Views
             UpdateTextStyleButtonHighlights();
             // Style toggles rebuild the text visual. Alignment below only needs a live update
             // without a rebuild.
-            ApplyLiveTextVisualUpdate(rebuildTextVisual: true);
+            ApplyLiveTextVisualUpdate(autoFitBox: true);
         }
 
         private void TextItalic_Click(object sender, RoutedEventArgs e)
@@ -140,7 +140,7 @@ namespace LandaLor.Views
             SaveUndoState("Chữ nghiêng");
             _selectedItem.IsItalic = !_selectedItem.IsItalic;
             UpdateTextStyleButtonHighlights();
-            ApplyLiveTextVisualUpdate(rebuildTextVisual: true);
+            ApplyLiveTextVisualUpdate(autoFitBox: true);
         }
 
         private void TextUnderline_Click(object sender, RoutedEventArgs e)
@@ -149,7 +149,7 @@ namespace LandaLor.Views
             SaveUndoState("Gạch chân");
             _selectedItem.IsUnderline = !_selectedItem.IsUnderline;
             UpdateTextStyleButtonHighlights();
-            ApplyLiveTextVisualUpdate(rebuildTextVisual: true);
+            ApplyLiveTextVisualUpdate(autoFitBox: true);
         }
 
         private void TextAlignLeft_Click(object sender, RoutedEventArgs e) => SetTextAlignment(TextAlignment.Left);
@@ -165,7 +165,7 @@ namespace LandaLor.Views
             SaveUndoState("Căn lề văn bản");
             _selectedItem.TextAlignment = align;
             UpdateTextStyleButtonHighlights();
-            ApplyLiveTextVisualUpdate(rebuildTextVisual: false);
+            ApplyLiveTextVisualUpdate(autoFitBox: false);
         }
 
         private void TextColorSwatch_Click(object sender, RoutedEventArgs e)
@@ -258,7 +258,7 @@ namespace LandaLor.Views
                     BorderTextColorPreview.Background = new SolidColorBrush(color);
                 _isUpdatingUi = false;
 
-                ApplyLiveTextVisualUpdate(rebuildTextVisual: false);
+                ApplyLiveTextVisualUpdate(autoFitBox: false);
             }
             catch { }
         }
@@ -281,7 +281,7 @@ namespace LandaLor.Views
             // reselects the last item.
             SaveUndoState("Đổ bóng");
             _selectedItem.HasShadow = TglDropShadow.IsChecked;
-            RebuildCanvas(selectLastItem: true);
+            RebuildCanvas(preserveSelection: true);
         }
 
         private void Opacity_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -421,7 +421,7 @@ namespace LandaLor.Views
             // The canvas is then rebuilt so the slot shows its new number.
             _selectedItem.SlotIndex = CmbSlotNumber.SelectedIndex + 1;
             _selectedItem.Name = $"Photo {_selectedItem.SlotIndex}";
-            RebuildCanvas(selectLastItem: true);
+            RebuildCanvas(preserveSelection: true);
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace LandaLor.Views
                 otv.StrokeWidth = Math.Max(0, e.NewValue * _canvasDisplayScale);
                 // An outline changes how much room the text needs, so the box is refitted and then
                 // repositioned before the adorner is redrawn.
-                FitTextBoxToContent(_selectedItem, renderImmediately: true);
+                FitTextBoxToContent(_selectedItem, preserveAnchor: true);
                 UpdateVisualPosition(_selectedVisual, _selectedItem);
                 UpdateAdorner();
             }
@@ -713,13 +713,13 @@ namespace LandaLor.Views
                 RebuildCanvas();
                 SelectItem(sticker);
                 SetRightTab(false);
-                ShowToastNotification("Đã thêm ảnh '" + sticker.Name + "' — bạn có thể cắt, xoay, lật, bo góc!", success: true);
+                ShowToastNotification("Đã thêm ảnh '" + sticker.Name + "' — bạn có thể cắt, xoay, lật, bo góc!", isSuccess: true);
             }
             catch (Exception ex)
             {
                 // Any failure, whether copying, decoding or sizing, is shown as a toast and the
                 // design is left unchanged.
-                ShowToastNotification("Không thể thêm ảnh: " + ex.Message, success: false);
+                ShowToastNotification("Không thể thêm ảnh: " + ex.Message, isSuccess: false);
             }
         }
 
@@ -772,7 +772,7 @@ namespace LandaLor.Views
                 var refreshed = _selectedItem;
                 RebuildCanvas();
                 SelectItem(refreshed);
-                ShowToastNotification($"Đã cắt ảnh ({dialog.CroppedPixelWidth} × {dialog.CroppedPixelHeight} px)!", success: true);
+                ShowToastNotification($"Đã cắt ảnh ({dialog.CroppedPixelWidth} × {dialog.CroppedPixelHeight} px)!", isSuccess: true);
             }
         }
     }

@@ -161,7 +161,7 @@ namespace LandaLor.Views
             };
             // Width must be fitted before X is computed, because the centring below uses
             // `newItem.Width`.
-            FitTextBoxToContent(newItem, fitHeight: false);
+            FitTextBoxToContent(newItem, preserveAnchor: false);
             newItem.X = Math.Round(Math.Max(0, (_design.CanvasWidth - newItem.Width) / 2));
             // The box is placed at 84% of the canvas height, but never lower than the point where
             // its bottom edge meets the canvas bottom, and never above 0.

@@ -286,15 +286,15 @@ namespace LandaLor.Views
 
             targetXs = new List<SnapTarget>
             {
-                new SnapTarget(0,    IsCanvasBorder: true,  IsCanvasCenter: false, "Viền trái"),
-                new SnapTarget(cw/2, IsCanvasBorder: false, IsCanvasCenter: true,  "Giữa ngang"),
-                new SnapTarget(cw,   IsCanvasBorder: true,  IsCanvasCenter: false, "Viền phải")
+                new SnapTarget(0,    isCanvasBorder: true,  isCanvasCenter: false, "Viền trái"),
+                new SnapTarget(cw/2, isCanvasBorder: false, isCanvasCenter: true,  "Giữa ngang"),
+                new SnapTarget(cw,   isCanvasBorder: true,  isCanvasCenter: false, "Viền phải")
             };
             targetYs = new List<SnapTarget>
             {
-                new SnapTarget(0,    IsCanvasBorder: true,  IsCanvasCenter: false, "Viền trên"),
-                new SnapTarget(ch/2, IsCanvasBorder: false, IsCanvasCenter: true,  "Giữa dọc"),
-                new SnapTarget(ch,   IsCanvasBorder: true,  IsCanvasCenter: false, "Viền dưới")
+                new SnapTarget(0,    isCanvasBorder: true,  isCanvasCenter: false, "Viền trên"),
+                new SnapTarget(ch/2, isCanvasBorder: false, isCanvasCenter: true,  "Giữa dọc"),
+                new SnapTarget(ch,   isCanvasBorder: true,  isCanvasCenter: false, "Viền dưới")
             };
 
             // Each visible element other than the active one adds its start, centre and end on

@@ -415,7 +415,7 @@ namespace LandaLor.Views
 
                     InitializeTextFontList(false);
                     if (_selectedItem?.Type == TemplateElementType.Text)
-                        ApplyLiveTextVisualUpdate(forceRefresh: true);
+                        ApplyLiveTextVisualUpdate(autoFitBox: true);
                 });
 
                 // The owner is set only when the view is hosted in a window; ShowDialog then
@@ -424,7 +424,7 @@ namespace LandaLor.Views
                 if (owner != null) dialog.Owner = owner;
                 dialog.ShowDialog();
             }
-            catch (Exception ex) { ShowToastNotification("Không thể mở Quản lý Font: " + ex.Message, isWarning: true); }
+            catch (Exception ex) { ShowToastNotification("Không thể mở Quản lý Font: " + ex.Message, isSuccess: false); }
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace LandaLor.Views
             if (Window.GetWindow(this) is MainWindow mw) mw.InitializeAvailableFonts();
 
             if (_selectedItem?.Type == TemplateElementType.Text)
-                ApplyLiveTextVisualUpdate(forceRefresh: true);
+                ApplyLiveTextVisualUpdate(autoFitBox: true);
 
             ShowToastNotification($"Đã cập nhật {_allAvailableTextFonts.Count} phông chữ (Studio + Windows)!", true);
         }
