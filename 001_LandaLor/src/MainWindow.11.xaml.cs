@@ -36,7 +36,6 @@ using System.Windows.Xps.Packaging;
 using System.Xml.Serialization;
 using System.Windows.Threading;
 using LandaLor.Models;
-using LandaLor.Dialogs;
 using LandaLor.Services;
 using LandaLor.Views;
 
@@ -275,7 +274,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                 foreach (var ev in localEvents)
                 {
                     var backupItem = new Models.EventBackupItem { EventId = ev.Id, EventName = ev.Name, DataDirectory = ev.DataDirectory };
-                    if (!await _cloudSyncService.BackupEventFilesAsync(backupItem, null))
+                    if (!await _cloudSyncService.BackupEventFilesAsync(backupItem))
                     {
                         failedEvents++;
                     }

@@ -28,6 +28,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using LandaLor.Models;
 using LandaLor.Services;
+using Brush = System.Windows.Media.Brush;
 
 namespace LandaLor
 {
@@ -321,7 +322,7 @@ namespace LandaLor
                 // fresh countdown instead of firing again on the next tick.
                 _lastGuestInteractionUtc = DateTime.UtcNow;
                 if (_activeScreen == BoothScreenKey)
-                    ResetBoothSessionState(keepCurrentLayout: true, suppressReturnToLayoutSelection: true);
+                    ResetBoothSessionState(clearTemplateCard: false);
                 if (SelectedEvent.WelcomeScreenEnabled)
                 {
                     SetActiveScreen(WelcomeScreenKey, false);
