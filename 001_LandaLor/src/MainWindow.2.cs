@@ -486,7 +486,7 @@ namespace LandaLor
                         }
 
                         string[] dirs = Directory.GetDirectories(origDir);
-                        var bag = new ConcurrentBag<LandaLor.Models.SessionRecord>();
+                        var bag = new ConcurrentBag<LandaLor.Models.DashboardSessionRecord>();
                         // Folders are read in parallel, so results go into a ConcurrentBag. Any
                         // error in one folder is swallowed and only that folder is dropped.
                         _ = Parallel.ForEach(dirs, photoboothSessionDir =>
@@ -595,7 +595,7 @@ namespace LandaLor
 
                                 // The session Id falls back to the folder name when no metadata
                                 // loaded.
-                                bag.Add(new LandaLor.Models.SessionRecord(
+                                bag.Add(new LandaLor.Models.DashboardSessionRecord(
                                     photoboothSessionDir,
                                     session?.Id ?? nameOnly,
                                     isOvertime,
@@ -633,7 +633,7 @@ namespace LandaLor
                         // PNGs with 50 and 4 give "12/200". A MaxPhotos of 0 or less shows "∞".
                         string phStr = (eventDef.MaxPhotos > 0) ? $"{totalPC}/{eventDef.MaxPhotos * eventDef.PhotosPerSession}" : $"{totalPC}/∞";
                         int totalPrintsQty = sessionList.Sum(s => s.PrintQuantity);
-                        string pStr = (eventDef.MaxPrints > 0) ? $"{totalPrintsQty}/{eventDef.MaxPrints}" : $"{totalPrintsQty}/∞";
+                        string pStr = (eventDef.EventPrintLimit > 0) ? $"{totalPrintsQty}/{eventDef.EventPrintLimit}" : $"{totalPrintsQty}/∞";
                         // Shown as overtime sessions over all counted sessions, e.g. "2/9".
                         string overStr = $"{sessionList.Count(s => s.IsOvertime)}/{sessionList.Count}";
                         // The latest session is loaded from the store on its own, not taken from

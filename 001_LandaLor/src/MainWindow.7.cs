@@ -42,7 +42,7 @@ public partial class MainWindow
         {
             template = Templates.FirstOrDefault(t => string.Equals(t.Id, session.TemplateId, StringComparison.OrdinalIgnoreCase))
                        ?? TemplateCards.FirstOrDefault(c => string.Equals(c.Id, session.TemplateId, StringComparison.OrdinalIgnoreCase) ||
-                                                            string.Equals(c.Template.FilePath, session.TemplateId, StringComparison.OrdinalIgnoreCase))?.Template;
+                                                            string.Equals(c.Template.OverlayPath, session.TemplateId, StringComparison.OrdinalIgnoreCase))?.Template;
         }
 
         if (template == null)
@@ -115,7 +115,7 @@ public partial class MainWindow
                 : System.Text.Json.JsonSerializer.Deserialize<PrinterProfile>(
                     System.Text.Json.JsonSerializer.Serialize(printProfile));
             // The composite is named print_<SessionId>.jpg in the prints directory, and both video
-            // jobs look for that same name when setting PrintPath.
+            // jobs look for that same name when setting CompositePath.
             var outputName = $"print_{_currentSession!.SessionId}.jpg";
             var outputDirectory = _sessionStore.PrintsDirectory;
             var beautyFullDir = _sessionStore.OriginalsFullDirectory;
@@ -302,10 +302,10 @@ public partial class MainWindow
                             if (!string.IsNullOrEmpty(vid) && System.IO.File.Exists(vid))
                             {
                                 sessionToSync.VideoPath = vid;
-                                // PrintPath is set only if the composite exists under the expected
+                                // CompositePath is set only if the composite exists under the expected
                                 // print name.
                                 var pFile = System.IO.Path.Combine(_sessionStore.PrintsDirectory, $"print_{sessionToSync.SessionId}.jpg");
-                                if (File.Exists(pFile)) sessionToSync.PrintPath = pFile;
+                                if (File.Exists(pFile)) sessionToSync.CompositePath = pFile;
                             }
                         }
 
@@ -407,7 +407,7 @@ public partial class MainWindow
                                 {
                                     sessionToSync.VideoPath = vid;
                                     var pFile = System.IO.Path.Combine(_sessionStore.PrintsDirectory, $"print_{sessionToSync.SessionId}.jpg");
-                                    if (File.Exists(pFile)) sessionToSync.PrintPath = pFile;
+                                    if (File.Exists(pFile)) sessionToSync.CompositePath = pFile;
                                     Dispatcher.Invoke(() => _sessionStore?.Save(sessionToSync!), System.Windows.Threading.DispatcherPriority.Background);
                                 }
                             }

@@ -344,7 +344,7 @@ public partial class MainWindow
                             try
                             {
                                 var photosOnlyFileName = $"Photos_Original_{Path.GetFileName(render.PhotosOnlyFilePath)}";
-                                var eventRoot = SelectedEvent?.EventDataDirectory ?? localizedOutputDir;
+                                var eventRoot = SelectedEvent?.DataDirectory ?? localizedOutputDir;
                                 var originalDir = Path.Combine(eventRoot, "_ORGINAL");
                                 Directory.CreateDirectory(originalDir);
                                 var photosOnlyTargetPath = Path.Combine(originalDir, photosOnlyFileName);
@@ -433,9 +433,9 @@ public partial class MainWindow
                             {
                                 await pendingRawTaskSnap;
                                 // The upload happens only when the session already has a
-                                // CloudUploadId. Afterwards the share link is stored and the
+                                // CloudFolderId. Afterwards the share link is stored and the
                                 // session is saved again; errors go only to the debug output.
-                                if (!string.IsNullOrWhiteSpace(sessionSnap.CloudUploadId))
+                                if (!string.IsNullOrWhiteSpace(sessionSnap.CloudFolderId))
                                 {
                                     await _cloudSyncService.UploadGalleryImageAndOriginalAsync(
                                         sessionSnap.EventId,
@@ -447,7 +447,7 @@ public partial class MainWindow
                                         hideBrandInfo: hideBrandSnap);
                                     
                                     // Update session with cloud share link after upload finishes
-                                    sessionSnap.CloudShareLink = _cloudSyncService.GetGuestShareUrl(sessionSnap.EventId, sessionSnap.SessionId);
+                                    sessionSnap.CloudGalleryUrl = _cloudSyncService.GetGuestShareUrl(sessionSnap.EventId, sessionSnap.SessionId);
                                     sessionStoreSnap.Save(sessionSnap);
                                 }
                             }

@@ -322,6 +322,15 @@ public sealed class EventDefinition : NotifyBase
     private int _printer2Limit = 30;
     private int _printer2PrintCount = 0;
     private int _maxPrintsPerSession = 5;
+    /// <summary>
+    /// The dashboard's caps: sessions (0 means none), photos each session counts for, and the
+    /// high-resolution shots allowed; S1Logo and S2Logo are the two session logos it shows.
+    /// </summary>
+    private int _maxPhotos = 0;
+    private int _photosPerSession = 1;
+    private int _maxHighRes = 0;
+    private string _s1Logo = "";
+    private string _s2Logo = "";
     private bool _printToBothPrinters = false;
     private string _printButtonText = "In Ảnh";
     private string _printingMessage = "Đang gửi lệnh in...";
@@ -1046,6 +1055,12 @@ public sealed class EventDefinition : NotifyBase
     /// Clamped to 1..50.
     /// </summary>
     public int MaxPrintsPerSession { get => _maxPrintsPerSession; set => SetProperty(ref _maxPrintsPerSession, Math.Clamp(value, 1, 50)); }
+
+    public int MaxPhotos { get => _maxPhotos; set => SetProperty(ref _maxPhotos, Math.Max(0, value)); }
+    public int PhotosPerSession { get => _photosPerSession; set => SetProperty(ref _photosPerSession, Math.Max(1, value)); }
+    public int MaxHighRes { get => _maxHighRes; set => SetProperty(ref _maxHighRes, Math.Max(0, value)); }
+    public string S1Logo { get => _s1Logo; set => SetProperty(ref _s1Logo, value?.Trim() ?? ""); }
+    public string S2Logo { get => _s2Logo; set => SetProperty(ref _s2Logo, value?.Trim() ?? ""); }
 
     [JsonIgnore]
     public string PrintQuotaSummary

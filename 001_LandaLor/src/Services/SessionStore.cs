@@ -260,6 +260,40 @@ namespace LandaLor.Services
         // Alias of GetAllSessions
         public IReadOnlyList<LandaLor.Models.SessionRecord> GetSessions() => GetAllSessions();
 
+        /// <summary>
+        /// Reads the session.json that a per-session folder keeps (the file GetSession falls back
+        /// to). Returns null when the folder has none or it cannot be read.
+        /// </summary>
+        public PhotoboothSession TryLoadSession(string sessionDirectory)
+        {
+            var metaPath = Path.Combine(sessionDirectory, "session.json");
+            if (!File.Exists(metaPath)) return null;
+            try
+            {
+                var r = JsonFile.Read<LandaLor.Models.SessionRecord>(metaPath);
+                return r == null ? null : ToPhotoboothSession(r);
+            }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// The newest saved session of the event (ids matched ignoring case), or null when it has
+        /// none.
+        /// </summary>
+        public PhotoboothSession LoadLatestForEventOnlyNewest(string eventId)
+        {
+            var latest = GetAllSessions().FirstOrDefault(s => string.Equals(s.EventId, eventId, StringComparison.OrdinalIgnoreCase));
+            return latest == null ? null : ToPhotoboothSession(latest);
+        }
+
+        static PhotoboothSession ToPhotoboothSession(LandaLor.Models.SessionRecord r) => new()
+        {
+            Id = r.SessionId,
+            EventId = r.EventId,
+            CreatedAt = r.CreatedAt,
+            Photos = r.PhotoPaths ?? new List<string>()
+        };
+
         public (int deletedFiles, int deletedSessions) ClearAllCapturedData()
         {
             int deletedFiles = 0;

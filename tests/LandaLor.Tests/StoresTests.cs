@@ -1,0 +1,95 @@
+using LandaLor.Models;
+using LandaLor.Services;
+using Xunit;
+
+namespace LandaLor.Tests;
+
+[Collection("UserData")]
+public class StoresTests
+{
+    static TemplateDefinition Strip(string id, int width, int height) => new()
+    {
+        Id = id,
+        Name = "Strip " + id,
+        OutputKind = "2x6",
+        Width = width,
+        Height = height,
+        OverlayPath = "frames/strip.png",
+        PhotoSlots =
+        {
+            new PhotoSlot { PhotoNumber = 1, Left = 30, Top = 40, Width = 540, Height = 400, Rotation = 2, CropMode = "Fill" },
+            new PhotoSlot { PhotoNumber = 2, Left = 30, Top = 480, Width = 540, Height = 400 },
+            new PhotoSlot { PhotoNumber = 1, Left = 630, Top = 40, Width = 540, Height = 400 },
+        },
+        QrSlots = { new PhotoSlot { Left = 1000, Top = 1600, Width = 160, Height = 160 } },
+    };
+
+    [Fact]
+    public void CustomTemplateSavedIsReadBackWithItsSlots()
+    {
+        using var data = new UserDataFolder();
+
+        new TemplateRepository().SaveCustom(Strip("custom-1", 1200, 1800));
+        var loaded = Assert.Single(new TemplateRepository().Load());
+
+        Assert.Equal("custom-1", loaded.Id);
+        Assert.Equal(new[] { 1, 2, 1 }, loaded.PhotoSlots.Select(s => s.PhotoNumber));
+        Assert.Equal((30d, 40d, 540d, 400d, 2d, "Fill"), (loaded.PhotoSlots[0].Left, loaded.PhotoSlots[0].Top, loaded.PhotoSlots[0].Width, loaded.PhotoSlots[0].Height, loaded.PhotoSlots[0].Rotation, loaded.PhotoSlots[0].CropMode));
+        Assert.Equal(1000d, Assert.Single(loaded.QrSlots).Left);
+        Assert.Equal(2, loaded.RequiredPhotos);
+        Assert.Equal(1, loaded.PrinterIndex);
+    }
+
+    [Fact]
+    public void TemplateRulesPrinterByPageShapeAndDeletionUntilSavedAgain()
+    {
+        using var data = new UserDataFolder();
+        var repository = new TemplateRepository();
+
+        repository.SaveCustom(Strip("page", 2480, 3508));
+        repository.SaveCustom(Strip("strip", 1200, 1800));
+        Assert.Equal(2, repository.Load().Single(t => t.Id == "page").PrinterIndex);
+
+        repository.DeleteCustom("PAGE");
+        Assert.Equal(new[] { "strip" }, repository.Load().Select(t => t.Id));
+
+        repository.SaveCustom(Strip("page", 2480, 3508));
+        Assert.Equal(new[] { "page", "strip" }, repository.Load().Select(t => t.Id).Order());
+    }
+
+    [Fact]
+    public void SessionCreatedForAnEventIsFoundAgainByThatEvent()
+    {
+        using var data = new UserDataFolder();
+        var store = new SessionStore();
+
+        var session = store.Create("Tiệc cưới", Strip("custom-1", 1200, 1800), "wedding_1");
+        session.PhotoPaths = new List<string> { "a.jpg", "b.jpg" };
+        store.Save(session);
+        store.Create("Sinh nhật", Strip("custom-2", 1200, 1800), "birthday_1");
+
+        var reopened = new SessionStore();
+        var latest = reopened.LoadLatestForEventOnlyNewest("WEDDING_1");
+        Assert.Equal(session.SessionId, latest.Id);
+        Assert.Equal(2, latest.Photos.Count);
+        Assert.Equal("custom-1", reopened.GetSession(session.SessionId).TemplateId);
+        Assert.Null(reopened.LoadLatestForEventOnlyNewest("corporate_1"));
+    }
+
+    [Fact]
+    public void SessionFolderIsReadThroughItsSessionFileOnly()
+    {
+        using var data = new UserDataFolder();
+        var store = new SessionStore();
+        string folder = Path.Combine(store.OriginalsDirectory, "wedding_1_20250101_120000");
+        Directory.CreateDirectory(folder);
+
+        Assert.Null(store.TryLoadSession(folder));
+
+        JsonFile.Write(Path.Combine(folder, "session.json"), new SessionRecord { SessionId = "s1", EventId = "wedding_1" });
+        Assert.Equal(("s1", "wedding_1"), (store.TryLoadSession(folder).Id, store.TryLoadSession(folder).EventId));
+
+        File.WriteAllText(Path.Combine(folder, "session.json"), "{ not json");
+        Assert.Null(store.TryLoadSession(folder));
+    }
+}
