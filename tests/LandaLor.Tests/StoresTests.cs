@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LandaLor.Models;
 using LandaLor.Services;
 using Xunit;
@@ -23,6 +24,69 @@ public class StoresTests
         },
         QrSlots = { new PhotoSlot { Left = 1000, Top = 1600, Width = 160, Height = 160 } },
     };
+
+    static readonly TemplateDefinition[] NoTemplates = Array.Empty<TemplateDefinition>();
+
+    [Fact]
+    public void EventDuplicatedSavedAndLoadedBackKeepsItsSettingsUnderANewId()
+    {
+        using var data = new UserDataFolder();
+        var repository = new EventRepository();
+        var source = repository.CreateDefaultEvent(NoTemplates);
+        source.Name = "Tiệc cưới An & Bình";
+        source.WelcomeTitle = "AN & BÌNH";
+        source.FirstShotDelaySeconds = 5;
+        source.TemplateIds.Add("custom-1");
+
+        var copy = repository.Duplicate(source, includeMedia: true);
+        repository.Save(new[] { source, copy });
+        var loaded = new EventRepository().Load(NoTemplates);
+
+        Assert.Equal(2, loaded.Count);
+        Assert.NotEqual(source.Id, copy.Id);
+        var loadedCopy = loaded.Single(e => e.Id == copy.Id);
+        Assert.Equal(("Tiệc cưới An & Bình - Copy", "AN & BÌNH", 5), (loadedCopy.Name, loadedCopy.WelcomeTitle, loadedCopy.FirstShotDelaySeconds));
+        Assert.Equal(new[] { "custom-1" }, loadedCopy.TemplateIds);
+        Assert.Equal(AppPaths.GetEventDataRoot(copy.Id, copy.Name), loadedCopy.DataDirectory);
+        Assert.Equal(source.WelcomeTitle, loaded.Single(e => e.Id == source.Id).WelcomeTitle);
+    }
+
+    [Fact]
+    public void UnreadableEventFileIsReadFromItsBackupElseFailsTheLoad()
+    {
+        using var data = new UserDataFolder();
+        var repository = new EventRepository();
+        var first = repository.CreateDefaultEvent(NoTemplates);
+        repository.Save(new[] { first });
+        repository.Save(new[] { first, repository.Duplicate(first) });
+
+        File.WriteAllText(AppPaths.UserEventsPath, "[ { \"Id\": ");
+        Assert.Equal(new[] { first.Id }, repository.Load(NoTemplates).Select(e => e.Id));
+
+        File.WriteAllText(AppPaths.UserEventsPath, "[ { \"Id\": ");
+        File.Delete(AppPaths.UserEventsPath + ".bak");
+        Assert.ThrowsAny<JsonException>(() => repository.Load(NoTemplates));
+    }
+
+    [Fact]
+    public void UnusedStarterEventLosesItsFramesOnLoad()
+    {
+        using var data = new UserDataFolder();
+        var repository = new EventRepository();
+        var unused = repository.CreateDefaultEvent(NoTemplates);
+        unused.Name = "Tiệc Cưới #1";
+        unused.TemplateIds.Add("custom-1");
+        var used = repository.Duplicate(unused, includeMedia: true);
+        used.Name = "Tiệc Cưới #2";
+        used.PhotoCount = 1;
+        repository.Save(new[] { unused, used });
+
+        var loaded = repository.Load(NoTemplates);
+
+        Assert.Empty(loaded.Single(e => e.Id == unused.Id).TemplateIds);
+        Assert.Equal(new[] { "custom-1" }, loaded.Single(e => e.Id == used.Id).TemplateIds);
+        Assert.Empty(new EventRepository().Load(NoTemplates).Single(e => e.Id == unused.Id).TemplateIds);
+    }
 
     [Fact]
     public void CustomTemplateSavedIsReadBackWithItsSlots()
