@@ -409,10 +409,10 @@ namespace LandaLor.Views
                     PaperSizeDefinition? matchedStandard = MatchStandardPaperSize(
                         imgW,
                         imgH,
-                        overlayItem: null,
-                        forceFrameSync: false,
+                        outputKind: null,
+                        print2PerPage: false,
                         templateName: _design.Name,
-                        slotsColor: _framePrinterIndex);
+                        printerIndex: _framePrinterIndex);
                     if (matchedStandard != null)
                     {
                         _design.PaperSize = matchedStandard;
@@ -557,10 +557,10 @@ namespace LandaLor.Views
                                 var matchedStandard = MatchStandardPaperSize(
                                     imgW,
                                     imgH,
-                                    overlayItem: null,
-                                    forceFrameSync: false,
+                                    outputKind: null,
+                                    print2PerPage: false,
                                     templateName: _design.Name,
-                                    slotsColor: _framePrinterIndex);
+                                    printerIndex: _framePrinterIndex);
 
                                 _isUpdatingUi = true;
                                 try

@@ -1,7 +1,7 @@
 /*
  * Backs the photo layout editor by choosing which snap target a dragged coordinate should stick to
  * and by holding the models for layout list entries, unsaved design drafts and copied frame
- * background layers. TryGetBestSnap scores every SnapTarget within its threshold and returns the
+ * background layers. TryFindSnap scores every SnapTarget within its threshold and returns the
  * lowest score, so canvas edges and centers win over other frames at a slightly greater distance.
  * EventLayoutItem raises PropertyChanged only when a value really changes, so bound list rows
  * refresh just for real edits.
@@ -32,7 +32,7 @@ namespace LandaLor.Views
 
         /// <summary>
         /// One candidate line for snapping: Pos is the coordinate to stick to, and the two flags
-        /// choose the threshold and score weight TryGetBestSnap applies to it.
+        /// choose the threshold and score weight TryFindSnap applies to it.
         /// </summary>
         private readonly struct SnapTarget
         {
@@ -64,15 +64,16 @@ namespace LandaLor.Views
         /// <summary>
         /// Returns true when at least one target lies within its threshold; best, bestDiff and
         /// bestScore then describe the lowest-scoring target, and bestDiff is signed so that coord
-        /// + bestDiff lands exactly on best.Pos; thresholds is only read.
+        /// + bestDiff lands exactly on best.Pos; the thresholds are only read.
         /// </summary>
-        private static bool TryGetBestSnap(
+        private static bool TryFindSnap(
             double coord,
             List<SnapTarget> targets,
             out SnapTarget best,
             out double bestDiff,
             out double bestScore,
-            ref SnapThresholds thresholds)
+            ref double borderThreshold,
+            ref double regularThreshold)
         {
             // With nothing in range these defaults come back unchanged alongside false, so callers
             // must check the return value before using best or bestDiff.
@@ -88,7 +89,7 @@ namespace LandaLor.Views
                 double diff = t.Pos - coord;
                 // Example: with borderThreshold 8 and regularThreshold 5, a canvas edge 7 units
                 // away is in range while another frame 7 units away is not.
-                double threshold = t.IsCanvasBorder ? thresholds.borderThreshold : thresholds.regularThreshold;
+                double threshold = t.IsCanvasBorder ? borderThreshold : regularThreshold;
                 double dist = Math.Abs(diff);
 
                 if (dist <= threshold)
