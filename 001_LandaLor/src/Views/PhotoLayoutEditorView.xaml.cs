@@ -127,118 +127,6 @@ namespace LandaLor.Views
         private bool _snapLeftOriginX;
         private bool _snapLeftOriginY;
 
-        // --- NAMED LAYOUT ELEMENTS ---
-        internal Border BorderLayoutTitlePill;
-        /// <summary>
-        /// The methods below null-check these element references before touching them, so an absent
-        /// element skips only its own update instead of throwing.
-        /// </summary>
-        internal TextBlock TxtLayoutTitle;
-        internal Button BtnRenameLayout;
-        internal TextBox TxtEditLayoutName;
-        internal Button BtnSaveRename;
-        internal Button BtnCancelRename;
-        internal TextBlock TxtSubtitle;
-        internal Button BtnAutoHolePunch;
-        internal Button BtnColorPunchTool;
-        internal Button BtnResetSlots;
-        internal Button BtnUndo;
-        internal Button BtnRedo;
-        internal Button BtnAddToEvent;
-        internal ColumnDefinition ColLeft;
-        internal ColumnDefinition ColRight;
-        internal Button BtnLeftTabElements;
-        internal Button BtnLeftTabPage;
-        internal StackPanel PanelLeftElements;
-        internal Button BtnCopyOverlay;
-        internal Button BtnPasteOverlay;
-        internal ScrollViewer PanelLeftPage;
-        internal ComboBox CmbPaperSize;
-        internal ComboBox CmbResolution;
-        internal Button BtnOrientVertical;
-        internal Button BtnOrientHorizontal;
-        internal ComboBox CmbOrientation;
-        internal ComboBox CmbDimensionUnits;
-        internal ComboBox CmbFramePrinter;
-        internal CheckBox ChkPrint2PerPage;
-        internal TextBox TxtCanvasW;
-        internal TextBox TxtCanvasH;
-        internal TextBlock TxtEventFramesCount;
-        internal ListBox LstEventLayouts;
-        internal Grid CenterViewport;
-        internal Border TouchDragHudPill;
-        internal TextBlock TxtTouchDragHud;
-        internal Border EyedropperHintPill;
-        internal Border DropOverlayBorder;
-        internal ScrollViewer CenterScrollViewer;
-        internal Canvas LayoutCanvas;
-        internal Canvas SnapGuidesCanvas;
-        internal Border ToastNotificationBorder;
-        internal TextBlock ToastIconText;
-        internal TextBlock ToastMessageText;
-        internal Border TouchNudgePad;
-        internal Button BtnTouchLockRatio;
-        internal TextBlock TxtTouchLockRatio;
-        internal Button BtnPanMode;
-        internal System.Windows.Shapes.Path IconPanPath;
-        internal Button BtnSnapToggle;
-        internal System.Windows.Shapes.Path IconSnapTipsPath;
-        internal System.Windows.Shapes.Path IconSnapPath;
-        internal Button BtnPrecisionMode;
-        internal TextBlock TxtPrecisionMode;
-        internal TextBlock TxtZoomLevel;
-        internal Button BtnRightTabProps;
-        internal Button BtnRightTabLayers;
-        internal TextBlock TxtLayersTabLabel;
-        internal ScrollViewer PanelRightProps;
-        internal Border PanelNoSelectionHint;
-        internal StackPanel PanelSelectedProps;
-        internal Border BorderSelectedBadge;
-        internal TextBlock TxtSelectedBadge;
-        internal TextBlock TxtSelectedName;
-        internal TextBlock TxtSelectedType;
-        internal Button BtnQuickLock;
-        internal System.Windows.Shapes.Path QuickLockIconPath;
-        internal Button BtnQuickDuplicate;
-        internal Border PanelTextProps;
-        internal TextBox TxtTextContent;
-        internal TextBlock TxtTextFontSearchHint;
-        internal TextBox TxtTextFontSearch;
-        internal ComboBox CmbTextFont;
-        internal TextBox TxtTextFontSize;
-        internal Slider SldTextFontSize;
-        internal Button BtnTextBold;
-        internal Button BtnTextItalic;
-        internal Button BtnTextUnderline;
-        internal Button BtnTextAlignLeft;
-        internal Button BtnTextAlignCenter;
-        internal Button BtnTextAlignRight;
-        internal Border BorderTextColorPreview;
-        internal TextBox TxtTextColorHex;
-        internal Border PanelImageProps;
-        internal Button BtnImageFlipH;
-        internal Button BtnImageFlipV;
-        internal Slider SldImageCornerRadius;
-        internal TextBox TxtPosX;
-        internal TextBox TxtPosY;
-        internal TextBox TxtSizeW;
-        internal TextBox TxtSizeH;
-        internal StackPanel PanelPhotoRatioTools;
-        internal LandaLor.Components.ToggleSwitch TglKeepAspect;
-        internal StackPanel PanelPhotoProps;
-        internal ComboBox CmbSlotNumber;
-        internal TextBlock TxtOpacityVal;
-        internal Slider SldOpacity;
-        internal TextBox TxtRotate;
-        internal TextBlock TxtStrokeVal;
-        internal Slider SldStrokeWidth;
-        internal StackPanel PanelStrokeColorRow;
-        internal Border BorderStrokeColorPreview;
-        internal TextBox TxtStrokeColorHex;
-        internal LandaLor.Components.ToggleSwitch TglDropShadow;
-        internal Grid PanelRightLayers;
-        internal ListBox LstLayers;
-
         /// <summary>
         /// Both tab handlers go through one setter with a flag, so the panel and both buttons are
         /// always restyled together and can never disagree.
@@ -415,7 +303,7 @@ namespace LandaLor.Views
 
                     InitializeTextFontList(false);
                     if (_selectedItem?.Type == TemplateElementType.Text)
-                        ApplyLiveTextVisualUpdate(forceRefresh: true);
+                        ApplyLiveTextVisualUpdate(autoFitBox: true);
                 });
 
                 // The owner is set only when the view is hosted in a window; ShowDialog then
@@ -424,7 +312,7 @@ namespace LandaLor.Views
                 if (owner != null) dialog.Owner = owner;
                 dialog.ShowDialog();
             }
-            catch (Exception ex) { ShowToastNotification("Không thể mở Quản lý Font: " + ex.Message, isWarning: true); }
+            catch (Exception ex) { ShowToastNotification("Không thể mở Quản lý Font: " + ex.Message, isSuccess: false); }
         }
 
         /// <summary>
@@ -438,7 +326,7 @@ namespace LandaLor.Views
             if (Window.GetWindow(this) is MainWindow mw) mw.InitializeAvailableFonts();
 
             if (_selectedItem?.Type == TemplateElementType.Text)
-                ApplyLiveTextVisualUpdate(forceRefresh: true);
+                ApplyLiveTextVisualUpdate(autoFitBox: true);
 
             ShowToastNotification($"Đã cập nhật {_allAvailableTextFonts.Count} phông chữ (Studio + Windows)!", true);
         }
