@@ -82,6 +82,8 @@ namespace LandaLor.Views
             thumb.DragStarted += (_, _) => BeginDrag(dirX == 0 && dirY == 0);
             thumb.DragDelta += (_, _) =>
             {
+                // A locked item keeps its place and size, as it does everywhere in the editor.
+                if (_item.IsLocked) return;
                 if (dirX == 0 && dirY == 0) MoveTo(PointerTravel());
                 else ResizeTo(PointerTravel(), dirX, dirY);
             };
