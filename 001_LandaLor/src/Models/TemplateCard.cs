@@ -11,6 +11,9 @@ namespace LandaLor.Models;
 
 public sealed class TemplateCard : NotifyBase
 {
+    /// <summary>
+    /// The starting size holds until the carousel stage first reports its size.
+    /// </summary>
     public static double GlobalBaseHeight { get; set; } = 360;
     public static double GlobalMaxWidth { get; set; } = 320;
 
