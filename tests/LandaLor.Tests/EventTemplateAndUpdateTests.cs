@@ -79,6 +79,7 @@ public class EventTemplateAndUpdateTests
     [Fact]
     public async Task UpdateCheckReadsTheServersAnswerElseItsLatestVersionFile()
     {
+        using var data = new UserDataFolder();
         using var server = new UpdateServer();
         AccountSettings.Current.UpdateServerUrl(server.Url);
         server.Routes["/api/system/check-update"] = (200, """
@@ -111,6 +112,7 @@ public class EventTemplateAndUpdateTests
     [Fact]
     public async Task PackageIsRejectedWhenItsChecksumOrSignatureIsWrong()
     {
+        using var data = new UserDataFolder();
         using var server = new UpdateServer();
         AccountSettings.Current.UpdateServerUrl(server.Url);
         byte[] package = Encoding.UTF8.GetBytes("PK package bytes");
@@ -119,11 +121,12 @@ public class EventTemplateAndUpdateTests
 
         async Task<string> Download(string checksum, string? signature)
         {
+            string sig = signature == null ? "null" : "\"" + signature + "\"";
             server.Routes["/api/system/check-update"] = (200, $$"""
-                {"latestVersion":"2.0.0","downloadUrl":"/files/LandaLor-2.0.0.zip","checksum":"{{checksum}}","updateSignature":{{(signature == null ? "null" : $""{signature}"")}}}
+                {"latestVersion":"2.0.0","downloadUrl":"/files/LandaLor-2.0.0.zip","checksum":"{{checksum}}","updateSignature":{{sig}}}
                 """);
             var update = await AppUpdateService.Instance.CheckForUpdatesAsync("1.0.0");
-            return await AppUpdateService.Instance.DownloadUpdateAsync(update, null);
+            return await AppUpdateService.Instance.DownloadUpdateAsync(update, null!);
         }
 
         var target = Path.Combine(Path.GetTempPath(), "LandaLor_Updates", "LandaLor-2.0.0.zip");
