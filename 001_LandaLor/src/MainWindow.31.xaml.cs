@@ -39,7 +39,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// then the current session's composite. Event counters are updated inside this method only for
     /// the two gallery branches.
     /// </summary>
-    private async void PrintSelectedCamera()
+    private async void PrintSelectedCamera(object sender, RoutedEventArgs e)
     {
         // The license check runs before the guard is taken, so a failed check never leaves the
         // flag set.

@@ -28,6 +28,9 @@ namespace LandaLor;
 
 public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
 {
+    // Set while a preset is being applied, so its writes don't mark the preset as changed.
+    private bool _suppressPrintColorPresetAutoSave;
+
     /// <summary>
     /// The preset key comes from the button Tag and is normalized first, so a missing or odd tag
     /// still maps to a known preset. A locally stored copy takes priority; without one, the factory

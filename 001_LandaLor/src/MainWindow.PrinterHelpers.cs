@@ -4,7 +4,9 @@
  * flag so that only one print job runs at a time. Each then picks a printer profile and checks the
  * event's print quotas before running NativePrintService.PrintImageFiles on a background thread.
  * After a successful print, each updates the event counters, requests an autosave, refreshes the
- * print modal and logs an activity entry. Any failure leaves the counters untouched.
+ * print modal and logs an activity entry. Any failure leaves the counters untouched. The file also
+ * holds the print flows' helpers: the spooler call for one file, the driver-safe and rotated JPEG
+ * writers, and the event's cloud printer settings carried onto the booth's two profiles.
  */
 using System;
 using System.Collections.Generic;
@@ -35,6 +37,151 @@ namespace LandaLor;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
+    /// <summary>
+    /// JPEG quality of the files the print flows write for the driver: the encoder's best, so
+    /// nothing more is lost before printing.
+    /// </summary>
+    private const int LosslessPrintJpegQuality = 100;
+
+    /// <summary>
+    /// DPI of the driver-safe print files: the 600 DPI the booth's photo printers print at. Render
+    /// sizes are given at 300 units per inch and scaled up to it.
+    /// </summary>
+    private const int TargetBroadsheetDpi = 600;
+
+    // 1 while a print flow holds the printer; taken and released with Interlocked.
+    private int _isPrintingGuard;
+    // The latest composite of the session, which the session print sends.
+    private string? _lastCompositePath;
+    // Set while the current session runs past the event's booked time; its prints also count as overtime.
+    private bool _isCurrentSessionOvertime;
+    // Turn of the next print when the event alternates between both printers.
+    private int _alternatePrintTurn;
+
+    /// <summary>
+    /// How a manually rotated photo is saved (see GetManualRotationSaveOptions).
+    /// </summary>
+    private sealed record ManualRotationSaveOptions(System.Windows.Size? EffectiveSize, int Quality, int TargetDpi, int Chroma,
+        int WbStrength, int WbTint, int NlmStrength, int SharpenStrength, bool AutoWb);
+
+    /// <summary>
+    /// A manual rotation only turns the photo: the copy keeps the photo's own size (no
+    /// EffectiveSize), is written at the lossless print quality and DPI, and gets no colour,
+    /// white-balance, denoise or sharpen work, so a rotated frame prints like the stored one.
+    /// </summary>
+    private static ManualRotationSaveOptions GetManualRotationSaveOptions()
+        => new(null, LosslessPrintJpegQuality, TargetBroadsheetDpi, 0, 0, 0, 0, 0, false);
+
+    /// <summary>
+    /// Prints one file on the named printer through the spooler (PrinterService), copies pages of
+    /// it, at the DPI and paper given. fillPage covers the sheet edge to edge (a frame); otherwise
+    /// the whole picture fits in the printable area (a raw photo). The printer's saved profile
+    /// gives the alignment. Throws when Windows refuses the job, so callers count prints only after
+    /// it returns.
+    /// </summary>
+    private static void PrintFileOnGdi(string printerName, string filePath, int copies, int dpi, string paperSize, bool fillPage,
+        bool protectFrame = false, string? overlayPath = null, List<PhotoSlot>? qrSlots = null, int templateWidth = 0, int templateHeight = 0,
+        string? qrPayload = null)
+        => PrinterService.SendToPrinter(new[] { filePath }, printerName, copies, paperSize, fillPage, dpi, null, 0, protectFrame, overlayPath,
+            qrSlots, templateWidth, templateHeight, qrPayload, "LandaLor - " + Path.GetFileName(filePath));
+
+    /// <summary>
+    /// Writes a JPEG the driver prints as it is: the photo upright (EXIF, then orientationDegrees),
+    /// turned a quarter when its orientation is not the paper's (photo paper 4x6/6x4 prints
+    /// landscape, sheet and strip paper portrait; wasRotated), on a white canvas of renderSize (300
+    /// units per inch, turned with the photo) scaled to targetDpi, cropped to fill it (extractRoi)
+    /// or whole inside it, safeMarginPx in from the edges. forLossless resamples with the
+    /// high-quality filter. The tuning values go to PrinterService.ApplyPhotoTuning.
+    /// </summary>
+    private static void CreateDriverSafeJpeg(string sourcePath, string outputPath, System.Windows.Size renderSize, int targetDpi, int quality,
+        bool extractRoi, out bool wasRotated, string paperKind, int orientationDegrees, int chromaBoost, int wbStrength, bool autoWb,
+        int wbTint, int nlmStrength, int sharpenStrength, int safeMarginPx, string? orientationSource, bool forLossless)
+    {
+        using var photo = PrinterService.LoadOrientedBitmap(sourcePath, orientationDegrees);
+        bool landscapePaper = paperKind is "4x6" or "6x4";
+        wasRotated = photo.Width != photo.Height && (photo.Width > photo.Height) != landscapePaper;
+        if (wasRotated) photo.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
+
+        double scale = targetDpi > 0 ? targetDpi / 300.0 : 1.0;
+        int longSide = (int)Math.Round(Math.Max(renderSize.Width, renderSize.Height) * scale);
+        int shortSide = (int)Math.Round(Math.Min(renderSize.Width, renderSize.Height) * scale);
+        bool landscape = photo.Width >= photo.Height;
+        using var canvas = PrinterService.RenderOnCanvas(photo, landscape ? longSide : shortSide, landscape ? shortSide : longSide, extractRoi, safeMarginPx, forLossless);
+        PrinterService.ApplyPhotoTuning(canvas, chromaBoost, wbStrength, wbTint, autoWb, nlmStrength, sharpenStrength);
+        if (targetDpi > 0) canvas.SetResolution(targetDpi, targetDpi);
+        PrinterService.SaveHighQualityJpeg(canvas, outputPath, quality);
+        if (orientationDegrees != 0 || wasRotated)
+            GnLog.Info(nameof(CreateDriverSafeJpeg), $"{Path.GetFileName(sourcePath)}: xoay {orientationDegrees}° ({orientationSource ?? "tự động"}), xoay theo khổ {paperKind}: {wasRotated}");
+    }
+
+    /// <summary>
+    /// Writes a copy of the photo turned by orientationDegrees (after its EXIF orientation): at its
+    /// own size, or scaled to fit renderSize (turned with the photo), with the tuning values of
+    /// PrinterService.ApplyPhotoTuning, at the DPI and JPEG quality given. orientationSource names
+    /// who asked for the turn in the app log.
+    /// </summary>
+    private static void CreateRotatedJpegCopy(string sourcePath, string outputPath, int orientationDegrees, System.Windows.Size? renderSize,
+        int quality, int targetDpiOverride, int chromaBoost, string? orientationSource, int wbStrength, int wbTint, int nlmStrength,
+        int sharpenStrength, bool autoWb)
+    {
+        using var photo = PrinterService.LoadOrientedBitmap(sourcePath, orientationDegrees);
+        var output = photo;
+        if (renderSize is { Width: > 0, Height: > 0 } box)
+        {
+            bool landscape = photo.Width >= photo.Height;
+            double boxW = landscape ? Math.Max(box.Width, box.Height) : Math.Min(box.Width, box.Height);
+            double boxH = landscape ? Math.Min(box.Width, box.Height) : Math.Max(box.Width, box.Height);
+            double scale = Math.Min(boxW / photo.Width, boxH / photo.Height);
+            output = PrinterService.RenderOnCanvas(photo, (int)Math.Round(photo.Width * scale), (int)Math.Round(photo.Height * scale), false);
+        }
+        try
+        {
+            PrinterService.ApplyPhotoTuning(output, chromaBoost, wbStrength, wbTint, autoWb, nlmStrength, sharpenStrength);
+            if (targetDpiOverride > 0) output.SetResolution(targetDpiOverride, targetDpiOverride);
+            PrinterService.SaveHighQualityJpeg(output, outputPath, quality);
+        }
+        finally
+        {
+            if (!ReferenceEquals(output, photo)) output.Dispose();
+        }
+        GnLog.Info(nameof(CreateRotatedJpegCopy), $"{Path.GetFileName(sourcePath)}: xoay {orientationDegrees}° ({orientationSource})");
+    }
+
+    /// <summary>
+    /// The event's cloud printer slots (0 the main printer, 1 the second, as CapturePortablePrinters
+    /// writes them) carry their paper, DPI, cut, alignment and colour settings onto the booth's two
+    /// profiles. The booth's own Windows printer wins: a slot's printer name fills in only a blank
+    /// one. An event without cloud printers changes nothing.
+    /// </summary>
+    private void ApplyCloudPrinterProfiles(EventDefinition ev)
+    {
+        if (ev?.CloudPrinters is not { Count: > 0 } cloudPrinters) return;
+        var boothProfiles = new[] { SelectedDnpProfile, SelectedEpsonProfile };
+        for (int i = 0; i < Math.Min(boothProfiles.Length, cloudPrinters.Count); i++)
+        {
+            var target = boothProfiles[i];
+            var cloud = cloudPrinters[i];
+            if (target == null || cloud == null) continue;
+            target.PaperSize = cloud.PaperSize;
+            target.Dpi = cloud.Dpi;
+            target.Borderless = cloud.Borderless;
+            target.TwoInchCut = cloud.TwoInchCut;
+            target.IcmDisabled = cloud.IcmDisabled;
+            target.AlignmentScale = cloud.AlignmentScale;
+            target.AlignmentOffsetX = cloud.AlignmentOffsetX;
+            target.AlignmentOffsetY = cloud.AlignmentOffsetY;
+            target.ColorTemperature = cloud.ColorTemperature;
+            target.ColorTint = cloud.ColorTint;
+            target.ColorBrightness = cloud.ColorBrightness;
+            target.ColorContrast = cloud.ColorContrast;
+            target.ColorSaturation = cloud.ColorSaturation;
+            target.ColorGamma = cloud.ColorGamma;
+            if (string.IsNullOrWhiteSpace(target.WindowsPrinterName)) target.WindowsPrinterName = cloud.WindowsPrinterName;
+        }
+        SavePrinterSettings();
+        NotifyPrintingRedesignProperties(true);
+    }
+
     // Small helpers for printer UI / print flow to reduce repeated code and improve readability
     private async void QuickPrintGalleryImage(string filePath)
     {
@@ -216,7 +363,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Prints PrintQuantity copies of the latest composite. The passed profile is only a hint:
     /// template and file checks can redirect the job to the primary or secondary profile.
     /// </summary>
-    private async void PrintResultToProfile(PrinterProfile? profile)
+    private async void PrintWithProfile(PrinterProfile? profile)
     {
         if (!CheckLicense()) return;
 

@@ -470,6 +470,9 @@ namespace LandaLor
             }
         }
 
+        private PrinterProfile? _selectedDnpProfile;
+        private PrinterProfile? _selectedEpsonProfile;
+
         /// <summary>
         /// Moves the PrinterProfile_PropertyChanged subscription from the outgoing profile to the
         /// incoming one, then refreshes the active-editing status bindings.

@@ -25,6 +25,17 @@ namespace LandaLor;
 
 public partial class MainWindow
 {
+    // Printer page state: the dropdown rebuild and notification guards, the colour preview's base
+    // bitmap (reference chart or picked photo) and image, its debounce timers and the toast's token.
+    private bool _isSyncingPrinterDropdown;
+    private bool _isNotifyingPrintingRedesign;
+    private System.Drawing.Bitmap? _printColorBaseBitmap;
+    private string? _printColorCustomPhotoPath;
+    private System.Windows.Media.ImageSource? _printColorPreviewImage;
+    private System.Windows.Threading.DispatcherTimer? _printColorPreviewDebounceTimer;
+    private System.Windows.Threading.DispatcherTimer? _printerSettingsSaveDebounceTimer;
+    private System.Threading.CancellationTokenSource? _printToastCts;
+
     // ==========================================
     // BAN TÓM TẮT & ĐIỀU KHIỂN MÀU CỦA MÁY IN ĐANG CHỈNH SỬA
     // ==========================================
