@@ -25,8 +25,11 @@ namespace LandaLor;
 
 public partial class MainWindow
 {
-    // Printer page state: the dropdown rebuild and notification guards, the colour preview's base
-    // bitmap (reference chart or picked photo) and image, its debounce timers and the toast's token.
+    // Printer page state: both printers' online flags, the dropdown rebuild and notification guards,
+    // the colour preview's base bitmap (reference chart or picked photo) and image, its debounce
+    // timers and the toast's token.
+    private bool _isPrinter1Online;
+    private bool _isPrinter2Online;
     private bool _isSyncingPrinterDropdown;
     private bool _isNotifyingPrintingRedesign;
     private System.Drawing.Bitmap? _printColorBaseBitmap;
