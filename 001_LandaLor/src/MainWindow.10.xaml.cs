@@ -300,6 +300,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }).ToArray();
     }
 
+    private bool _readingUploads;
+
     private async Task RefreshUploadSummaryAsync()
     {
         // Re-entry guard: a call during a running read returns at once and does not wait for that

@@ -302,6 +302,32 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     }
 
     /// <summary>
+    /// Rebuilds BackupEvents from the local events and checks each one against its upload
+    /// manifest in the background (no server request), which fills its counts and status texts.
+    /// </summary>
+    private void RefreshBackupCenterEvents()
+    {
+        BackupEvents.Clear();
+        foreach (var ev in _allEvents.Where(ev => !ev.IsCloudOnly))
+        {
+            var item = new Models.EventBackupItem { EventId = ev.Id, EventName = ev.Name, DataDirectory = ev.DataDirectory };
+            BackupEvents.Add(item);
+            _ = Task.Run(() => _cloudSyncService.VerifyEventDriveSyncAsync(item));
+        }
+    }
+
+    /// <summary>
+    /// Sets and saves the event's status; with syncToCloud the event is pushed afterwards, which
+    /// ForcePushEventToCloudAsync allows for a finished event only while it is the selected one.
+    /// </summary>
+    private async Task ChangeEventStatusAsync(EventDefinition ev, string status, bool syncToCloud)
+    {
+        ev.Status = status;
+        SaveEvents();
+        if (syncToCloud) await ForcePushEventToCloudAsync(ev);
+    }
+
+    /// <summary>
     /// Marks the event of the clicked summary row as completed, then refreshes the summary.
     /// </summary>
     private async void CompleteBackupEvent_Click(object sender, RoutedEventArgs e)

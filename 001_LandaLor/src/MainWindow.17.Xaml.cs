@@ -842,6 +842,9 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     public System.Windows.Visibility GalleryModalVisibility =>
         _isGalleryModalOpen ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
+    private GallerySessionItem? _selectedGalleryFrame;
+    private GalleryPhotoItem? _selectedGalleryRawShot;
+
     /// <summary>
     /// Moves the IsSelected flag from the old frame to the new one, resets the display rotation and
     /// refreshes the gallery preview; assigning the same item does nothing.

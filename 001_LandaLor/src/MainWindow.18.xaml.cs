@@ -223,6 +223,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         OnPropertyChanged(nameof(RecentAlbumHasPhotoVisibility));
         OnPropertyChanged(nameof(GalleryHeaderTitle));
     }
+
+    private RawSessionPhotoItem? _selectedSessionRawPhoto;
     /// <summary>
     /// The zoom and grid visibilities both depend on the selection, so they are re-announced along
     /// with the full image.
@@ -333,6 +335,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         set => SetProperty(ref _rawPhotoDisplayAngle, value);
     }
 
+    private bool _isQrModalOpen;
+    private DispatcherTimer? _qrCountdownTimer;
     public Visibility QrModalVisibility => _isQrModalOpen ? Visibility.Visible : Visibility.Collapsed;
 
     private System.Windows.Media.Imaging.BitmapSource? _qrModalImage;

@@ -527,6 +527,7 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private WMediaBrush _liveCloudBadgeBorder = StatusPalette.NeutralBorder;
     private WMediaBrush _liveCloudBadgeFg = StatusPalette.NeutralForeground;
     private bool _isDashboardViewActive = true;
+    private bool _isBackupViewActive;
 
     public ObservableCollection<EventTemplateDefinition> EventTemplates { get; } = [];
     public ObservableCollection<EventTemplateDefinition> CreateEventTemplateOptions { get; } = [];

@@ -430,6 +430,17 @@ public partial class MainWindow
         }
     }
 
+    private int _isOpeningShare;
+    /// <summary>
+    /// The LAN share server the window starts on 8888; the QR modal falls back to it when the
+    /// cloud is not available.
+    /// </summary>
+    private LocalPhotoShareServer? _photoShareServer;
+    /// <summary>
+    /// QR code of _pregeneratedShareUrl, made ahead for the booth's current session.
+    /// </summary>
+    private System.Windows.Media.Imaging.BitmapSource? _pregeneratedQrBitmap;
+
     /// <summary>
     /// _isOpeningShare is a reentrancy guard. CompareExchange sets it to 1 only when it is 0, so a
     /// second tap while the first call is still awaiting returns at once. The finally block always

@@ -1,5 +1,5 @@
 /*
- * Loads server and support contact settings from the first usable JSON file and keeps them in a
+ * Loads server, Drive upload and support contact settings from the first usable JSON file and keeps them in a
  * single shared instance. Load checks three paths in a fixed order, accepts the first file with a
  * non-empty ServerUrl, and moves a primary URL that points at the fallback host back to the
  * default primary. Save writes the same bytes to the application config folder and to the user
@@ -30,6 +30,11 @@ namespace LandaLor.Services
         public string SupportPhone { get; set; } = "0900 000 000";
         public string ZaloUrl { get; set; } = "https://zalo.me/0900000000";
         public string RenewalUrl { get; set; } = "https://zalo.me/0900000000";
+        /// <summary>
+        /// The Drive upload endpoint (PritaNor.Base); empty until set, and uploads refuse to start
+        /// while it is.
+        /// </summary>
+        public string DriveUploadUrl { get; set; } = "";
 
         private static AccountSettings Load()
         {
