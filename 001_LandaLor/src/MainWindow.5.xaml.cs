@@ -46,6 +46,52 @@ namespace LandaLor;
 public partial class MainWindow
 {
     /// <summary>
+    /// True from InitPhotoSelectionModeAsync until the chosen photos are composed.
+    /// </summary>
+    private bool _isPhotoSelecting;
+    /// <summary>
+    /// The thumbnail the next tap on a slot places; null when none waits.
+    /// </summary>
+    private PhotoThumbnailSelectionModel? _selectedThumbnailForPlacement;
+    /// <summary>
+    /// Where the mouse went down on a thumbnail, for the drag distance check.
+    /// </summary>
+    private Point _dragStartPoint;
+    /// <summary>
+    /// 1 while ConfirmPhotoSelection_Click composes; switched with Interlocked.
+    /// </summary>
+    private int _isConfirmingPhotoSelection;
+    private DispatcherTimer? _selectionTimeoutTimer;
+
+    /// <summary>
+    /// Gives the guest the event's idle time (IdleReturnSeconds, 0 = off) to place the photos.
+    /// When it runs out with slots still empty, they are filled as the auto-fill button does, and
+    /// the selection is confirmed, so a session left unfinished is still composed.
+    /// </summary>
+    private void StartSelectionTimeout()
+    {
+        StopSelectionTimeout();
+        var seconds = SelectedEvent?.IdleReturnSeconds ?? 0;
+        if (seconds <= 0) return;
+
+        _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+        _selectionTimeoutTimer.Tick += (_, _) =>
+        {
+            StopSelectionTimeout();
+            if (!_isPhotoSelecting) return;
+            if (!CanConfirmPhotoSelection) AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
+            ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
+        };
+        _selectionTimeoutTimer.Start();
+    }
+
+    private void StopSelectionTimeout()
+    {
+        _selectionTimeoutTimer?.Stop();
+        _selectionTimeoutTimer = null;
+    }
+
+    /// <summary>
     /// Needs the template and the captured Photos to be set already; with no template it returns
     /// without touching either collection. Cancellation is checked before and after each bitmap
     /// load, so a cancelled call can leave the thumbnail list only partly filled.

@@ -22,13 +22,30 @@ namespace LandaLor;
 public partial class MainWindow
 {
     /// <summary>
-    /// overrideTemplate forces a frame, customSelectedPhotos composes a chosen subset, and
-    /// isRegeneration re-renders with the currently selected filter and intensity instead of the
-    /// account default. It touches bindable properties and session fields directly, so callers run
-    /// it on the UI thread.
+    /// The saved composite of the current session; null until one is composed.
     /// </summary>
-    private async Task ApplyTemplateAsync(TemplateDefinition? overrideTemplate = null, bool isRegeneration = false, IReadOnlyList<string>? customSelectedPhotos = null)
+    private string? _lastCompositePath;
+    /// <summary>
+    /// The photo layer, the frame-and-QR layer and the saved composite of the current session,
+    /// at the composite's size, from which the live filter preview is drawn.
+    /// </summary>
+    private System.Windows.Media.Imaging.BitmapSource? _photosOnlyCompositeBitmap;
+    private System.Windows.Media.Imaging.BitmapSource? _frameOverlayBitmap;
+    private System.Windows.Media.Imaging.BitmapSource? _originalCompositeBitmap;
+    /// <summary>
+    /// Set when the session was started past the booking hours and counts as overtime.
+    /// </summary>
+    private bool _isCurrentSessionOvertime;
+
+    /// <summary>
+    /// overrideTemplate forces a frame, customSelectedPhotos composes a chosen subset, and
+    /// isRegeneration (or forceRebuild, a rebuild of a session already composed) re-renders with
+    /// the currently selected filter and intensity instead of the account default. It touches
+    /// bindable properties and session fields directly, so callers run it on the UI thread.
+    /// </summary>
+    private async Task ComposeCurrentSession(IReadOnlyList<string>? customSelectedPhotos = null, TemplateDefinition? overrideTemplate = null, bool isRegeneration = false, bool forceRebuild = false)
     {
+        isRegeneration |= forceRebuild;
         EnsureSession();
         // The session is held in a local so later ReferenceEquals checks can tell whether
         // _currentSession was replaced while an await was pending.
@@ -140,14 +157,14 @@ public partial class MainWindow
             bool effectiveApplyToFrame = effectiveComposeEffect != null && SelectedEvent?.FilterOnlyPhotos != true;
             // Rendering is handed to StaRenderWorker and awaited, so another session may become
             // current meanwhile, hence the identity check right after.
-            var composite = await StaRenderWorker.RunAsync(() => PhotoStripRenderer.BuildProject4kFrame(
+            var composite = await StaRenderWorker.RunAsync(() => _composer.Compose(
                 templateCopy, selectedPhotos, outputDirectory, outputName,
-                applyBeauty, smooth, glow, blemish, smoothEnabled, glowEnabled, blemishEnabled, beautyFullDir,
+                applyBeauty, smooth, glow, blemish, smoothEnabled, glowEnabled, blemishEnabled,
                 printProfileSnapshot,
                 composeQrUrl,
                 effectiveComposeEffect,
                 effectiveComposeIntensity,
-                effectiveApplyToFrame));
+                effectiveApplyToFrame, beautyOutputDir: beautyFullDir));
             // Dừng nếu phiên chụp đã bị thay đổi trong lúc ghép ảnh
             if (!ReferenceEquals(session, _currentSession))
             {
@@ -237,14 +254,14 @@ public partial class MainWindow
                 RefreshHourlyChart(SelectedEvent);
             }
             /* V8.7.83: Decode BitmapSources trong Worker đa luồng StaRenderWorker (tách gánh nặng GDI khỏi main UI thread) */
-            var renderedBitmaps = await StaRenderWorker.RunAsync(() => (
-                PhotoStripRenderer.RenderVisibleComposite(composite, null, new List<string>().AsReadOnly()),
-                PhotoStripRenderer.GetCachedOverlaySource(composite),
-                PhotoStripRenderer.LoadOrientedBitmapSource(composite)
-            ));
-            // Item1 is the photos-only render (no overlay, empty list), Item2 the cached frame
-            // overlay, Item3 the oriented full composite, which filter selection uses as its
-            // preview base.
+            var renderedBitmaps = await StaRenderWorker.RunAsync(() =>
+            {
+                var layers = TemplateComposer.CreatePreviewLayers(templateCopy, sessionPhotoPaths, composeQrUrl, templateCopy.Width);
+                return (layers.stripOnly, layers.withQr, LoadBitmap(composite));
+            });
+            // Item1 is the photos-only layer at the composite's size, Item2 the frame overlay and
+            // QR layer, Item3 the saved composite, which filter selection uses as its preview
+            // base.
             _photosOnlyCompositeBitmap = renderedBitmaps.Item1;
             _frameOverlayBitmap = renderedBitmaps.Item2;
             _originalCompositeBitmap = renderedBitmaps.Item3;
@@ -255,10 +272,9 @@ public partial class MainWindow
                 throw new OperationCanceledException("Lượt chụp đã thay đổi.");
             }
 
-            // Session, store, event values and paths are captured now so background jobs keep
-            // using this session even if the selection changes later.
+            // Session, event values and paths are captured now so background jobs keep using
+            // this session even if the selection changes later.
             var sessionToSync = _currentSession;
-            var sessionStoreToSync = _sessionStore;
             var eventName = SelectedEvent?.Name;
             var canSync = !(SelectedEvent?.IsCompleted ?? false);
             var eventDataDir = SelectedEvent?.DataDirectory;
@@ -400,14 +416,12 @@ public partial class MainWindow
                             catch { }
                         }
 
-                        // SyncSessionAsync is not awaited, so its result and errors are not
-                        // observed here.
-                        _ = _cloudSyncService.SyncSessionAsync(
-                            sessionToSync!, sessionStoreToSync, eventName,
-                            printsDir, originalsDir,
-                            compositePath: compositePath,
-                            eventDataDirectory: eventDataDir,
-                            isBookingSession: IsCurrentSessionBooking);
+                        // ProcessBackgroundCloudSync queues previews, save and sync and returns
+                        // at once, so their result and errors are not observed here.
+                        ProcessBackgroundCloudSync(
+                            sessionToSync!, compositePath, eventName, canSync,
+                            originalsDir, printsDir, videoDuration, eventDataDir,
+                            shouldCreateVideo: false);
                     }
                 });
 

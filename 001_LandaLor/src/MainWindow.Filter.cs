@@ -26,6 +26,20 @@ namespace LandaLor;
 public partial class MainWindow
 {
     /// <summary>
+    /// Raised each time the booth session is reset, so work started for an older session drops
+    /// its result.
+    /// </summary>
+    private long _sessionGeneration;
+    /// <summary>
+    /// 1 while FinishFilterSelectionAndShowReviewAsync runs; switched with Interlocked.
+    /// </summary>
+    private int _isFinishingFilterSelection;
+    /// <summary>
+    /// Cancels the live filter preview in flight; each new preview replaces it.
+    /// </summary>
+    private CancellationTokenSource? _filterEffectCts;
+
+    /// <summary>
     /// Applies the selected filter effect to the current preview image.
     ///
     /// The effect is computed off the UI thread and only its result is marshalled back.
@@ -271,6 +285,7 @@ public partial class MainWindow
                 // false.
                 string? composeQrUrl = SelectedEvent?.PrintOnlyQrCode ?? true ? null : cloudUrl;
                 
+                var effect = SelectedPhotoEffect;
                 var intensity = SelectedFilterIntensity;
                 var filterOnlyPhotos = SelectedEvent?.FilterOnlyPhotos ?? false;
                 var applyToFrame = !filterOnlyPhotos;
@@ -323,7 +338,8 @@ public partial class MainWindow
                             localizedOutputDir,
                             composeQrUrl,
                             localized,
-                            RegionInfo.CurrentRegion);
+                            RegionInfo.CurrentRegion,
+                            effect, intensity, applyToFrame);
 
                         var actualOutputSubPath = Path.Combine(localizedOutputDir, outputName);
                         if (File.Exists(render.FilePath) &&
@@ -383,8 +399,8 @@ public partial class MainWindow
                 var prepared =
                     await Task.Run(() =>
                     {
-                        var a = SessionAssetService.PreparePreviewAssets(_lastCompositePath, true);
-                        var p = LoadFileAsFrozenBitmap(_lastCompositePath);
+                        var a = PhotoAssetService.GenerateDerivedAssets(_lastCompositePath, outputDirectory, $"Print_{sidSnap}", true);
+                        var p = LoadBitmap(_lastCompositePath);
                         return (Assets: a, Preview: p);
                     });
 
@@ -417,11 +433,8 @@ public partial class MainWindow
                     if (LicenseService.Current.CanOperate && !string.IsNullOrWhiteSpace(expectedSession.EventId))
                     {
                         var sessionSnap = expectedSession;
-                        var compositeSnap = _lastCompositePath;
-                        var rawPathsSnap = (expectedSession.PhotoPaths ?? new List<string>()).ToList();
                         var eventNameSnap = SelectedEvent?.Name ?? expectedSession.EventName;
                         var targetDirSnap = SelectedEvent?.DataDirectory ?? AppPaths.GetEventDataRoot(expectedSession.EventId);
-                        var hideBrandSnap = SelectedEvent?.HideBrandInfo ?? CloudSyncService.ResolveEventHideBrandInfo(expectedSession.EventId);
                         // If a raw-photo upload for this same session is still pending, the cloud
                         // task waits for it first; otherwise it awaits an already completed task.
                         var pendingRawTaskSnap = _pendingRawUploadSessionId == sessionSnap.SessionId ? _pendingRawUploadTask : Task.CompletedTask;
@@ -437,14 +450,7 @@ public partial class MainWindow
                                 // session is saved again; errors go only to the debug output.
                                 if (!string.IsNullOrWhiteSpace(sessionSnap.CloudUploadId))
                                 {
-                                    await _cloudSyncService.UploadGalleryImageAndOriginalAsync(
-                                        sessionSnap.EventId,
-                                        eventNameSnap,
-                                        sessionSnap,
-                                        localCompositeFilePath: compositeSnap,
-                                        localRawPaths: rawPathsSnap,
-                                        localRootForOrganizing: targetDirSnap,
-                                        hideBrandInfo: hideBrandSnap);
+                                    await _cloudSyncService.UploadSessionAsync(sessionSnap, eventNameSnap, dataDirectory: targetDirSnap);
                                     
                                     // Update session with cloud share link after upload finishes
                                     sessionSnap.CloudShareLink = _cloudSyncService.GetGuestShareUrl(sessionSnap.EventId, sessionSnap.SessionId);

@@ -7,6 +7,8 @@
  * ApplyExifOrientation feed every decoded image, and CropToSlot is shared by the full-size and
  * preview paths. CreatePreviewLayers repeats the layout at a scaled width without retouching,
  * effects or watermark, and returns the photo layer, the overlay-and-QR layer and their stack.
+ * ComposeByRatio runs Compose under a time-stamped name in a render folder and also keeps the photo
+ * layer, returning both paths as a ComposedPrint.
  */
 using System.Globalization;
 using System.IO;
@@ -140,6 +142,12 @@ public sealed class TemplateComposer
         if (anyEffectActive && !applyFilterToFrame)
         {
             currentPhotos = PhotoEffectCatalog.ApplyFilter(pass1Bitmap, photoEffect!, photoEffectIntensity);
+        }
+
+        // The photo layer as it goes under the frame is saved on its own when a path is given.
+        if (!string.IsNullOrWhiteSpace(photosOnlyOutputPath))
+        {
+            SaveBitmapToFile(currentPhotos, photosOnlyOutputPath);
         }
 
         //// --- PASS 3: COMPOSITE OVERLAY & QR CODE (AFTER FILTER IS APPLIED TO PHOTOS) ---
@@ -339,6 +347,23 @@ public sealed class TemplateComposer
             catch { }
         }
         return outputPath;
+    }
+
+    /// <summary>
+    /// Composes the print without retouching into the render folder inside outputDirectory, named
+    /// print_yyyyMMdd_HHmmss.jpg, and saves its photo layer under the same name in render/photos.
+    /// The caller copies both where they belong. localizedMap and region are taken as the caller
+    /// hands them over; the render itself uses neither.
+    /// </summary>
+    public static ComposedPrint ComposeByRatio(TemplateDefinition template, List<string> photos, string outputDirectory, string? qrUrl, object? localizedMap, RegionInfo region, PhotoEffectDefinition? photoEffect = null, int photoEffectIntensity = 50, bool applyFilterToFrame = false)
+    {
+        var renderDirectory = Path.Combine(outputDirectory, "render");
+        var fileName = $"print_{DateTime.Now:yyyyMMdd_HHmmss}.jpg";
+        var photosOnlyPath = Path.Combine(renderDirectory, "photos", fileName);
+        var filePath = new TemplateComposer().Compose(template, photos, renderDirectory, fileName, qrPayload: qrUrl,
+            photoEffect: photoEffect, photoEffectIntensity: photoEffectIntensity, applyFilterToFrame: applyFilterToFrame,
+            photosOnlyOutputPath: photosOnlyPath);
+        return new ComposedPrint(filePath, photosOnlyPath);
     }
 
     /// <summary>
@@ -743,3 +768,8 @@ public sealed class TemplateComposer
         }
     }
 }
+
+/// <summary>
+/// A print saved by ComposeByRatio and the photos-only render of the same layout.
+/// </summary>
+public sealed record ComposedPrint(string FilePath, string? PhotosOnlyFilePath);
