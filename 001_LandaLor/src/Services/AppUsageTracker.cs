@@ -1,9 +1,8 @@
 /*
- * Keeps a history of the prints the booth sends: one JSON line per job (time, printer, kind,
- * copies and the printed file's path, so a print can be found and sent again later, offline too)
- * appended to print-history.log in the Logs folder of the user data.
+ * Keeps a record of what the booth printed: one JSON line per print job in Logs/print-usage.log
+ * under the user's data folder (time, printer, source, copies and the printed file), so a print
+ * can be found and reprinted later, also offline.
  */
-using System;
 using System.IO;
 using System.Text.Json;
 
@@ -11,16 +10,16 @@ namespace LandaLor.Services;
 
 public static class AppUsageTracker
 {
-    private static readonly object WriteGate = new();
+    private static readonly object _fileLock = new();
 
-    public static void RecordPrintEvent(string printerName, string kind, int copies, string filePath)
+    public static void RecordPrintEvent(string printerName, string source, int copies, string filePath)
     {
-        string line = JsonSerializer.Serialize(new { at = DateTimeOffset.Now, printer = printerName, kind, copies, file = filePath });
-        string logDir = Path.Combine(AppPaths.UserRoot, "Logs");
-        lock (WriteGate)
+        var logDir = Path.Combine(AppPaths.UserRoot, "Logs");
+        Directory.CreateDirectory(logDir);
+        var line = JsonSerializer.Serialize(new { time = DateTimeOffset.Now, printer = printerName, source, copies, file = filePath });
+        lock (_fileLock)
         {
-            Directory.CreateDirectory(logDir);
-            File.AppendAllText(Path.Combine(logDir, "print-history.log"), line + Environment.NewLine);
+            File.AppendAllText(Path.Combine(logDir, "print-usage.log"), line + Environment.NewLine);
         }
     }
 }

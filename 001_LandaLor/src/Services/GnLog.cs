@@ -1,30 +1,27 @@
 /*
- * The app's running log: one line per entry (time, source, message) appended to app.log in the
- * Logs folder of the user data, which the app trims at startup with its other logs. Logging never
- * fails the caller: a line that can't be written is dropped.
+ * The app's general log: one line per entry in Logs/app.log under the user's data folder, with a
+ * round-trip timestamp, the level and the caller's category. Logging never throws.
  */
-using System;
 using System.IO;
 
 namespace LandaLor.Services;
 
 public static class GnLog
 {
-    private static readonly object WriteGate = new();
+    private static readonly object _fileLock = new();
 
-    public static void Info(string source, string message)
+    public static void Info(string category, string message)
     {
         try
         {
-            string logDir = Path.Combine(AppPaths.UserRoot, "Logs");
-            lock (WriteGate)
+            var logDir = Path.Combine(AppPaths.UserRoot, "Logs");
+            Directory.CreateDirectory(logDir);
+            lock (_fileLock)
             {
-                Directory.CreateDirectory(logDir);
-                File.AppendAllText(Path.Combine(logDir, "app.log"), $"{DateTimeOffset.Now:O} [{source}] {message}{Environment.NewLine}");
+                File.AppendAllText(Path.Combine(logDir, "app.log"),
+                    $"{DateTimeOffset.Now:O} INFO [{category}] {message.Replace("\r", " ").Replace("\n", " ")}{Environment.NewLine}");
             }
         }
-        catch (Exception)
-        {
-        }
+        catch { }
     }
 }
