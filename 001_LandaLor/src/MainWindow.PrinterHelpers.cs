@@ -51,10 +51,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     // 1 while a print flow holds the printer; taken and released with Interlocked.
     private int _isPrintingGuard;
-    // The latest composite of the session, which the session print sends.
-    private string? _lastCompositePath;
-    // Set while the current session runs past the event's booked time; its prints also count as overtime.
-    private bool _isCurrentSessionOvertime;
     // Turn of the next print when the event alternates between both printers.
     private int _alternatePrintTurn;
 
