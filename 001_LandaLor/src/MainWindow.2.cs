@@ -1283,5 +1283,65 @@ namespace LandaLor
         {
             IsCreateEventModalOpen = false;
         }
+
+        /// <summary>
+        /// The dashboard's view of one camera: whether it is streaming, its name, and its newest
+        /// live frame, which only the camera the booth shoots with has decoded.
+        /// </summary>
+        private sealed class ActiveCamera(MainWindow owner, Services.ICameraAdapter adapter)
+        {
+            public bool IsSessionOpen => adapter.IsConnected;
+
+            public string SelectedCameraName => adapter switch
+            {
+                Services.SonyCameraRemoteSdkAdapter sony => sony.ConnectedCameraName,
+                Services.WebcamCameraAdapter webcam => webcam.SelectedDeviceName,
+                _ => adapter.DisplayName
+            };
+
+            public BitmapSource? GetCurrentFrame() =>
+                ReferenceEquals(adapter, owner._camera) ? Volatile.Read(ref owner._latestDecodedLiveFrame)?.Bitmap : null;
+        }
+
+        /// <summary>
+        /// Camera 1 is the one the booth shoots with and Camera 2 the other real camera when it is
+        /// connected too; the mock camera counts as none.
+        /// </summary>
+        private ActiveCamera? ActiveCameraX => ReferenceEquals(_camera, _mockCamera) ? null : new ActiveCamera(this, _camera);
+
+        private ActiveCamera? ActiveCameraY
+        {
+            get
+            {
+                Services.ICameraAdapter other = ReferenceEquals(_camera, _sonyCamera) ? _webcamCamera : _sonyCamera;
+                return ReferenceEquals(_camera, _mockCamera) || !other.IsConnected ? null : new ActiveCamera(this, other);
+            }
+        }
+
+        /// <summary>
+        /// The still the booth shows for its last shot, used when no camera is streaming.
+        /// </summary>
+        private BitmapSource? GetCameraCapturePreviewImage() => PreviewImage;
+
+        private BitmapSource? _realTimeCameraPreviewImage;
+        public BitmapSource? RealTimeCameraPreviewImage
+        {
+            get => _realTimeCameraPreviewImage;
+            set => SetProperty(ref _realTimeCameraPreviewImage, value);
+        }
+
+        private string _cameraXInfo = "";
+        public string CameraXInfo
+        {
+            get => _cameraXInfo;
+            set => SetProperty(ref _cameraXInfo, value);
+        }
+
+        private string _cameraYInfo = "";
+        public string CameraYInfo
+        {
+            get => _cameraYInfo;
+            set => SetProperty(ref _cameraYInfo, value);
+        }
     }
 }

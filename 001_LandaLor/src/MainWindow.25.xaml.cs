@@ -147,9 +147,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 return;
             }
 
-            // forceStart: true starts the workflow even though the previous session's state was
-            // just reset.
-            await RunSmartCaptureWorkflowAsync(forceStart: true);
+            // Live view was started just above, so the workflow does not start it again.
+            await RunSmartCaptureWorkflowAsync(liveViewPrepared: true);
         }
         catch (Exception ex)
         {

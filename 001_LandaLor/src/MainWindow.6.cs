@@ -26,6 +26,43 @@ namespace LandaLor;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// "Sony", "Webcam" or "Mock": which camera the booth and the beauty sample use. Changing it
+    /// re-raises the camera alerts that depend on it.
+    /// </summary>
+    public string SelectedCameraType
+    {
+        get => _selectedCameraType;
+        set
+        {
+            if (SetProperty(ref _selectedCameraType, value))
+            {
+                OnPropertyChanged(nameof(IsWebcamCameraSelected));
+                OnPropertyChanged(nameof(CameraDisconnectAlertVisibility));
+                OnPropertyChanged(nameof(CameraReconnectingOverlayVisibility));
+            }
+        }
+    }
+
+    public bool IsWebcamCameraSelected => _selectedCameraType == "Webcam";
+
+    /// <summary>
+    /// Runs 0.8 s before the sample's shot: the live view holds, so the frame on screen is the
+    /// one the camera takes.
+    /// </summary>
+    private Task PrepareLiveViewForCaptureTimingAsync()
+    {
+        _capturePresentation.Hold();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The sample's shot once the countdown is over: the attached camera writes one still into
+    /// the sample folder and its path comes back.
+    /// </summary>
+    private async Task<string?> CaptureAfterCountdownToManualFileAsync(string directory) =>
+        await _camera.CaptureAsync(directory, 1);
+
     private async void AutoCaptureRealLiveViewAsync()
     {
         if (CheckLicense() == false) return;

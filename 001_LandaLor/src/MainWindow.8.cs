@@ -7,7 +7,9 @@
  * review window while an optional beauty pass finishes. An Esc retake discards the shot and
  * rewinds. Flags such as _isEscRetakeRequested, _exitCaptureRequested and _shotAttemptGeneration
  * are read again after each await, so a change made during a wait decides the next step. The
- * finally block always runs cleanup, even after an early return.
+ * finally block always runs cleanup, even after an early return. The session's fields and the
+ * small helpers it calls sit above it: manual and Pro mode, the self-service time limit and its
+ * countdown, the shot-selection timeout, the mirrored copy and the preview decode.
  */
 #nullable disable
 using System;
@@ -20,6 +22,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using LandaLor.Models;
 using LandaLor.Services;
 
@@ -28,11 +31,144 @@ namespace LandaLor
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
+        /// The camera the booth shoots with; the constructor starts it on the mock camera and
+        /// AttachCameraAdapter swaps it.
+        /// </summary>
+        private ICameraAdapter _camera;
+        private bool _isCapturing;
+        private bool _captureWorkflowActive;
+        private bool _isPreparingBooth;
+        private CancellationTokenSource _captureCancellation;
+        /// <summary>
+        /// Esc, exit, rewind and tap-to-shoot requests that the handlers raise and the workflow
+        /// reads after each await.
+        /// </summary>
+        private bool _exitCaptureRequested;
+        private bool _isEscRetakeRequested;
+        private bool _hasEscapedCurrentShot;
+        private bool _isRewindPreviousShot;
+        private bool _instantCaptureRequested;
+        private bool _isWaitingForManualTrigger;
+        private bool _isWaitingForPreviewTrigger;
+        private TaskCompletionSource<bool> _manualTriggerTcs;
+        private TaskCompletionSource<bool> _previewTriggerTcs;
+        /// <summary>
+        /// Bumped for every shot attempt and every reset, so late callbacks of an old attempt can
+        /// tell they are stale; _sessionGeneration does the same for a whole guest.
+        /// </summary>
+        private int _shotAttemptGeneration;
+        private long _sessionGeneration;
+        /// <summary>
+        /// Mirroring: whether the shot under review is shown mirrored, the review window and its
+        /// shot, and a flip of all the session's photos in progress.
+        /// </summary>
+        private bool _reviewIsMirrored;
+        private bool _flipReviewOpen;
+        private int _flipReviewShot;
+        private bool _isFlippingSessionPhotos;
+        /// <summary>
+        /// Stopwatch timestamp of the session start, which the self-service time limit counts
+        /// from.
+        /// </summary>
+        private long _selfStarted;
+        private DispatcherTimer _selfSessionHudTimer;
+        private DispatcherTimer _selectionTimeoutTimer;
+
+        /// <summary>
+        /// Self-service and manual events wait for a tap before every shot instead of counting
+        /// down.
+        /// </summary>
+        private bool IsManualMode => SelectedEvent?.IsCaptureModeManual == true || SelectedEvent?.IsCaptureModeSelf == true;
+
+        /// <summary>
+        /// The smart capture mode (the first of CaptureModes: shoot extra and replace bad shots)
+        /// is the Pro mode: the guest always picks the shots, and the licence must allow it.
+        /// </summary>
+        private bool IsProMode => SelectedCaptureMode == CaptureModes[0];
+
+        /// <summary>
+        /// Time left of a self-service session with a time limit, counted from _selfStarted;
+        /// Timeout.InfiniteTimeSpan when the event sets no limit.
+        /// </summary>
+        private TimeSpan SelfRemaining =>
+            SelectedEvent?.CaptureModeKind == "Self" && SelectedEvent.SelfSessionMinutes > 0
+                ? TimeSpan.FromMinutes(SelectedEvent.SelfSessionMinutes) - Stopwatch.GetElapsedTime(_selfStarted)
+                : Timeout.InfiniteTimeSpan;
+
+        private void ShowCaptureUpgrade() =>
+            ShowNonBlockingWarning("Chế độ chụp Pro cần gói Pro. Vui lòng nâng cấp tài khoản hoặc chọn quy trình chụp cố định.", "LANDALOR");
+
+        /// <summary>
+        /// Shows the self-service countdown once a second while a self session with a time limit
+        /// runs; other sessions show none.
+        /// </summary>
+        private void StartSelfSessionHudTimer()
+        {
+            StopSelfSessionHudTimer();
+            if (SelfRemaining == Timeout.InfiniteTimeSpan)
+            {
+                return;
+            }
+
+            _selfSessionHudTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            _selfSessionHudTimer.Tick += (_, _) => UpdateSelfSessionCountdownUi();
+            UpdateSelfSessionCountdownUi();
+            _selfSessionHudTimer.Start();
+        }
+
+        private void StopSelfSessionHudTimer()
+        {
+            _selfSessionHudTimer?.Stop();
+            _selfSessionHudTimer = null;
+            SelfSessionCountdownVisibility = Visibility.Collapsed;
+            OnPropertyChanged(nameof(SelfSessionCountdownVisibility));
+        }
+
+        /// <summary>
+        /// With PhotoSelectionMinutes set, shot selection ends by itself when the time is up: the
+        /// empty slots are filled in shot order and the frame is composed, as the guest's own
+        /// buttons would.
+        /// </summary>
+        private void StartSelectionTimeout()
+        {
+            StopSelectionTimeout();
+            int minutes = SelectedEvent?.PhotoSelectionMinutes ?? 0;
+            if (minutes <= 0)
+            {
+                return;
+            }
+
+            _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
+            _selectionTimeoutTimer.Tick += (_, _) =>
+            {
+                StopSelectionTimeout();
+                if (!_isPhotoSelecting)
+                {
+                    return;
+                }
+
+                AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
+                ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
+            };
+            _selectionTimeoutTimer.Start();
+        }
+
+        private void StopSelectionTimeout()
+        {
+            _selectionTimeoutTimer?.Stop();
+            _selectionTimeoutTimer = null;
+        }
+
+        private static string CreateMirroredCopy(string path) => CapturedPhotoMirror.Create(path);
+
+        private static BitmapImage LoadPreviewBitmap(string path) => LoadBitmap(path, 1600);
+
+        /// <summary>
         /// liveViewPrepared set to true skips the EnsureSonyLiveViewForBoothAsync call, for a
         /// caller that has already started live view. Every guard that fails returns before any
         /// capture state changes, so no cleanup is needed for those exits.
         /// </summary>
-        private async Task RunBoothCaptureAsync(bool liveViewPrepared)
+        private async Task RunSmartCaptureWorkflowAsync(bool liveViewPrepared)
         {
             // The licence check comes first, so a refused licence stops the run before any
             // session, folder or timer exists.

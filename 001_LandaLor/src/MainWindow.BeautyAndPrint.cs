@@ -43,6 +43,48 @@ public partial class MainWindow
         return await Task.Run(() => LoadBitmap(capturedPath, 1600));
     }
 
+    /// <summary>
+    /// The beauty preview's sample and its render state: every request takes a new version, and
+    /// a render publishes only if its version is still the newest. While one render runs, a new
+    /// request is only marked pending, and the running render asks again once it ends.
+    /// </summary>
+    private BitmapSource? _beautySourceImage;
+    private int _beautyPreviewVersion;
+    private string? _beautyPreviewError;
+    private bool _isComparingOriginal;
+    private int _isProcessingBeautyPreview;
+    private int _hasPendingBeautyPreview;
+
+    // Renders the sample with the selected event's beauty settings and the chosen look.
+    private void UpdateBeautyPreviewAsync()
+    {
+        int version = ++_beautyPreviewVersion;
+        var source = _beautySourceImage;
+        var ev = SelectedEvent;
+        if (source == null || ev == null)
+        {
+            _beautyPreviewError = null;
+            BeautyPreviewImage = null;
+            OnPropertyChanged("BeautySourceImageDisplay");
+            OnPropertyChanged("BeautyHasPreviewVisibility");
+            OnPropertyChanged("BeautyEmptyPlaceholderVisibility");
+            OnPropertyChanged("BeautyStatusSummaryText");
+            OnPropertyChanged("BeautySplitOverlayVisibility");
+            return;
+        }
+
+        if (Interlocked.Exchange(ref _isProcessingBeautyPreview, 1) == 1)
+        {
+            Interlocked.Exchange(ref _hasPendingBeautyPreview, 1);
+            return;
+        }
+
+        RenderBeautyPreviewInBackground(version, source, BeautyShowSkinMask, ev.BeautyFilterEnabled,
+            ev.BeautySmoothIntensity, ev.BeautyBrightenIntensity, ev.BeautyBlemishIntensity,
+            ev.BeautySmoothEnabled, ev.BeautyBrightenEnabled, ev.BeautyBlemishEnabled,
+            SelectedPhotoEffect, SelectedFilterIntensity);
+    }
+
     // Renders the beauty preview off the UI thread and publishes it if it is still the latest request.
     private void RenderBeautyPreviewInBackground(
         int previewVersion,

@@ -7,6 +7,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
@@ -14,6 +15,23 @@ namespace LandaLor;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// The newest undecoded frame and the newest decoded one, each with its presentation ticket;
+    /// the two flags keep at most one decode worker and one queued render.
+    /// </summary>
+    private PendingLiveFrame? _pendingLiveViewFrameData;
+    private DecodedLiveFrame? _latestDecodedLiveFrame;
+    private int _liveViewWorkerRunning;
+    private int _uiRenderPending;
+    /// <summary>
+    /// True while PreviewImage holds a still, which live frames must not replace.
+    /// </summary>
+    private bool _isPreviewImageActive;
+    /// <summary>
+    /// While set, frames are decoded whatever the screen, and the first one completes it.
+    /// </summary>
+    private TaskCompletionSource<BitmapImage>? _firstBoothFrame;
+
     // Drains queued live-view frames on a worker thread, decodes the newest
     // accepted one and hands it to the UI thread for display.
     private void ProcessPendingLiveViewFrames()

@@ -792,81 +792,11 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Takes one still from the chosen beauty camera, opening and disposing a capture session for
-    /// that shot. The still becomes the preview sample and a JPEG copy is kept in Documents. Any
-    /// failure in opening, capturing or decoding leaves the previous sample in place and shows a
-    /// message box.
+    /// The beauty tab's "Chụp thử": AutoCaptureRealLiveViewAsync takes the sample with the
+    /// selected camera (webcam or USB camera) after a countdown over live view, makes it the
+    /// preview sample and keeps its path on the event.
     /// </summary>
-    private async void CaptureBeautyTestSnapshot_Click(object sender, RoutedEventArgs e)
-    {
-        if (_selectedBeautyCamera == null)
-        {
-            StatusText = "Vui lòng chọn camera để chụp ảnh test.";
-            return;
-        }
-
-        var camera = _selectedBeautyCamera;
-        // Without a selected resolution, the first one the camera reports is used, which may be
-        // null when it reports none.
-        var resolution = SelectedCaptureResolution ?? GetCaptureResolutions(camera).FirstOrDefault();
-
-        StatusText = "Đang mở kết nối camera để chụp...";
-        
-        try
-        {
-            var session = await _cameraCaptureService.OpenSessionAsync(camera, resolution);
-            var capture = await _cameraCaptureService.CaptureAsync(session);
-            await session.DisposeAsync();
-
-            // Decode thành BitmapSource
-            var decoder = BitmapDecoder.Create(
-                new System.IO.MemoryStream(capture.Bytes),
-                BitmapCreateOptions.IgnoreImageCache,
-                BitmapCacheOption.OnLoad);
-                
-            var source = decoder.Frames[0];
-            // The bitmap is decoded with OnLoad and then frozen, so it no longer depends on the
-            // memory stream and can be read from other threads.
-            source.Freeze();
-
-            _beautySourceImage = source;
-            // The name is stamped to the second, so two captures within the same second share a
-            // name and the same save path.
-            _beautySampleName = $"cam_{DateTime.Now:yyyyMMdd_HHmmss}";
-
-            // Lưu lại ảnh xuống Documents\GN-Photobooth\
-            try
-            {
-                // A failed save is only written to the debug log. The sample is already set, so
-                // the preview still updates.
-                var saveDir = System.IO.Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                    "GN-Photobooth");
-                System.IO.Directory.CreateDirectory(saveDir);
-
-                var filePath = System.IO.Path.Combine(saveDir, $"{_beautySampleName}.jpg");
-                using var fileStream = System.IO.File.OpenWrite(filePath);
-                var encoder = new JpegBitmapEncoder { QualityLevel = 95 };
-                encoder.Frames.Add(BitmapFrame.Create(source));
-                encoder.Save(fileStream);
-
-                System.Diagnostics.Debug.WriteLine($"[Beauty] Captured sample image to: {filePath}");
-            }
-            catch (Exception saveEx)
-            {
-                System.Diagnostics.Debug.WriteLine($"[Beauty] Failed to save captured image to MyDocuments: {saveEx.Message}");
-            }
-
-            UpdateBeautyPreview();
-            StatusText = $"Đã chụp ảnh test thành công (độ phân giải: {source.PixelWidth}x{source.PixelHeight})";
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"[Beauty] Capture snapshot failed: {ex}");
-            StatusText = "Lỗi khi chụp test.";
-            MessageBox.Show($"Không thể chụp ảnh: {ex.Message}", "Lỗi Camera", MessageBoxButton.OK, MessageBoxImage.Error);
-        }
-    }
+    private void CaptureBeautyTestSnapshot_Click(object sender, RoutedEventArgs e) => AutoCaptureRealLiveViewAsync();
 
     /// <summary>
     /// Loads a sample photo from disk through LoadBitmap, passing 1200. The path is stored on the
