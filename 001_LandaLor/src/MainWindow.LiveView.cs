@@ -26,6 +26,11 @@ namespace LandaLor
         private int _liveViewRecDragStartOffsetX;
         private int _liveViewRecDragStartOffsetY;
 
+        /// <summary>
+        /// The live-view button's text follows whether a live frame is on screen.
+        /// </summary>
+        public string LiveViewToggleButtonLabel => LiveViewImage != null ? "Dừng live view" : "Xem live view";
+
         private async Task StopLiveViewIfBackgroundAsync()
         {
             try
