@@ -9,7 +9,7 @@
  * are read again after each await, so a change made during a wait decides the next step. The
  * finally block always runs cleanup, even after an early return. The session's fields and the
  * small helpers it calls sit above it: manual and Pro mode, the self-service time limit and its
- * countdown, the shot-selection timeout, the mirrored copy and the preview decode.
+ * countdown, the mirrored copy and the preview decode.
  */
 #nullable disable
 using System;
@@ -57,7 +57,6 @@ namespace LandaLor
         /// tell they are stale; _sessionGeneration does the same for a whole guest.
         /// </summary>
         private int _shotAttemptGeneration;
-        private long _sessionGeneration;
         /// <summary>
         /// Mirroring: whether the shot under review is shown mirrored, the review window and its
         /// shot, and a flip of all the session's photos in progress.
@@ -72,7 +71,6 @@ namespace LandaLor
         /// </summary>
         private long _selfStarted;
         private DispatcherTimer _selfSessionHudTimer;
-        private DispatcherTimer _selectionTimeoutTimer;
 
         /// <summary>
         /// Self-service and manual events wait for a tap before every shot instead of counting
@@ -122,41 +120,6 @@ namespace LandaLor
             _selfSessionHudTimer = null;
             SelfSessionCountdownVisibility = Visibility.Collapsed;
             OnPropertyChanged(nameof(SelfSessionCountdownVisibility));
-        }
-
-        /// <summary>
-        /// With PhotoSelectionMinutes set, shot selection ends by itself when the time is up: the
-        /// empty slots are filled in shot order and the frame is composed, as the guest's own
-        /// buttons would.
-        /// </summary>
-        private void StartSelectionTimeout()
-        {
-            StopSelectionTimeout();
-            int minutes = SelectedEvent?.PhotoSelectionMinutes ?? 0;
-            if (minutes <= 0)
-            {
-                return;
-            }
-
-            _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
-            _selectionTimeoutTimer.Tick += (_, _) =>
-            {
-                StopSelectionTimeout();
-                if (!_isPhotoSelecting)
-                {
-                    return;
-                }
-
-                AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
-                ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
-            };
-            _selectionTimeoutTimer.Start();
-        }
-
-        private void StopSelectionTimeout()
-        {
-            _selectionTimeoutTimer?.Stop();
-            _selectionTimeoutTimer = null;
         }
 
         private static string CreateMirroredCopy(string path) => CapturedPhotoMirror.Create(path);
