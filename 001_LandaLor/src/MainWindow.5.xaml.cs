@@ -61,35 +61,6 @@ public partial class MainWindow
     /// 1 while ConfirmPhotoSelection_Click composes; switched with Interlocked.
     /// </summary>
     private int _isConfirmingPhotoSelection;
-    private DispatcherTimer? _selectionTimeoutTimer;
-
-    /// <summary>
-    /// Gives the guest the event's idle time (IdleReturnSeconds, 0 = off) to place the photos.
-    /// When it runs out with slots still empty, they are filled as the auto-fill button does, and
-    /// the selection is confirmed, so a session left unfinished is still composed.
-    /// </summary>
-    private void StartSelectionTimeout()
-    {
-        StopSelectionTimeout();
-        var seconds = SelectedEvent?.IdleReturnSeconds ?? 0;
-        if (seconds <= 0) return;
-
-        _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
-        _selectionTimeoutTimer.Tick += (_, _) =>
-        {
-            StopSelectionTimeout();
-            if (!_isPhotoSelecting) return;
-            if (!CanConfirmPhotoSelection) AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
-            ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
-        };
-        _selectionTimeoutTimer.Start();
-    }
-
-    private void StopSelectionTimeout()
-    {
-        _selectionTimeoutTimer?.Stop();
-        _selectionTimeoutTimer = null;
-    }
 
     /// <summary>
     /// Needs the template and the captured Photos to be set already; with no template it returns
