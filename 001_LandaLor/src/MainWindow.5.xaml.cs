@@ -61,6 +61,42 @@ public partial class MainWindow
     /// 1 while ConfirmPhotoSelection_Click composes; switched with Interlocked.
     /// </summary>
     private int _isConfirmingPhotoSelection;
+    private DispatcherTimer? _selectionTimeoutTimer;
+
+    /// <summary>
+    /// With the event's PhotoSelectionMinutes set, shot selection ends by itself when the time is
+    /// up: the slots are filled as the auto-fill button does and the frame is composed, as the
+    /// guest's own buttons would.
+    /// </summary>
+    private void StartSelectionTimeout()
+    {
+        StopSelectionTimeout();
+        int minutes = SelectedEvent?.PhotoSelectionMinutes ?? 0;
+        if (minutes <= 0)
+        {
+            return;
+        }
+
+        _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
+        _selectionTimeoutTimer.Tick += (_, _) =>
+        {
+            StopSelectionTimeout();
+            if (!_isPhotoSelecting)
+            {
+                return;
+            }
+
+            AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
+            ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
+        };
+        _selectionTimeoutTimer.Start();
+    }
+
+    private void StopSelectionTimeout()
+    {
+        _selectionTimeoutTimer?.Stop();
+        _selectionTimeoutTimer = null;
+    }
 
     /// <summary>
     /// Needs the template and the captured Photos to be set already; with no template it returns

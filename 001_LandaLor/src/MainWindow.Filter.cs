@@ -26,6 +26,11 @@ namespace LandaLor;
 public partial class MainWindow
 {
     /// <summary>
+    /// Raised each time the booth session is reset, so work started for an older session drops
+    /// its result.
+    /// </summary>
+    private long _sessionGeneration;
+    /// <summary>
     /// 1 while FinishFilterSelectionAndShowReviewAsync runs; switched with Interlocked.
     /// </summary>
     private int _isFinishingFilterSelection;
