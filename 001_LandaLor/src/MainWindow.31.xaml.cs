@@ -35,9 +35,9 @@ namespace LandaLor;
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
     /// <summary>
-    /// The source file is chosen in this order: a pending gallery path, then the last composite,
-    /// then the current session's composite. Event counters are updated inside this method only for
-    /// the two gallery branches.
+    /// The print dialog's confirm button. The source file is chosen in this order: a pending
+    /// gallery path, then the last composite, then the current session's composite. Event counters
+    /// are updated inside this method only for the two gallery branches.
     /// </summary>
     private async void PrintSelectedCamera(object sender, RoutedEventArgs e)
     {
