@@ -24,6 +24,12 @@ namespace LandaLor;
 
 public partial class MainWindow
 {
+    /// <summary>
+    /// The composite ApplyComposeBeautySettings last loaded for display.
+    /// </summary>
+    private System.Windows.Media.Imaging.BitmapSource? _lastResultImage;
+    public System.Windows.Media.Imaging.BitmapSource? LastResultImage => _lastResultImage;
+
     // Stops the live-view recording and attaches the finished file to the session.
     private void FlushLiveViewRecordingToEvent(LandaLor.Models.SessionRecord? targetSession)
     {
