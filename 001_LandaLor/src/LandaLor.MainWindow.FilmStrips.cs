@@ -35,6 +35,16 @@ namespace LandaLor
 {
 	public partial class MainWindow : Window
 	{
+		private bool _isPhotoLightboxOpen;
+		/// <summary>
+		/// Press positions on the gallery preview, relative to the pressed element, kept until the
+		/// release decides between a swipe and a tap.
+		/// </summary>
+		private Point? _previewTouchStart;
+		private Point? _previewMouseDown;
+		private DateTime _previewTouchStartTime;
+		private bool _isPreviewSwiping;
+
 		/// <summary>
 		/// The release counts as a tap only if the pointer moved no more than 10 units on either
 		/// axis from the stored press position. A larger move is treated as a drag: the stored
