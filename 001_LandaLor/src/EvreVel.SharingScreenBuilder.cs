@@ -257,6 +257,21 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Until a touch drag has carried the button 14 design pixels away from where it started
+    /// (ApplySharingTouchPosition's latch), the drag is still close enough to a click that snapping
+    /// must not put the button back there. A candidate at (x, y) falls inside that radius when its
+    /// distance from the start position (startX, startY) is at most 14; both positions are of the
+    /// same w × h box, so this is also the distance between their centres.
+    /// </summary>
+    private static bool IsClickDragRadiusIntersection(int x, int y, int w, int h, int startX, int startY)
+    {
+        const double clickDragRadius = 14.0;
+        double dx = x - startX;
+        double dy = y - startY;
+        return dx * dx + dy * dy <= clickDragRadius * clickDragRadius;
+    }
+
+    /// <summary>
     /// Draws at most one vertical guide, one horizontal guide and one equal-gap marker, each with a
     /// label pill. A negative guideX or guideY, or a null equalGap, suppresses that element.
     /// </summary>
@@ -488,6 +503,45 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Mirror of UploadCustomImagePathsAsync for a layout read back from the cloud: every
+    /// non-blank string CustomImagePath, at any depth, goes through DownloadSharingDefaultAssetAsync
+    /// into the cache folder the backgrounds use. Built-in button names stay bare names, asset ids
+    /// become cached files, and a failed download leaves the path empty.
+    /// </summary>
+    private static async Task RehydrateBuiltInAssetsToButtonsArrayAsync(System.Text.Json.Nodes.JsonNode? layoutNode)
+    {
+        string cacheFolder = Path.Combine(Services.AppPaths.UserRoot, "CloudAssets", "SharingDefault");
+
+        async Task Walk(System.Text.Json.Nodes.JsonNode? node)
+        {
+            if (node is System.Text.Json.Nodes.JsonObject obj)
+            {
+                if (obj.TryGetPropertyValue("CustomImagePath", out var value)
+                    && value is System.Text.Json.Nodes.JsonValue text
+                    && text.TryGetValue<string>(out var rawPath)
+                    && !string.IsNullOrWhiteSpace(rawPath))
+                {
+                    obj["CustomImagePath"] = await DownloadSharingDefaultAssetAsync(rawPath, cacheFolder);
+                }
+
+                foreach (var child in obj.ToList())
+                {
+                    await Walk(child.Value);
+                }
+            }
+            else if (node is System.Text.Json.Nodes.JsonArray array)
+            {
+                foreach (var child in array)
+                {
+                    await Walk(child);
+                }
+            }
+        }
+
+        await Walk(layoutNode);
+    }
+
+    /// <summary>
     /// Syncs the button layout / button background / template background
     /// custom preset to the account cloud so the whole team can use it on next login.
     /// Returns (success, message describing any partial failure for the user).
@@ -501,12 +555,12 @@ public partial class MainWindow
 
         try
         {
-            // The layout goes through a JSON node so that built-in button assets can be stripped
-            // from the buttons array before upload.
+            // The layout goes through a JSON node so that each button image can be turned into a
+            // built-in name or an asset id before upload.
             var layoutNode = System.Text.Json.JsonSerializer.SerializeToNode(bundle.SharingLayout) as System.Text.Json.Nodes.JsonObject;
             if (layoutNode != null)
             {
-                await StripBuiltInAssetsFromButtonsArrayAsync(layoutNode);
+                await UploadCustomImagePathsAsync(layoutNode);
             }
 
             // Each background becomes an asset id or an empty string through the upload chain, and

@@ -302,6 +302,21 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     }
 
     /// <summary>
+    /// Sets the event's status (the Status setter normalises the text and keeps IsCompleted in
+    /// step; on SelectedEvent its change handler refreshes the event info panel), saves at once
+    /// and pushes the event to the cloud. Run on SelectedEvent, the push is let through even for a
+    /// finished event, which is how a just-completed event still reaches the server;
+    /// showNotification is handed to the push for its message boxes.
+    /// </summary>
+    private async Task ChangeEventStatusAsync(EventDefinition ev, string status, bool showNotification)
+    {
+        ev.Status = status;
+        SaveEvents();
+        StatusText = $"Đã chuyển sự kiện '{ev.Name}' sang trạng thái: {ev.Status}.";
+        await ForcePushEventToCloudAsync(ev, showNotification);
+    }
+
+    /// <summary>
     /// Marks the event of the clicked summary row as completed, then refreshes the summary.
     /// </summary>
     private async void CompleteBackupEvent_Click(object sender, RoutedEventArgs e)

@@ -42,6 +42,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// operator turns it on.
     /// </summary>
     private bool _welcomeSnapEnabled;
+    /// <summary>
+    /// Hand mode hides the corner handles so a drag only moves; precision mode scales pointer
+    /// movement by a quarter. Both start off and are flipped by their toolbar buttons.
+    /// </summary>
+    private bool _welcomeHandMode;
+    private bool _welcomePrecisionMode;
 
     public double ActiveWelcomeTextFontSize
     {

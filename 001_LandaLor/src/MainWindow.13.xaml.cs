@@ -41,6 +41,20 @@ namespace LandaLor
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
+        /// The last measured ink box (one entry, keyed by everything that shapes the glyphs), the
+        /// pending post-layout refresh, the per-axis "left the start" snap flags, the rotation a
+        /// corner drag measures against, the HUD's hide timer and where the handles were placed.
+        /// </summary>
+        private string? _welcomeGlyphCacheKey;
+        private Rect _welcomeGlyphCacheRect;
+        private bool _welcomeGizmoRefreshQueued;
+        private bool _welcomeLeftStartSnapX;
+        private bool _welcomeLeftStartSnapY;
+        private int _welcomeResizeAngleDeg;
+        private DispatcherTimer? _welcomeHudAutoHideTimer;
+        private bool _welcomeHandlesFlippedAbove;
+
+        /// <summary>
         /// Returns the rectangle around the text's inked glyphs, plus padding, in relativeTo's
         /// coordinates, so guides and handles hug the letters rather than the layout box. Any
         /// failure, or a rectangle of 4 px or less on either side, falls back to the element's

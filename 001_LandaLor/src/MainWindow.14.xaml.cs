@@ -356,6 +356,14 @@ namespace LandaLor
             }
         }
         /// <summary>
+        /// The event the undo history was built for, whether a snapshot is being applied (pushes
+        /// are ignored meanwhile) and the reason of the last coalescing push.
+        /// </summary>
+        private string? _welcomeHistoryEventId;
+        private bool _welcomeRestoringHistory;
+        private string? _lastCoalesceReason;
+
+        /// <summary>
         /// Undo and redo are available only when the history belongs to the selected event. After
         /// switching events, and before EnsureWelcomeHistoryMatchesEvent runs, both stay disabled
         /// rather than applying another event's snapshots.

@@ -135,7 +135,7 @@ namespace LandaLor
         /// becomes a groupW square, and the circle becomes a circleSize square. Each argument may
         /// be null and is skipped if so.
         /// </summary>
-        private void ApplyWelcomeHandleGroupLayout(Grid grp, Border stem, Grid knob, Border circle, double rightMargin, double groupW, double handlesH, bool showStems, double circleSize, double circleStroke)
+        private void LayoutWelcomeHandleGroup(Grid grp, Border stem, Grid knob, Border circle, double rightMargin, double circleSize, double circleStroke, bool showStems, double groupW, double handlesH)
         {
             if (grp != null)
             {
@@ -177,7 +177,7 @@ namespace LandaLor
         /// 0, outerOffset, outerOffset). A null corner returns early, so its dot is not sized
         /// either.
         /// </summary>
-        private void ApplyWelcomeCornerLayout(Grid corner, Border dot, bool isLeft, bool isTop, Visibility cornerVis, double hitSize, double outerOffset, double dotSize, double dotStroke)
+        private void LayoutWelcomeCorner(Grid corner, Border dot, bool isLeft, bool isTop, Visibility cornerVis, double hitSize, double dotSize, double dotStroke, double outerOffset)
         {
             if (corner == null)
             {

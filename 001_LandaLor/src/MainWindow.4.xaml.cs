@@ -686,6 +686,13 @@ namespace LandaLor
             }
         }
 
+        /// <summary>
+        /// The PIN starts masked. The cancellation source belongs to the event info toast now on
+        /// screen; a newer toast cancels the older one's pending hide.
+        /// </summary>
+        private bool _isEventPinVisible;
+        private System.Threading.CancellationTokenSource? _eventInfoToastCts;
+
         /// <summary>Hiện/giấu mã PIN sự kiện.</summary>
         public bool IsEventPinVisible
         {
@@ -807,5 +814,58 @@ namespace LandaLor
 
         public Brush EventStatusDoneBg => SelectedEvent?.IsFinished == true ? EiEmeraldSoft : EiSurfaceIdle;
         public Brush EventStatusDoneBorder => SelectedEvent?.IsFinished == true ? EiEmerald : EiBorderDefault;
+
+        /// <summary>
+        /// PasswordBox.Password cannot be bound, so the masked PIN box is filled from the selected
+        /// event's AdminPin here: when the PIN is masked again and whenever the event info panel is
+        /// refreshed while masked.
+        /// </summary>
+        private void SyncEventPinPasswordBox()
+        {
+            if (EventInfoPinPasswordBox is null) return;
+            string pin = SelectedEvent?.AdminPin ?? "";
+            if (EventInfoPinPasswordBox.Password != pin)
+            {
+                EventInfoPinPasswordBox.Password = pin;
+            }
+        }
+
+        /// <summary>
+        /// The event info panel's texts and status brushes are computed from SelectedEvent, so this
+        /// raises every one of them; call it after the selection, its status, time, PIN, folder or
+        /// booking window changed.
+        /// </summary>
+        public void NotifyEventInfoRedesignProperties()
+        {
+            OnPropertyChanged(nameof(EventInfoSubtitleText));
+            OnPropertyChanged(nameof(EventTopStatusLabel));
+            OnPropertyChanged(nameof(EventTopStatusPillBg));
+            OnPropertyChanged(nameof(EventTopStatusPillBorder));
+            OnPropertyChanged(nameof(EventTopStatusPillFg));
+            OnPropertyChanged(nameof(EventTopStatusPillDot));
+            OnPropertyChanged(nameof(EventStatusUpcomingBg));
+            OnPropertyChanged(nameof(EventStatusUpcomingBorder));
+            OnPropertyChanged(nameof(EventStatusRunningBg));
+            OnPropertyChanged(nameof(EventStatusRunningBorder));
+            OnPropertyChanged(nameof(EventStatusDoneBg));
+            OnPropertyChanged(nameof(EventStatusDoneBorder));
+            if (!IsEventPinVisible) SyncEventPinPasswordBox();
+        }
+
+        /// <summary>
+        /// Shows the event info toast with a green dot for a success and a red one otherwise; it
+        /// hides itself after 3 seconds unless a newer toast has replaced it by then.
+        /// </summary>
+        private void ShowEventInfoToast(string text, bool isSuccess)
+        {
+            _eventInfoToastCts?.Cancel();
+            var cts = new System.Threading.CancellationTokenSource();
+            _eventInfoToastCts = cts;
+
+            EventInfoToastText = text;
+            EventInfoToastDotBrush = isSuccess ? EiEmerald : EiDanger;
+            EventInfoToastVisibility = Visibility.Visible;
+            ScheduleEventInfoToastHide(cts);
+        }
     }
 }

@@ -201,6 +201,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         }
     }
 
+    private int _selectedSharingSettingsTab;
+
     /// <summary>
     /// The index is clamped to the three tabs 0 to 2, e.g. 5 becomes 2 and -1 becomes 0.
     /// PropertyChanged fires only when the clamped value actually changes.

@@ -233,6 +233,18 @@ public partial class MainWindow
 
     // ===== Chỉnh sửa Thiết lập Chào đón Trực quan (Visual Welcome Editor) =====
 
+    /// <summary>
+    /// The one touch that drives the welcome gizmo (null when none), its down point in grid and
+    /// window coordinates, whether it has left the dead zone, the scroll lock held while it lasts
+    /// and, for a corner drag, its distance from the element's centre.
+    /// </summary>
+    private int? _welcomeTouchId;
+    private bool _welcomeTouchExceededDeadZone;
+    private Point _welcomeTouchDownPos;
+    private Point _welcomeTouchDownScreenPos;
+    private LandaLor.Controls.TouchScrollLockScope? _welcomeScrollLock;
+    private double _startDist;
+
     private static bool IsWelcomeItemTag(string? tag)
     {
         // Only tags in this set start a move when touched; the walk in

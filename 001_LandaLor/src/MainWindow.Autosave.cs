@@ -567,6 +567,13 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Whether the editor's preview player is playing the welcome video, and whether the welcome
+    /// screen is showing as the editor's full-screen preview rather than to guests.
+    /// </summary>
+    private bool _isWelcomeEditorVideoPlaying;
+    private bool _isWelcomeFullscreenPreviewMode;
+
+    /// <summary>
     /// The play button depends only on a loaded video URI, not on _welcomeMediaInfo.
     /// </summary>
     public Visibility WelcomeEditorPlayButtonVisibility => _welcomeVideoUri != null ? Visibility.Visible : Visibility.Collapsed;

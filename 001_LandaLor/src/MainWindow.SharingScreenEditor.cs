@@ -19,6 +19,19 @@ public partial class MainWindow
     // SHARING EDITOR DRAG/DROP HANDLING
     // ==========================================
     private int? _sharingTouchId;
+    /// <summary>
+    /// State of the sharing touch drag: dead zone passed, down point on the canvas and in the
+    /// window, the button's position at touch-down, whether each axis has moved far enough to
+    /// stop avoiding that start position, and the scroll lock held meanwhile.
+    /// </summary>
+    private bool _sharingTouchExceededDeadZone;
+    private Point _sharingTouchDownCanvasPos;
+    private Point _sharingTouchDownScreenPos;
+    private int _sharingTouchStartX;
+    private int _sharingTouchStartY;
+    private bool _sharingLeftStartSnapX;
+    private bool _sharingLeftStartSnapY;
+    private LandaLor.Controls.TouchScrollLockScope? _sharingScrollLock;
     private string? _pendingGalleryPrintFilePath;
     private bool _isPendingPrintRawPhoto;
     private int _pendingGalleryPrintManualRotation;
@@ -290,7 +303,7 @@ public partial class MainWindow
             if (LicenseService.Current.IsAuthenticated)
             {
                 StatusText = "Đang kiểm tra mẫu mặc định từ Cloud tài khoản…";
-                await SyncAccountSharingDefaultFromCloudAsync(silent: true);
+                await SyncAccountSharingDefaultFromCloudAsync();
             }
 
             SharingScreenLayout.ApplyDefaultBundleToEvent(SelectedEvent);

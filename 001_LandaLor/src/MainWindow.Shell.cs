@@ -264,6 +264,7 @@ namespace LandaLor {
             OnPropertyChanged(nameof(WelcomeCtaVisibility));
         }
 
+        private BitmapSource? _welcomeBackgroundImage;
         public BitmapSource? WelcomeBackgroundImage {
             get => _welcomeBackgroundImage;
             set => SetProperty(ref _welcomeBackgroundImage, value, nameof(WelcomeBackgroundImage));

@@ -23,6 +23,71 @@ namespace LandaLor
     public partial class MainWindow : Window
     {
         /// <summary>
+        /// What a press on the welcome canvas is doing until the matching release: nothing, moving
+        /// the selected element, resizing it from a corner or turning it around its centre.
+        /// </summary>
+        private enum GizmoDragMode
+        {
+            None,
+            Move,
+            Resize,
+            Rotate
+        }
+
+        private GizmoDragMode _gizmoDragMode = GizmoDragMode.None;
+        private string? _selectedWelcomeGizmoTag;
+
+        /// <summary>
+        /// Drag start state, taken by the MouseDown and touch-down handlers and read on every move:
+        /// the pointer in grid and window coordinates, and the element's offset, size and rotation
+        /// with the pointer's angle around _gizmoCenterPoint.
+        /// </summary>
+        private Point _dragStartMousePos;
+        private Point _welcomeMouseDownScreenPos;
+        private bool _welcomeMouseExceededDeadZone;
+        private bool _welcomeDragPushedUndo;
+        private Point _gizmoCenterPoint;
+        private double _startMouseAngle;
+        private int _startRotation;
+        private int _startOffsetX;
+        private int _startOffsetY;
+        private int _startWidth;
+        private int _startHeight;
+
+        /// <summary>
+        /// Setting the tag raises the Is…Selected flags and the inspector, and frames the element
+        /// with the gizmo. Clearing the selection from the canvas writes the field instead.
+        /// </summary>
+        public string? SelectedWelcomeGizmoTag
+        {
+            get => _selectedWelcomeGizmoTag;
+            set
+            {
+                _selectedWelcomeGizmoTag = value;
+                OnPropertyChanged(nameof(SelectedWelcomeGizmoTag));
+                OnPropertyChanged(nameof(IsWelcomeGroomSelected));
+                OnPropertyChanged(nameof(IsWelcomeDateSelected));
+                OnPropertyChanged(nameof(IsWelcomeSubtitleSelected));
+                OnPropertyChanged(nameof(IsWelcomeCtaSelected));
+                OnPropertyChanged(nameof(IsWelcomeLogoSelected));
+                OnPropertyChanged(nameof(IsWelcomeAlbumSelected));
+                OnPropertyChanged(nameof(IsWelcomeLockSelected));
+                NotifyActiveWelcomeInspectorProperties();
+                UpdateWelcomeGizmo();
+            }
+        }
+
+        /// <summary>
+        /// The wedding inspector's sub-tab (bride, ampersand, groom or date), kept equal to the
+        /// gizmo selection by SelectWelcomeWeddingSub_Click.
+        /// </summary>
+        public string SelectedWelcomeWeddingSubTag
+        {
+            get => _selectedWelcomeWeddingSubTag;
+            set => SetProperty(ref _selectedWelcomeWeddingSubTag, value ?? "");
+        }
+
+        /// <summary>
         /// Each flag compares the shared selection tag with a fixed string, so at most one of the
         /// Is…Selected flags is true at a time.
         /// </summary>
@@ -267,6 +332,38 @@ namespace LandaLor
                 UpdateWelcomeGizmo();
             }
             StatusText = "Đã căn giữa lại vị trí Chạm để chụp.";
+        }
+
+        /// <summary>
+        /// Puts the recent-album thumbnail back on its corner: both offsets return to zero, where
+        /// every quick theme places it, while its size and tilt stay. Same save and gizmo refresh
+        /// as the text resets.
+        /// </summary>
+        private void ResetAlbumPosition_Click(object sender, RoutedEventArgs e)
+        {
+            if (SelectedEvent != null)
+            {
+                SelectedEvent.WelcomeRecentAlbumOffsetX = 0;
+                SelectedEvent.WelcomeRecentAlbumOffsetY = 0;
+                SaveEvents();
+                UpdateWelcomeGizmo();
+            }
+            StatusText = "Đã đặt lại vị trí album ảnh gần đây.";
+        }
+
+        /// <summary>
+        /// Same as the album reset, for the admin lock icon on its own corner.
+        /// </summary>
+        private void ResetLockPosition_Click(object sender, RoutedEventArgs e)
+        {
+            if (SelectedEvent != null)
+            {
+                SelectedEvent.AdminLockOffsetX = 0;
+                SelectedEvent.AdminLockOffsetY = 0;
+                SaveEvents();
+                UpdateWelcomeGizmo();
+            }
+            StatusText = "Đã đặt lại vị trí biểu tượng khoá quản trị.";
         }
 
         /// <summary>

@@ -756,6 +756,17 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// Raises the capture settings' computed states: the live-view mask, which follows
+    /// LiveViewMaskEnabled, and the slot indicator's placement, which follows the layout preview
+    /// position. Call it after the selection or one of those settings changed.
+    /// </summary>
+    public void NotifyCaptureRedesignStates()
+    {
+        OnPropertyChanged(nameof(LiveViewMaskVisibility));
+        RefreshCaptureSlotProperties();
+    }
+
+    /// <summary>
     /// Can be called from capture threads. Dispatcher.Invoke runs it on the UI thread and waits for
     /// it to finish before returning.
     /// </summary>

@@ -182,6 +182,13 @@ namespace LandaLor
         }
 
         /// <summary>
+        /// Set while a theme, a slot or a reset is applied by code, so those edits raise no "has
+        /// changes" hint.
+        /// </summary>
+        private bool _suppressWelcomePresetAutoSave;
+        private bool _suppressSharingCustomPresetAutoSave;
+
+        /// <summary>
         /// Despite the name this never saves; it only replaces the welcome hint with a "has
         /// changes, press Save Cloud" message for the current theme.
         /// </summary>
@@ -476,6 +483,8 @@ namespace LandaLor
 
             NotifyAccountUiPresetCloudStates();
         }
+
+        private Models.SharingScreenLayout? _observedSharingLayout;
 
         /// <summary>
         /// Keeps exactly one layout observed at a time: the same instance is ignored, otherwise the
