@@ -302,18 +302,29 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
     }
 
     /// <summary>
-    /// Sets the event's status (the Status setter normalises the text and keeps IsCompleted in
-    /// step; on SelectedEvent its change handler refreshes the event info panel), saves at once
-    /// and pushes the event to the cloud. Run on SelectedEvent, the push is let through even for a
-    /// finished event, which is how a just-completed event still reaches the server;
-    /// showNotification is handed to the push for its message boxes.
+    /// Rebuilds BackupEvents from the local events and checks each one against its upload
+    /// manifest in the background (no server request), which fills its counts and status texts.
     /// </summary>
-    private async Task ChangeEventStatusAsync(EventDefinition ev, string status, bool showNotification)
+    private void RefreshBackupCenterEvents()
+    {
+        BackupEvents.Clear();
+        foreach (var ev in _allEvents.Where(ev => !ev.IsCloudOnly))
+        {
+            var item = new Models.EventBackupItem { EventId = ev.Id, EventName = ev.Name, DataDirectory = ev.DataDirectory };
+            BackupEvents.Add(item);
+            _ = Task.Run(() => _cloudSyncService.VerifyEventDriveSyncAsync(item));
+        }
+    }
+
+    /// <summary>
+    /// Sets and saves the event's status; with syncToCloud the event is pushed afterwards, which
+    /// ForcePushEventToCloudAsync allows for a finished event only while it is the selected one.
+    /// </summary>
+    private async Task ChangeEventStatusAsync(EventDefinition ev, string status, bool syncToCloud)
     {
         ev.Status = status;
         SaveEvents();
-        StatusText = $"Đã chuyển sự kiện '{ev.Name}' sang trạng thái: {ev.Status}.";
-        await ForcePushEventToCloudAsync(ev, showNotification);
+        if (syncToCloud) await ForcePushEventToCloudAsync(ev);
     }
 
     /// <summary>
