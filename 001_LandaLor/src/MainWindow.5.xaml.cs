@@ -64,22 +64,29 @@ public partial class MainWindow
     private DispatcherTimer? _selectionTimeoutTimer;
 
     /// <summary>
-    /// Gives the guest the event's idle time (IdleReturnSeconds, 0 = off) to place the photos.
-    /// When it runs out with slots still empty, they are filled as the auto-fill button does, and
-    /// the selection is confirmed, so a session left unfinished is still composed.
+    /// With the event's PhotoSelectionMinutes set, shot selection ends by itself when the time is
+    /// up: the slots are filled as the auto-fill button does and the frame is composed, as the
+    /// guest's own buttons would.
     /// </summary>
     private void StartSelectionTimeout()
     {
         StopSelectionTimeout();
-        var seconds = SelectedEvent?.IdleReturnSeconds ?? 0;
-        if (seconds <= 0) return;
+        int minutes = SelectedEvent?.PhotoSelectionMinutes ?? 0;
+        if (minutes <= 0)
+        {
+            return;
+        }
 
-        _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
+        _selectionTimeoutTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(minutes) };
         _selectionTimeoutTimer.Tick += (_, _) =>
         {
             StopSelectionTimeout();
-            if (!_isPhotoSelecting) return;
-            if (!CanConfirmPhotoSelection) AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
+            if (!_isPhotoSelecting)
+            {
+                return;
+            }
+
+            AutoFillSlotPhotos_Click(this, new RoutedEventArgs());
             ConfirmPhotoSelection_Click(this, new RoutedEventArgs());
         };
         _selectionTimeoutTimer.Start();
