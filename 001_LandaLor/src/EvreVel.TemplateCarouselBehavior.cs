@@ -42,6 +42,17 @@ public partial class MainWindow
         ? $"Khung {_currentCarouselIndex + 1} / {ActiveTemplateCards.Count}"
         : "Chưa có khung ảnh";
 
+    /// <summary>
+    /// The carousel's ScrollViewer once found, and the scroll animation: how long it takes, its
+    /// per-frame handler (null when none runs), start and target offsets and start time.
+    /// </summary>
+    private const double ScrollAnimDurationMs = 300;
+    private ScrollViewer? _carouselScrollViewer;
+    private EventHandler? _renderingHandler;
+    private double _scrollAnimStart;
+    private double _scrollAnimTarget;
+    private DateTime _scrollAnimStartTime;
+
     private ScrollViewer? GetCarouselScrollViewer()
     {
         if (CarouselLayoutList == null) return null;

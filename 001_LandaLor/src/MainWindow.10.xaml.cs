@@ -159,6 +159,17 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         RefreshLiveViewEditorThumbnails();
     }
 
+    /// <summary>
+    /// The one touch that drags a live-view overlay item: its device id and target ("Close",
+    /// "Rec" or "Thumb"), null while no finger holds one; where it went down, whether it has left
+    /// the dead zone, and the scroll lock held while it moves.
+    /// </summary>
+    private int? _liveOverlayTouchId;
+    private string? _liveOverlayTouchTarget;
+    private Point _liveOverlayTouchDownPos;
+    private bool _liveOverlayTouchExceededDeadZone;
+    private TouchScrollLockScope? _liveOverlayScrollLock;
+
     private void BeginLiveOverlayTouch(UIElement el, string target, TouchDevice device, Point pt)
     {
         // Recording the device id and target here is what gates every later move and up handler.

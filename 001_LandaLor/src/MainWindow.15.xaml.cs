@@ -197,6 +197,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     public Brush LiveCloudBadgeDot => StatusPalette.DotForForeground(_liveCloudBadgeFg);
 
+    private bool _qrModalHasConnectionError;
     public bool QrModalHasConnectionError
     {
         get => _qrModalHasConnectionError;
@@ -243,6 +244,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
+    private ImageSource? _appBrandLogoSource;
     public ImageSource AppBrandLogoSource
     {
         // The logo is loaded lazily and cached. While no bitmap has loaded, every get tries again,

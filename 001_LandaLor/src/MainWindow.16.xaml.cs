@@ -43,6 +43,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         get => _selectedTemplateCategory;
         set => SetProperty(ref _selectedTemplateCategory, value);
     }
+    private bool _isCreateEventModalOpen;
     /// <summary>
     /// Drives whether the create-event form is shown; setting it runs through SetProperty like the
     /// other form fields.
@@ -434,6 +435,24 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Without a selected event this points at AppPaths.UserRoot.
     /// </summary>
     public string SelectedEventDataDirectory => SelectedEvent?.DataDirectory ?? AppPaths.UserRoot;
+    /// <summary>
+    /// The folder the selected event's data goes to on this machine: its stored folder if that
+    /// exists here, else the one rebuilt from its id and name.
+    /// </summary>
+    public string EventEffectiveDataDirectory => SelectedEvent is null ? AppPaths.UserRoot : AppPaths.ResolveEventDataDirectory(SelectedEvent.DataDirectory, SelectedEvent.Id, SelectedEvent.Name);
+    /// <summary>
+    /// The selected event's status, one of EventStatusOptions; choosing another one goes through
+    /// ChangeEventStatusAsync, which saves it and pushes the event to the cloud.
+    /// </summary>
+    public string? SelectedEventStatusSelection
+    {
+        get => SelectedEvent?.Status;
+        set { if (SelectedEvent != null && !string.IsNullOrWhiteSpace(value) && value != SelectedEvent.Status) _ = ChangeEventStatusAsync(SelectedEvent, value, true); }
+    }
+    /// <summary>
+    /// The label of the button that ends a running or upcoming event, or reopens a finished one.
+    /// </summary>
+    public string EventStatusActionButtonText => SelectedEvent?.IsFinished == true ? "Mở lại sự kiện" : "Kết thúc sự kiện";
     /// <summary>
     /// A WelcomeMediaPath equal to "none", in any letter case, means the media was deliberately
     /// removed and gets its own label. Otherwise the event's label is shown, with a "not chosen"

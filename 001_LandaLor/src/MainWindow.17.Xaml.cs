@@ -288,6 +288,7 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
         }
     }
 
+    private BitmapSource? _previewImage;
     /// <summary>
     /// Setting the preview switches the booth between live view and review, so a change re-raises
     /// every visibility that tests PreviewImage, plus the print-dialog preview and the fitted

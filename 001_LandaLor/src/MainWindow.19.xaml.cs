@@ -81,6 +81,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         : $"{SelectedTemplate.Name}: {SelectedTemplate.Width}x{SelectedTemplate.Height}px, cần {SelectedTemplate.RequiredPhotos} tấm, xuất {SelectedTemplate.OutputKind}.";
     public string StatusText { get => _statusText; set => SetProperty(ref _statusText, value); }
 
+    private BitmapImage? _templateBuilderPreviewImage;
     public BitmapImage? TemplateBuilderPreviewImage
     {
         get => _templateBuilderPreviewImage;
@@ -146,5 +147,6 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// Extra shots may be zero but never negative; -2 stores 0.
     /// </summary>
     public int CustomTemplateExtraShots { get => _customTemplateExtraShots; set => SetProperty(ref _customTemplateExtraShots, Math.Max(0, value)); }
+    private TemplateSlotDraft? _selectedCustomSlot;
     public TemplateSlotDraft? SelectedCustomSlot { get => _selectedCustomSlot; set => SetProperty(ref _selectedCustomSlot, value); }
 }

@@ -440,6 +440,11 @@ namespace LandaLor
         }
 
         /// <summary>
+        /// Numbers the dashboard refreshes; only the newest one applies its result.
+        /// </summary>
+        private int _dashboardRefreshId;
+        
+        /// <summary>
         /// Recomputes the dashboard for one event. Session folders are scanned on a worker thread
         /// into one snapshot, which is applied on the UI thread only if this is still the latest
         /// refresh and the event is still selected. A null event just clears the activity list and
@@ -757,6 +762,8 @@ namespace LandaLor
 
                     try
                     {
+                        int uploadSessionsValue, uploadPhotosValue, uploadPrintsValue;
+                        string uploadRatioValue;
                         TodaySessions = res.stats.UploadSessions;
                         TodayPhotos = res.stats.UploadPhotos;
                         UploadPrints = res.stats.UploadPrints;
@@ -1088,6 +1095,7 @@ namespace LandaLor
             }
         }
 
+        private bool _isCreateEventCloneMode;
         public bool IsCreateEventCloneMode
         {
             get => _isCreateEventCloneMode;
@@ -1110,6 +1118,7 @@ namespace LandaLor
             }
         }
 
+        private bool _newEventCloneIncludeFrames;
         public bool NewEventCloneIncludeFrames
         {
             get => _newEventCloneIncludeFrames;
@@ -1123,6 +1132,7 @@ namespace LandaLor
             }
         }
 
+        private LandaLor.Models.EventDefinition? _selectedCloneSourceEvent;
         public LandaLor.Models.EventDefinition SelectedCloneSourceEvent
         {
             get => _selectedCloneSourceEvent;
@@ -1343,5 +1353,34 @@ namespace LandaLor
             get => _cameraYInfo;
             set => SetProperty(ref _cameraYInfo, value);
         }
+
+        /// <summary>
+        /// The selected event's dashboard figures, as RefreshDashboardRealData last computed them:
+        /// sessions, photos and prints each over their limit ("12/200", "3/∞"), overtime sessions
+        /// over all, the newest session's photo count and age, the two sessions' logos and the
+        /// busiest hour with its session count and the event's high-resolution allowance.
+        /// </summary>
+        private string _todaySessions = "";
+        public string TodaySessions { get => _todaySessions; set => SetProperty(ref _todaySessions, value); }
+        private string _todayPhotos = "";
+        public string TodayPhotos { get => _todayPhotos; set => SetProperty(ref _todayPhotos, value); }
+        private string _uploadPrints = "";
+        public string UploadPrints { get => _uploadPrints; set => SetProperty(ref _uploadPrints, value); }
+        private string _overtimeChipText = "";
+        public string OvertimeChipText { get => _overtimeChipText; set => SetProperty(ref _overtimeChipText, value); }
+        private string _latestPhotoTimeText = "0 ảnh · Chưa có";
+        public string LatestPhotoTimeText { get => _latestPhotoTimeText; set => SetProperty(ref _latestPhotoTimeText, value); }
+        private BitmapSource? _session1Logo;
+        public BitmapSource? Session1Logo { get => _session1Logo; set => SetProperty(ref _session1Logo, value); }
+        private BitmapSource? _session2Logo;
+        public BitmapSource? Session2Logo { get => _session2Logo; set => SetProperty(ref _session2Logo, value); }
+        private double _peakHourValue = 1.0;
+        public double PeakHourValue { get => _peakHourValue; set => SetProperty(ref _peakHourValue, value); }
+        private string _peakHourLabel = "14h";
+        public string PeakHourLabel { get => _peakHourLabel; set => SetProperty(ref _peakHourLabel, value); }
+        private int _peakHourSessionsCount;
+        public int PeakHourSessionsCount { get => _peakHourSessionsCount; set => SetProperty(ref _peakHourSessionsCount, value); }
+        private int _peakHourMaxHighRes;
+        public int PeakHourMaxHighRes { get => _peakHourMaxHighRes; set => SetProperty(ref _peakHourMaxHighRes, value); }
     }
 }

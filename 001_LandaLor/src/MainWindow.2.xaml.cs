@@ -36,6 +36,14 @@ namespace LandaLor;
 public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
 {
     /// <summary>
+    /// 1 while a device removal or arrival is being checked, or a live-device refresh runs; set
+    /// and cleared with Interlocked.
+    /// </summary>
+    private int _isProcessingDeviceRemoval;
+    private int _isProcessingDeviceArrival;
+    private int _isRefreshingLiveDevices;
+
+    /// <summary>
     /// Window procedure hook that handles key-down and device-change messages. Setting handled and
     /// returning zero stops WPF from processing a key any further. Every other message falls
     /// through with handled left untouched.
@@ -764,5 +772,40 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         }
         catch { }
         finally { Interlocked.Exchange(ref _isRefreshingLiveDevices, 0); }
+    }
+
+    /// <summary>
+    /// Names the connection the PC is on: the first adapter that is up, is neither loopback nor a
+    /// tunnel, and has a default gateway, with true. With none, "Chưa kết nối" and false.
+    /// </summary>
+    private static (string Name, bool IsConnected) DetectActiveNetworkStatus()
+    {
+        try
+        {
+            foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up
+                    || nic.NetworkInterfaceType is System.Net.NetworkInformation.NetworkInterfaceType.Loopback or System.Net.NetworkInformation.NetworkInterfaceType.Tunnel
+                    || !nic.GetIPProperties().GatewayAddresses.Any(g => !g.Address.Equals(System.Net.IPAddress.Any))) continue;
+                return (nic.Name, true);
+            }
+        }
+        catch { }
+        return ("Chưa kết nối", false);
+    }
+
+    /// <summary>
+    /// Sets the cloud badge from one health check of the server, the way every live-device
+    /// refresh does, so the badge shows the configured server and its state once the window opens.
+    /// </summary>
+    private async void RefreshCloudStatusBadge()
+    {
+        LiveCloudServerName = _cloudSyncService.DisplayServerHost;
+        bool isServerConnected = await _cloudSyncService.CheckServerHealthAsync();
+        IsCloudServerAvailable = isServerConnected;
+        LiveCloudBadgeText = isServerConnected ? "Đã kết nối" : "Chưa kết nối";
+        LiveCloudBadgeBg = isServerConnected ? StatusPalette.SuccessBackground : StatusPalette.ErrorBackground;
+        LiveCloudBadgeBorder = isServerConnected ? StatusPalette.SuccessBorder : StatusPalette.ErrorBorder;
+        LiveCloudBadgeFg = isServerConnected ? StatusPalette.SuccessForeground : StatusPalette.ErrorForeground;
     }
 }

@@ -100,6 +100,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         WelcomeGizmoCanvas.Visibility = Visibility.Visible;
     }
 
+    private DispatcherTimer? _debounceSaveEventsTimer;
+    
     /// <summary>
     /// Coalesces bursts of edits into one write. Every call restarts a 400 ms timer, so ten clicks
     /// 100 ms apart produce a single save 400 ms after the last click.

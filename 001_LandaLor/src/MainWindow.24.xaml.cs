@@ -426,6 +426,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
+    /// <summary>
+    /// The PIN pad is open; a full entry is being checked (digits are refused meanwhile).
+    /// </summary>
+    private bool _isSecurityPinModalOpen;
+    private bool _isPinProcessing;
+
     private void OpenAdmin_Click(object sender, RoutedEventArgs e)
     {
         OpenSecurityPinPad();

@@ -33,6 +33,51 @@ namespace LandaLor
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
+        /// Sign-in state: the window is on its way back to sign-in; the graceful countdown is
+        /// running. Sync state: a pass or a download holds the configuration; the next pass may
+        /// start at _nextSyncAttempt, storage is read again at _nextStorageRefresh, and
+        /// _syncFailures counts whole passes that failed in a row.
+        /// </summary>
+        private bool _returningToSignIn;
+        private bool _expiryCountdownRunning;
+        private bool _configurationBusy;
+        private bool _downloadingEvent;
+        private DateTime _nextSyncAttempt;
+        private DateTime _nextStorageRefresh;
+        private int _syncFailures;
+
+        private bool LicenseActive => LicenseService.Current.IsActive;
+
+        /// <summary>
+        /// Joins the window to the account. The licence timer looks at the licence every second:
+        /// once it lapses, the graceful revocation starts, and only one at a time (its finally
+        /// clears _expiryCountdownRunning). Each cloud poll also runs a configuration sync pass
+        /// and an event catalog refresh; both hold themselves back by their own guards (licence,
+        /// guest, download) and delays.
+        /// </summary>
+        private void InitializeCloud()
+        {
+            _licenseTimer.Tick += (_, _) =>
+            {
+                if (LicenseActive || _expiryCountdownRunning || _returningToSignIn) return;
+                _expiryCountdownRunning = true;
+                _ = HandleGracefulLicenseRevocationAsync();
+            };
+            _licenseTimer.Start();
+            _cloudPollTimer.Tick += async (_, _) =>
+            {
+                await SyncConfigurationsAsync();
+                await RefreshEventCatalogAsync();
+            };
+        }
+
+        /// <summary>
+        /// After the account window: a logout there, or a licence found lapsed, leaves for sign-in
+        /// through CheckLicense.
+        /// </summary>
+        private void LicenseChanged() => CheckLicense();
+
+        /// <summary>
         /// Returns true while the licence is active. Otherwise it warns on every call, but the
         /// teardown runs only on the first failing call. Callers are expected to abandon their
         /// action when this returns false.

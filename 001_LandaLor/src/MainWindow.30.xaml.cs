@@ -25,6 +25,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private sealed partial class bz
     {
         /// <summary>
+        /// The one instance whose methods the contexts below use as delegates, and those delegates,
+        /// each made on first use and then reused.
+        /// </summary>
+        internal static readonly bz asw = new bz();
+        internal static System.Func<string, bool>? awb;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.DateTime>? awc;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? awd;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? awe;
+        /// <summary>
         /// True for account-default effects except the one whose Id is exactly "normal". The
         /// comparison is ordinal and case-sensitive.
         /// </summary>
@@ -61,6 +70,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
         internal bool MatchesEvent( LandaLor.Models.EventDefinition ev ) => string.Equals( ev.Id, eventId, System.StringComparison.OrdinalIgnoreCase );
     }
+    /// <summary>
+    /// The share server asks this whether an event's guest page hides the brand.
+    /// </summary>
+    private bool UseGuestCompression( string eventId ) => new BrandInfoLookup { eventId = eventId, owner = this }.IsBrandInfoHidden();
     /// <summary>
     /// Holds everything one dashboard refresh needs. Run computes a DashboardRefreshResult and
     /// posts its Apply to the dispatcher. currentId is compared with the window's

@@ -446,6 +446,12 @@ namespace LandaLor
             _allEvents.Concat(_cloudCatalog.Where(c => !_allEvents.Any(e => e.Id == c.Id)));
 
         /// <summary>
+        /// A catalog listing is running; the next unforced one may start at _nextCatalogRefresh.
+        /// </summary>
+        private bool _loadingCatalog;
+        private DateTime _nextCatalogRefresh;
+        
+        /// <summary>
         /// Lists the cloud catalog, merges it into the installed events and the cloud-only list,
         /// then rebuilds the visible list. The update check starts first and is not awaited, so it
         /// runs even when the guards below skip the listing. Unforced calls are throttled by

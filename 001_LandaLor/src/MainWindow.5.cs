@@ -356,11 +356,11 @@ public partial class MainWindow
         await Task.Delay(1000);
         if (!isStillCurrent()) return;
 
-        var template = _templates.FirstOrDefault(t =>
+        var template = Templates.FirstOrDefault(t =>
             string.Equals(t.Id, expectedSession.TemplateId, StringComparison.OrdinalIgnoreCase));
         if (template != null)
         {
-            OpenLocalTemplatePicker();
+            ShowTemplateSelection();
         }
     }
 }

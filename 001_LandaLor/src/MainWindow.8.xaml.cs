@@ -62,6 +62,26 @@ namespace LandaLor
     public partial class MainWindow
     {
         /// <summary>
+        /// Carousel state: the centred card's index, the guard against selection writes coming
+        /// back into the scroll logic, the drag under way (press point and time, last sample,
+        /// start offset, smoothed velocity in px/ms), the one finger or mouse button that owns it,
+        /// and the time of the last wheel step.
+        /// </summary>
+        private int _currentCarouselIndex;
+        private bool _isUpdatingCarouselSelection;
+        private bool _isCarouselDragging;
+        private Point? _carouselDragStartPoint;
+        private Point _carouselLastMovePoint;
+        private DateTime _carouselDragStartTime;
+        private DateTime _carouselLastMoveTime;
+        private double _carouselDragStartOffset;
+        private double _dragVelocityX;
+        private int? _activeCarouselTouchId;
+        private bool _isTouchActive;
+        private bool _isMouseDown;
+        private DateTime _lastWheelTime = DateTime.MinValue;
+
+        /// <summary>
         /// Single path for moving the carousel. It clamps the index, publishes it, scrolls to the
         /// offset from GetCardTargetOffset (either at once or animated), then makes the card at
         /// that index the selection. Out-of-range input is clamped rather than rejected, so with 4
@@ -917,6 +937,13 @@ namespace LandaLor
         }
 
         /// <summary>
+        /// The breakpoint the dashboard was last laid out for; both start false, the wide layout
+        /// the view is declared with, so a wide window rearranges nothing.
+        /// </summary>
+        private bool _isDashboardUltraNarrow;
+        private bool _isDashboardCompactLayout;
+
+        /// <summary>
         /// Adapts the dashboard to the scroll viewer's width at three breakpoints: under 640
         /// ultra-narrow, under 960 compact, under 820 tighter margins. Example: at 700 px the
         /// layout is compact but not ultra-narrow, with 12 px side margins.
@@ -1039,6 +1066,11 @@ namespace LandaLor
         /// The text includes the execution provider currently reported by SkinSegmentation.
         /// </summary>
         public string BeautyExecutionProviderText => $"AI {SkinSegmentation.ActiveExecutionProvider} · Retouch Pro v2";
+
+        /// <summary>
+        /// Split-compare starts off.
+        /// </summary>
+        private bool _beautySplitCompareEnabled;
 
         /// <summary>
         /// Turns split-compare on or off. Only a real change (SetProperty returns true) refreshes

@@ -155,6 +155,11 @@ public partial class MainWindow
         UpdateBeautySplitVisuals();
     }
 
+    /// <summary>
+    /// True while a mouse or finger drags the before/after split line.
+    /// </summary>
+    private bool _isDraggingBeautySplit;
+
     private void BeautySplitOverlay_MouseDown(object sender, MouseButtonEventArgs e)
     {
         // Dragging can only begin while compare mode is on; the move and up handlers check only

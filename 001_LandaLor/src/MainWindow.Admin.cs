@@ -18,6 +18,7 @@ public partial class MainWindow
         get => _filteredLibraryTemplateCards;
     }
 
+    private int _selectedLayoutSettingsTab;
     /// <summary>
     /// Values are clamped to 0 to 2, so setting 5 selects tab 2 and -1 selects tab 0. Notifications
     /// fire only on a real change, and switching to tab 2 refreshes the filtered template cards.

@@ -823,6 +823,8 @@ public partial class MainWindow
         }
     }
 
+    private System.Windows.Threading.DispatcherTimer? _idleReturnTimer;
+    
     private void InitIdleReturnMonitor()
     {
         // Runs once. The timer field doubles as the guard, so repeat calls attach no second set of

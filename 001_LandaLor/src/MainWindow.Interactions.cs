@@ -698,6 +698,24 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// An event taken from the cloud catalog runs only once its layouts and settings are on this
+    /// machine: one listed on the cloud (a revision available) and never downloaded (no revision
+    /// installed) is refused, with a hint to download it first.
+    /// </summary>
+    private bool CheckCloudEventReady()
+    {
+        var ev = SelectedEvent;
+        if (ev is null || ev.CloudRevision > 0 || ev.AvailableCloudRevision <= 0)
+        {
+            return true;
+        }
+
+        StatusText = $"Sự kiện '{ev.Name}' chưa tải về máy.";
+        MessageBox.Show($"Sự kiện '{ev.Name}' chưa có layout và cấu hình trên máy này.\nBấm 'Tải về' trong danh sách sự kiện rồi bắt đầu lại.", "LANDALOR", MessageBoxButton.OK, MessageBoxImage.Information);
+        return false;
+    }
+
+    /// <summary>
     /// Asks for the PIN through a text prompt. A null result means the prompt was cancelled. Unlike
     /// the pin pad, there is no default PIN here.
     /// </summary>
@@ -812,6 +830,12 @@ public partial class MainWindow
             }
         }
     }
+
+    /// <summary>
+    /// Reads a booking time written as hours and minutes, "9:05" or "09:05".
+    /// </summary>
+    private static bool TryParseHHmm(string? text, out TimeSpan time) =>
+        TimeSpan.TryParseExact(text?.Trim(), new[] { @"h\:mm", @"hh\:mm" }, System.Globalization.CultureInfo.InvariantCulture, out time);
 
     /// <summary>
     /// Applies the booking-hour rules and then opens the template carousel. Before the start it
@@ -1019,6 +1043,12 @@ public partial class MainWindow
         WorkflowStageDetail = "Màn chờ đã sẵn sàng cho khách tiếp theo.";
         StatusText = "Đã quay lại màn hình chờ.";
     }
+
+    /// <summary>
+    /// The layout card pressed and where, until the press becomes a drag or ends.
+    /// </summary>
+    private LandaLor.Models.TemplateCard? _layoutDragSourceCard;
+    private Point _layoutDragStartPoint;
 
     // Drag layout card to Layout Editor Lab
     private void ActiveLayoutCard_PreviewMouseDown(object sender, MouseButtonEventArgs e)

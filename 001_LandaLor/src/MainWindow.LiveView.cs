@@ -27,6 +27,14 @@ namespace LandaLor
         private int _liveViewRecDragStartOffsetY;
 
         /// <summary>
+        /// Close-button drag state, the same four values for the booth's close button.
+        /// </summary>
+        private bool _isDraggingBoothClose;
+        private Point _boothCloseDragStartMouse;
+        private int _boothCloseDragStartOffsetX;
+        private int _boothCloseDragStartOffsetY;
+
+        /// <summary>
         /// The live-view button's text follows whether a live frame is on screen.
         /// </summary>
         public string LiveViewToggleButtonLabel => LiveViewImage != null ? "Dừng live view" : "Xem live view";

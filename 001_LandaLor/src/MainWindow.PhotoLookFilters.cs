@@ -74,6 +74,11 @@ public partial class MainWindow : INotifyPropertyChanged
         ImportXmpFilesBatch(selected);
     }
 
+    /// The look the filter modal edits, null when it adds a new one, and whether that look is an
+    /// imported .XMP preset.
+    private PhotoEffectDefinition? _editingFilter;
+    private bool _editingFilterIsXmp;
+
     /// Opens modal to add a new custom photo color filter
     private void AddNewFilter_Click(object sender, RoutedEventArgs e)
     {
@@ -343,6 +348,7 @@ public partial class MainWindow : INotifyPropertyChanged
     /// Status text below the imported-XMP buttons ("Sẵn sàng lưu…", "Đã đồng bộ…").
     private string _xmpCloudStatusText = "Sẵn sàng lưu preset .XMP lên Cloud của tài khoản";
 
+    private Effect? _liveViewLutEffect;
     /// Effect applied to the live view (currently always none).
     public Effect? LiveViewLutEffect
     {

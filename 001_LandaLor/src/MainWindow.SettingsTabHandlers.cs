@@ -716,6 +716,11 @@ public partial class MainWindow
         UpdateBeautyPreview(true);
     }
 
+    /// <summary>
+    /// The pending save of a look's intensity, cancelled by the next slider move.
+    /// </summary>
+    private System.Threading.CancellationTokenSource? _filterIntensitySaveCts;
+    
     private void FilterIntensity_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         // The slider's double is rounded to the stored integer (for example, 72.6 becomes 73).

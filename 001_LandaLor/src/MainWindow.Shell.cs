@@ -322,6 +322,7 @@ namespace LandaLor {
         public Visibility BrandLogoVisibility => BrandLogoImage != null ? Visibility.Visible : Visibility.Collapsed;
         public Visibility BrandLockIconVisibility => BrandLogoImage == null ? Visibility.Visible : Visibility.Collapsed;
 
+        private BitmapImage? _brandLogoImage;
         /// <summary>
         /// The two logo visibilities are raised only when SetProperty reports an actual change, so
         /// assigning the same image again raises nothing.
@@ -336,6 +337,7 @@ namespace LandaLor {
             }
         }
 
+        private EventDefinition? _selectedEvent;
         /// <summary>
         /// Selecting an event triggers the full refresh of event-dependent state, so the order here
         /// matters: persist, rewire the subscription, settle folders, configure, then notify.
@@ -544,6 +546,7 @@ namespace LandaLor {
             set => SetProperty(ref _countdownText, value, nameof(CountdownText));
         }
 
+        private TemplateCard? _selectedTemplateCard;
         /// <summary>
         /// This setter and SelectedTemplate keep each other in step. The ReferenceEquals check
         /// keeps a card selection from re-setting the template it already holds.
@@ -583,6 +586,7 @@ namespace LandaLor {
             }
         }
 
+        private TemplateDefinition? _selectedTemplate;
         /// <summary>
         /// On a real change this refreshes the overlay-dependent properties, pushes the selection
         /// back to the cards and redraws the live-view mask for _currentShotIndex. A null template
@@ -609,6 +613,7 @@ namespace LandaLor {
             }
         }
 
+        private BoothThemeDefinition? _selectedBoothTheme;
         public BoothThemeDefinition SelectedBoothTheme {
             get => _selectedBoothTheme;
             set {
@@ -626,6 +631,7 @@ namespace LandaLor {
             }
         }
 
+        private TemplatePresetDefinition? _selectedTemplatePreset;
         /// <summary>
         /// A preset change refreshes only the summary text; it does not build a layout by itself.
         /// </summary>

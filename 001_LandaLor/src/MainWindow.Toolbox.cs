@@ -588,6 +588,7 @@ namespace LandaLor
             set => SetProperty(ref _selectedPhoto, value);
         }
 
+        private PhotoEffectDefinition? _selectedPhotoEffect;
         /// <summary>
         /// Selecting an effect applies it to the live view and the current photo and updates the
         /// filter cards and the beauty summary; selecting null leaves the previous intensity in

@@ -648,6 +648,23 @@ namespace LandaLor
             StatusText = "Đã chọn " + displayName + ".";
         }
 
+        /// <summary>
+        /// The window state to return to when kiosk mode ends.
+        /// </summary>
+        private WindowState _previousWindowState;
+
+        /// <summary>
+        /// Puts the window into kiosk mode (borderless, maximized, topmost) or back to a normal
+        /// window, the two states ToggleKiosk_Click switches between. A window already borderless
+        /// stays as it is, so the state to return to is kept.
+        /// </summary>
+        public void SetWindowMode(bool kiosk)
+        {
+            if (kiosk && WindowStyle == WindowStyle.None) { _isKioskMode = true; return; }
+            _isKioskMode = !kiosk;
+            ToggleKiosk_Click(this, new RoutedEventArgs());
+        }
+
         private void ToggleKiosk_Click(object sender, RoutedEventArgs e)
         {
             _isKioskMode = !_isKioskMode;

@@ -340,6 +340,7 @@ public partial class MainWindow
 
     private void WindowClose_Click(object sender, RoutedEventArgs e)
     {
+        _allowKioskClose = true;
         Close();
     }
 

@@ -119,6 +119,9 @@ public partial class MainWindow
         set => SetProperty(ref _editingFilterBaseAlgo, value);
     }
 
+    private double _editingFilterBrightness;
+    private double _editingFilterContrast;
+    private double _editingFilterTemperature;
     /// <summary>
     /// Brightness, contrast and temperature all share the -100 to 100 range. For example 120
     /// becomes 100.
@@ -642,6 +645,15 @@ public partial class MainWindow
         OnPropertyChanged(nameof(LiveViewMiniFrameHeight));
         RefreshCaptureSlotProperties();
     }
+
+    /// <summary>
+    /// Thumbnail drag state: the flag, and where a drag (mouse or touch) began with the event's
+    /// layout preview offsets then.
+    /// </summary>
+    private bool _isDraggingLiveViewThumbnail;
+    private Point _liveViewDragStartPoint;
+    private double _liveViewStartOffsetX;
+    private double _liveViewStartOffsetY;
 
     /// <summary>
     /// Records the pointer position and the event's current offsets at the start of the drag.
