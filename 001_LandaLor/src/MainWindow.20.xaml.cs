@@ -528,6 +528,10 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
     private WMediaBrush _liveCloudBadgeFg = StatusPalette.NeutralForeground;
     private bool _isDashboardViewActive = true;
     private bool _isBackupViewActive;
+    private bool _isEventTemplatesViewActive;
+    /// <summary>The template whose configuration the detailed editor is showing, or null.</summary>
+    private EventTemplateDefinition? _editingTemplate;
+    private EventTemplateDefinition? _selectedEventTemplate;
 
     public ObservableCollection<EventTemplateDefinition> EventTemplates { get; } = [];
     public ObservableCollection<EventTemplateDefinition> CreateEventTemplateOptions { get; } = [];
