@@ -93,7 +93,7 @@ public sealed class LicenseService
     {
         if (!File.Exists(SessionPath)) return;
         RememberedSession saved;
-        try { saved = JsonSerializer.Deserialize<RememberedSession>(ProtectedData.Unprotect(File.ReadAllBytes(SessionPath), null, DataProtectionScope.CurrentUser))!; }
+        try { saved = ReadRememberedSession(); }
         catch { File.Delete(SessionPath); return; }
         SetServer(saved.Server);
         _token = saved.Token;
@@ -237,14 +237,16 @@ public sealed class LicenseService
         UserId = userId;
         Profile = profile;
         _offline = false;
-        if (remember == true)
-        {
-            var saved = JsonSerializer.SerializeToUtf8Bytes(new RememberedSession { Server = ServerUrl, Token = _token!, UserId = userId });
-            JsonFile.WriteBytesCrashSafe(SessionPath, ProtectedData.Protect(saved, null, DataProtectionScope.CurrentUser));
-        }
+        if (remember == true) WriteRememberedSession(new RememberedSession { Server = ServerUrl, Token = _token!, UserId = userId });
         else if (remember == false && File.Exists(SessionPath)) File.Delete(SessionPath);
         return answer;
     }
+
+    private static RememberedSession ReadRememberedSession()
+        => JsonSerializer.Deserialize<RememberedSession>(ProtectedData.Unprotect(File.ReadAllBytes(SessionPath), null, DataProtectionScope.CurrentUser))!;
+
+    private static void WriteRememberedSession(RememberedSession session)
+        => JsonFile.WriteBytesCrashSafe(SessionPath, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(session), null, DataProtectionScope.CurrentUser));
 
     private void EndSession()
     {
