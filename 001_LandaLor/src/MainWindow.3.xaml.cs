@@ -46,7 +46,11 @@ namespace LandaLor
         private DateTime _nextStorageRefresh;
         private int _syncFailures;
 
-        private bool LicenseActive => LicenseService.Current.IsActive;
+        /// <summary>
+        /// The licence holds (signed in, not blocked or expired, offline ticket still valid), also
+        /// while the server is out of reach.
+        /// </summary>
+        private bool LicenseActive => LicenseService.Current.CanOperate;
 
         /// <summary>
         /// Joins the window to the account. The licence timer looks at the licence every second:
