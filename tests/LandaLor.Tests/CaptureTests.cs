@@ -6,7 +6,7 @@ namespace LandaLor.Tests;
 
 public class CaptureTests
 {
-    // One booth shot as RunBoothCaptureAsync runs it: the countdown shows each second down to 0,
+    // One booth shot as RunSmartCaptureWorkflowAsync runs it: the countdown shows each second down to 0,
     // the camera is prepared shortly before the end, and the capture's file comes back.
     [Fact]
     public async Task CountdownTicksDownPreparesThenCaptures()
@@ -134,5 +134,33 @@ public class CaptureTests
 
         // The upper bits count the changes: none was lost to a race.
         Assert.Equal(threads * changes, gate.Ticket >> 1);
+    }
+}
+
+[Collection("UserData")]
+public class WebcamTests
+{
+    // The booth asks for webcams before a guest starts; with none on this machine the adapter says
+    // so, stays disconnected, and a capture is refused by the licence before any file is written.
+    [Fact]
+    public async Task WithoutAWebcamNothingConnectsAndCaptureIsRefused()
+    {
+        using var data = new UserDataFolder();
+        using var webcam = new WebcamCameraAdapter();
+        var statuses = new List<string>();
+        webcam.ConnectionStatusChanged += (_, status) => statuses.Add(status);
+
+        Assert.Empty(WebcamCameraAdapter.GetAvailableWebcamNames());
+        await webcam.ConnectAsync();
+        await webcam.StartLiveViewAsync();
+
+        Assert.False(webcam.IsConnected);
+        Assert.Equal(
+            ["Không tìm thấy Webcam nào trên máy tính.", "Không tìm thấy Webcam nào trên máy tính.", "Không có webcam khả dụng."],
+            statuses);
+
+        string shots = Path.Combine(data.Root, "shots");
+        await Assert.ThrowsAsync<InvalidOperationException>(() => webcam.CaptureAsync(shots, 1));
+        Assert.False(Directory.Exists(shots));
     }
 }
