@@ -183,8 +183,8 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         if (int.TryParse(btn.Tag?.ToString(), out int val))
         {
             SelectedEvent.Printer1Limit = val;
-            // The quota line is not refreshed here (refreshQuotaLine: false); only the other
-            // printing properties are re-raised.
+            // The event re-raises its own quota texts; here only the page's printing properties
+            // are re-raised, not the active profile itself (false).
             NotifyPrintingRedesignProperties(false);
             ShowPrintingToast(val == 0 ? "Máy in 1: Không giới hạn bản in" : $"Đã đặt hạn mức Máy in 1: {val} bản");
         }

@@ -129,8 +129,8 @@ namespace LandaLor.Views
             SaveUndoState("Chữ đậm");
             _selectedItem.IsBold = !_selectedItem.IsBold;
             UpdateTextStyleButtonHighlights();
-            // Style toggles rebuild the text visual. Alignment below only needs a live update
-            // without a rebuild.
+            // Style toggles change the text's size, so the box is refitted to it. Alignment below
+            // only needs a live update without a refit.
             ApplyLiveTextVisualUpdate(autoFitBox: true);
         }
 
@@ -278,7 +278,7 @@ namespace LandaLor.Views
         {
             if (_isUpdatingUi || _selectedItem == null) return;
             // A shadow change rebuilds the whole canvas instead of patching the visual, then
-            // reselects the last item.
+            // reselects the item.
             SaveUndoState("Đổ bóng");
             _selectedItem.HasShadow = TglDropShadow.IsChecked;
             RebuildCanvas(preserveSelection: true);
