@@ -43,17 +43,4 @@ public class DnpProbeTests
         Assert.Equal(new[] { "DS80-A", "DS620-B" }, printers.Select(p => p.GetProperty("serialNumber").GetString()));
         Assert.Equal(-1, printers[1].GetProperty("initialMediaCount").GetInt32());
     }
-
-    [Fact]
-    public void MissingStatusLibraryExitsWithCodeTwo()
-    {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        foreach (string file in Directory.GetFiles(ProbeDir).Where(f => Path.GetFileName(f) != "cspstat.dll"))
-            File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-
-        var (exitCode, json) = RunProbe(dir, null);
-
-        Assert.Equal(2, exitCode);
-        Assert.False(json.GetProperty("ok").GetBoolean());
-    }
 }

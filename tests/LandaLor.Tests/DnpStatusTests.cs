@@ -78,7 +78,7 @@ public class DnpStatusTests
 
             Assert.False(snapshot.ProbeAvailable);
             Assert.Empty(snapshot.Printers);
-            Assert.False(string.IsNullOrWhiteSpace(snapshot.ErrorMessage));
+            Assert.Equal("Thiếu mô-đun dnp/cspstat.dll", snapshot.ErrorMessage);
         }
         finally
         {

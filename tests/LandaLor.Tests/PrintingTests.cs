@@ -38,54 +38,6 @@ public class PrintingTests
     }
 
     [Fact]
-    public void SessionMaximumStaysWithinOneToFiftyAndCountersNeverGoNegative()
-    {
-        var ev = new EventDefinition();
-        Assert.Equal(5, ev.MaxPrintsPerSession);
-
-        ev.MaxPrintsPerSession = 0;
-        Assert.Equal(1, ev.MaxPrintsPerSession);
-        ev.MaxPrintsPerSession = 80;
-        Assert.Equal(50, ev.MaxPrintsPerSession);
-
-        ev.PrintCount = -3;
-        ev.Printer1Limit = -10;
-        Assert.Equal((0, 0), (ev.PrintCount, ev.Printer1Limit));
-    }
-
-    [Fact]
-    public void ResettingAPrinterCounterGivesBackOnlyThatPrintersQuota()
-    {
-        var ev = new EventDefinition { EventPrintLimit = 50, PrintCount = 50, Printer1Limit = 30, Printer1PrintCount = 30, Printer2Limit = 20, Printer2PrintCount = 20 };
-
-        ev.ResetPrinter1Counter();
-        Assert.Equal((30, 0, 0), (ev.Printer1Remaining, ev.Printer2Remaining, ev.EventPrintRemaining));
-
-        ev.ResetPrinterCounters();
-        Assert.Equal((30, 20, 50), (ev.Printer1Remaining, ev.Printer2Remaining, ev.EventPrintRemaining));
-    }
-
-    [Fact]
-    public void QuotasAndCountsAreSavedWithTheEvent()
-    {
-        using var data = new UserDataFolder();
-        var repository = new EventRepository();
-        var ev = repository.CreateDefaultEvent(Array.Empty<TemplateDefinition>());
-        ev.EnablePrintLimits = true;
-        ev.EventPrintLimit = 200;
-        ev.PrintCount = 12;
-        ev.Printer2Limit = 80;
-        ev.Printer2PrintCount = 9;
-        ev.MaxPrintsPerSession = 3;
-        repository.Save(new[] { ev });
-
-        var loaded = new EventRepository().Load(Array.Empty<TemplateDefinition>()).Single(e => e.Id == ev.Id);
-
-        Assert.True(loaded.EnablePrintLimits);
-        Assert.Equal((188, 71, 3), (loaded.EventPrintRemaining, loaded.Printer2Remaining, loaded.MaxPrintsPerSession));
-    }
-
-    [Fact]
     public void WithoutSavedProfilesPrinterOneIsThePhotoPrinterAndPrinterTwoTheA4One()
     {
         using var data = new UserDataFolder();

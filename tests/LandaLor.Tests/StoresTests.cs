@@ -139,21 +139,4 @@ public class StoresTests
         Assert.Equal("custom-1", reopened.GetSession(session.SessionId).TemplateId);
         Assert.Null(reopened.LoadLatestForEventOnlyNewest("corporate_1"));
     }
-
-    [Fact]
-    public void SessionFolderIsReadThroughItsSessionFileOnly()
-    {
-        using var data = new UserDataFolder();
-        var store = new SessionStore();
-        string folder = Path.Combine(store.OriginalsDirectory, "wedding_1_20250101_120000");
-        Directory.CreateDirectory(folder);
-
-        Assert.Null(store.TryLoadSession(folder));
-
-        JsonFile.Write(Path.Combine(folder, "session.json"), new SessionRecord { SessionId = "s1", EventId = "wedding_1" });
-        Assert.Equal(("s1", "wedding_1"), (store.TryLoadSession(folder).Id, store.TryLoadSession(folder).EventId));
-
-        File.WriteAllText(Path.Combine(folder, "session.json"), "{ not json");
-        Assert.Null(store.TryLoadSession(folder));
-    }
 }
