@@ -556,6 +556,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         try
         {
+            // Read before the options are cleared, which makes the bound combo box write null back.
+            var selectedId = _selectedEventTemplate?.Id;
             var loaded = _eventTemplateRepository.Load(Templates);
             EventTemplates.Clear();
             foreach (var t in loaded)
@@ -566,15 +568,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             OnPropertyChanged(nameof(NoTemplatesVisibility));
             PopulateCreateEventTemplateOptions();
 
-            // If the old selection is not among the rebuilt options, it falls back to the first
-            // option, the blank entry. The backing field is set directly, so both notices are
-            // raised by hand.
-            if (_selectedEventTemplate == null || !CreateEventTemplateOptions.Contains(_selectedEventTemplate))
-            {
-                _selectedEventTemplate = CreateEventTemplateOptions.FirstOrDefault();
-                OnPropertyChanged(nameof(SelectedEventTemplate));
-                OnPropertyChanged(nameof(SelectedEventTemplateDescription));
-            }
+            // The load builds new instances, so the old selection is taken again by its Id among
+            // the rebuilt options; without one it falls back to the first option, the blank
+            // entry. The backing field is set directly, so both notices are raised by hand.
+            _selectedEventTemplate = CreateEventTemplateOptions.FirstOrDefault(t => t.Id == selectedId) ?? CreateEventTemplateOptions.FirstOrDefault();
+            OnPropertyChanged(nameof(SelectedEventTemplate));
+            OnPropertyChanged(nameof(SelectedEventTemplateDescription));
 
             // The cloud sync runs on the thread pool without being awaited, so the UI is not
             // blocked. If it reports changes, the bound collections are rebuilt back on the

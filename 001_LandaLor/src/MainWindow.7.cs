@@ -5,8 +5,8 @@
  * composite on the current session and saves it. When an event is selected, it also raises the
  * session and overtime counters and refreshes the activity feed and hourly chart. Finally it
  * either enters guest filter selection with only a background video job, or shows the composite as
- * the preview, starts video creation and cloud sync in the background, and can print
- * automatically.
+ * the preview, and starts video creation and cloud sync in the background; printing is left to
+ * the callers.
  */
 using System;
 using System.Collections.Generic;
@@ -290,7 +290,7 @@ public partial class MainWindow
 
             bool allowGuestFilters = SelectedEvent?.AllowGuestFilters == true;
             // Guest filter mode only runs on a first composition; a regeneration takes the preview
-            // path, with its sync and auto-print.
+            // path, with its sync.
             if (allowGuestFilters && !isRegeneration)
             {
                 // The pending id and task expose this session's background work to the filter
@@ -424,11 +424,6 @@ public partial class MainWindow
                             shouldCreateVideo: false);
                     }
                 });
-
-                // Auto-print uses the same printer profile snapshot the composite was rendered
-                // with, and is skipped for regenerations.
-                if (SelectedEvent?.AutoPrintAfterCapture == true && isRegeneration is false)
-                    PrintWithProfile(printProfileSnapshot);
             }
         }
         finally

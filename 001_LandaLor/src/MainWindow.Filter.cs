@@ -438,24 +438,18 @@ public partial class MainWindow
                         // If a raw-photo upload for this same session is still pending, the cloud
                         // task waits for it first; otherwise it awaits an already completed task.
                         var pendingRawTaskSnap = _pendingRawUploadSessionId == sessionSnap.SessionId ? _pendingRawUploadTask : Task.CompletedTask;
-                        var sessionStoreSnap = _sessionStore;
+                        var originalsDirSnap = _sessionStore.OriginalsDirectory;
 
                         _ = Task.Run(async () =>
                         {
                             try
                             {
                                 await pendingRawTaskSnap;
-                                // The upload happens only when the session already has a
-                                // CloudFolderId. Afterwards the share link is stored and the
-                                // session is saved again; errors go only to the debug output.
-                                if (!string.IsNullOrWhiteSpace(sessionSnap.CloudFolderId))
-                                {
-                                    await _cloudSyncService.UploadSessionAsync(sessionSnap, eventNameSnap, dataDirectory: targetDirSnap);
-                                    
-                                    // Update session with cloud share link after upload finishes
-                                    sessionSnap.CloudGalleryUrl = _cloudSyncService.GetGuestShareUrl(sessionSnap.EventId, sessionSnap.SessionId);
-                                    sessionStoreSnap.Save(sessionSnap);
-                                }
+                                // Queued for the cloud backup as the unfiltered path queues it,
+                                // with the session's video (made by the pending task) already set;
+                                // errors go only to the debug output.
+                                ProcessBackgroundCloudSync(sessionSnap, composite, eventNameSnap, true, originalsDirSnap,
+                                    outputDirectory, 1, targetDirSnap, shouldCreateVideo: false);
                             }
                             catch (Exception org) { Debug.WriteLine("Delayed originals sync ignored: " + org.Message); }
                         });

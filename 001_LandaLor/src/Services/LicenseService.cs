@@ -68,6 +68,8 @@ public sealed class LicenseService
     public void SetServer(string url)
     {
         ServerUrl = url.Trim().TrimEnd('/');
+        if (!ServerUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !ServerUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            ServerUrl = "https://" + ServerUrl;
         EffectiveApiBaseUrl = ServerUrl;
     }
 
@@ -146,7 +148,9 @@ public sealed class LicenseService
 
     public async Task LogoutAsync()
     {
+        // A failed /logout (the server out of reach) does not stop the sign-out.
         try { if (_token is not null) await RequestAsync("/logout", HttpMethod.Post, new { }); }
+        catch { }
         finally { EndSession(); }
     }
 

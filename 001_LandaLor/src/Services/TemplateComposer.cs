@@ -99,7 +99,9 @@ public sealed class TemplateComposer
                     {
                         processedPath = photoPath;
                     }
-                    sourceBitmap = LoadBitmap(processedPath, sampleStride);
+                    // The target printer's colour calibration goes onto each photo, as the print
+                    // colour tab's preview shows it.
+                    sourceBitmap = ApplyPhotoColorCalibration(LoadBitmap(processedPath, sampleStride), printerProfile);
                     loadedPhotoCache[photoPath] = sourceBitmap;
                 }
 
