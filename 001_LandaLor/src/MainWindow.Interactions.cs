@@ -351,6 +351,21 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// The devices tab's live-view button: stops live view while a frame is shown, otherwise
+    /// starts it on the chosen camera the way a session does.
+    /// </summary>
+    private async void ToggleLiveView_Click(object sender, RoutedEventArgs e)
+    {
+        if (LiveViewImage != null)
+        {
+            StopLiveView_Click(sender, e);
+            return;
+        }
+
+        await EnsureSonyLiveViewForBoothAsync(true);
+    }
+
     private void InstallSonyCameraDriver_Click(object sender, RoutedEventArgs e)
     {
         InstallSonyCameraDriver();
