@@ -659,8 +659,15 @@ public partial class MainWindow
                 UpdatedAtUtc = cloudUpdatedAt
             };
 
-            // The saved bundle keeps the cloud timestamp. When the cloud reports a positive
-            // updatedAt, the next sync therefore finds the local copy equal and skips.
+            if ((!string.IsNullOrWhiteSpace(sharingBgAsset) && sharingBgAsset != "none" && string.IsNullOrEmpty(cloudBundle.SharingBackgroundPath))
+                || (!string.IsNullOrWhiteSpace(templateBgAsset) && templateBgAsset != "none" && string.IsNullOrEmpty(cloudBundle.TemplateSelectionBackgroundPath)))
+            {
+                cloudBundle.UpdatedAtUtc = 0;
+            }
+
+            // The saved bundle keeps the cloud timestamp, or 0 after a failed background download.
+            // When the cloud reports a positive updatedAt, the next sync therefore finds the local
+            // copy equal and skips, or older and fetches again.
             Models.SharingScreenLayout.SaveDefaultBundle(cloudBundle);
             return true;
         }
