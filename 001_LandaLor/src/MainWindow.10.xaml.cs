@@ -241,8 +241,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void ApplyBackupSort()
     {
-        // With no raw summaries, the bound collection is left as it is.
-        if (_rawUploadSummaries.Count == 0) return;
+        // With no raw summaries, the bound collection is emptied.
+        if (_rawUploadSummaries.Count == 0) { UploadSummaries.Clear(); return; }
 
         IEnumerable<EventUploadSummary> sorted = _rawUploadSummaries;
         IOrderedEnumerable<EventUploadSummary> ordered;
