@@ -121,11 +121,11 @@ namespace LandaLor
                     string fontSource = fontFamily?.Source ?? "Default";
                     bool wrapText = wrapping != TextWrapping.NoWrap;
 
-                    // The key covers every input that changes glyph layout. Width is included only
-                    // when wrapping, since a non-wrapped line measures the same at any width. The
+                    // The key covers every input that changes glyph layout or placement, including
+                    // the content box size and padding, which offset aligned lines. The
                     // cache holds a single entry, so measuring a different element replaces it.
                     string cacheKey =
-                        $"{text}|{fontSource}|{fontSize:F1}|{fontWeight.ToOpenTypeWeight()}|{fontStyle}|{underline}|{(wrapText ? textBoxWidth.ToString("F0", CultureInfo.InvariantCulture) : "NW")}|{(int)alignment}";
+                        $"{text}|{fontSource}|{fontSize:F1}|{fontWeight.ToOpenTypeWeight()}|{fontStyle}|{fontStretch}|{underline}|{(wrapText ? "W" : "NW")}|{textBoxWidth.ToString("F2", CultureInfo.InvariantCulture)}|{textBoxHeight.ToString("F2", CultureInfo.InvariantCulture)}|{padding.Left.ToString("F2", CultureInfo.InvariantCulture)},{padding.Top.ToString("F2", CultureInfo.InvariantCulture)}|{(int)alignment}";
 
                     Rect inkBoundsLocal;
                     if (string.Equals(_welcomeGlyphCacheKey, cacheKey, StringComparison.Ordinal))
