@@ -151,7 +151,7 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     {
         if (_isPendingPrintRawPhoto) return 1;
 
-        var currentTpl = SelectedTemplate ?? SelectedTemplateCard?.Template;
+        var currentTpl = !string.IsNullOrWhiteSpace(_pendingGalleryPrintFilePath) ? null : (SelectedTemplate ?? SelectedTemplateCard?.Template);
         var targetProfile = GetTargetPrinterProfile(currentTpl, _pendingGalleryPrintFilePath);
 
         bool isSecondary = targetProfile == SelectedEpsonProfile ||
