@@ -257,7 +257,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // Falls back to RecentCapturedThumbnail, so the empty-state text below only appears when
         // both images are null.
         get => _sessionFirstRawThumbnail ?? RecentCapturedThumbnail;
-        set => SetProperty(ref _sessionFirstRawThumbnail, value);
+        set { if (SetProperty(ref _sessionFirstRawThumbnail, value)) OnPropertyChanged(nameof(SessionRawPhotosEmptyVisibility)); }
     }
 
     public Visibility SessionRawPhotosEmptyVisibility => SessionFirstRawThumbnail != null ? Visibility.Collapsed : Visibility.Visible;
