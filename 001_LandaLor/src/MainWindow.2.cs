@@ -625,7 +625,7 @@ namespace LandaLor
                                 if (seen.Add(sess.Id))
                                 {
                                     string label = "P" + ((sess.Id != null && sess.Id.StartsWith("G", StringComparison.OrdinalIgnoreCase)) ? "2" : "1");
-                                    uniqueSessList.Add(new PhotoboothSession { Id = sess.Id, EventCode = label });
+                                    uniqueSessList.Add(new PhotoboothSession { Id = sess.Id, EventCode = label, CreatedAt = sess.CreatedAt });
                                 }
                             }
                         }
@@ -738,7 +738,7 @@ namespace LandaLor
                     catch
                     {
                         PhotoboothSession latest = _sessionStore.LoadLatestForEventOnlyNewest(eventId);
-                        return new { stats = (UploadSessions: "1", UploadPhotos: "4", UploadPrints: "1h", OvertimeChipText: "0s"), uniqueSessions = 1, last = latest, uniqueSessionList = (List<PhotoboothSession>)null, logos = (S1: (BitmapSource)null, S2: (BitmapSource)null), liveChart = (MaxHrVal: 1.0, MaxHrLbl: "14h", MaxHrCount: 1, MaxHrAllowed: 0), rtCamImg = (BitmapSource)null, cams = (X: "Không có", Y: "Không có") };
+                        return new { stats = (UploadSessions: string.Empty, UploadPhotos: string.Empty, UploadPrints: string.Empty, OvertimeChipText: string.Empty), uniqueSessions = 0, last = latest, uniqueSessionList = (List<PhotoboothSession>)null, logos = (S1: (BitmapSource)null, S2: (BitmapSource)null), liveChart = (MaxHrVal: 0.0, MaxHrLbl: "0h", MaxHrCount: 0, MaxHrAllowed: 0), rtCamImg = (BitmapSource)null, cams = (X: "Không có", Y: "Không có") };
                     }
                 });
 
@@ -1001,6 +1001,7 @@ namespace LandaLor
                 SelectedEvent.OvertimeSessionCount = 0;
                 SelectedEvent.OvertimePhotoCount = 0;
                 SelectedEvent.OvertimePrintCount = 0;
+                SelectedEvent.CountersResetAtUtc = DateTime.UtcNow;
 
                 // SaveEvents writes right away instead of through the debounced timer, so the
                 // reset is on disk before the dashboard refresh starts.
