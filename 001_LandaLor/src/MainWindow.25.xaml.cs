@@ -302,9 +302,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // camera.
             if (ReferenceEquals(_camera, _mockCamera)) throw new InvalidOperationException("Chưa kết nối máy ảnh. Hãy bật Xem live view trước khi chụp.");
             AnnounceCaptureCameraMode();
-            // The shot number is the next position after the photos already taken. For example,
+            // The shot number is the next position after the photos already taken, skipping any
+            // number whose file a remaining photo still uses. For example,
             // with two photos the next shot is 3.
-            int shotNumber = Photos.Count + 1;
+            int shotNumber = GetFreeShotNumber();
             string rawDir = _sessionStore.OriginalsRawDirectory;
             string originalPath = await _camera.CaptureAsync(rawDir, shotNumber);
 
@@ -349,12 +350,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 Multiselect = true
             };
             if (dialog.ShowDialog(this) != true) return;
-            // Each file gets the shot number Photos.Count + 1, recomputed on every pass, and is
+            // Each file gets the next free shot number, recomputed on every pass, and is
             // copied under that name into both the raw and full folders. Copy failures are
             // ignored, and the full path is added either way.
             foreach (string file in dialog.FileNames)
             {
-                int shotNumber = Photos.Count + 1;
+                int shotNumber = GetFreeShotNumber();
                 string ext = Path.GetExtension(file);
                 // A file without an extension is stored as .jpg.
                 if (string.IsNullOrEmpty(ext)) ext = ".jpg";
@@ -822,17 +823,36 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private static string GuessOutputKind(int width, int height)
     {
         // The ratio is short side over long side, so orientation does not matter. The tests run in
-        // order and the first one within 0.05 wins. For example, 2400x3600 gives 0.667 and returns
+        // order and the first one within 0.05 wins, with 4x6 and A4 split by whichever is nearer.
+        // For example, 2400x3600 gives 0.667 and returns
         // 4x6, and 2400x2400 gives 1.0 and returns 4x4.
         double ratio = (double)Math.Min(width, height) / Math.Max(width, height);
         if (Math.Abs(ratio - 0.5) < 0.05) return "2x6";
         if (Math.Abs(ratio - 1.0) < 0.05) return "4x4";
-        if (Math.Abs(ratio - 0.666) < 0.05) return "4x6";
+        if (Math.Abs(ratio - 0.666) < 0.05 && Math.Abs(ratio - 0.666) <= Math.Abs(ratio - 0.707)) return "4x6";
         if (Math.Abs(ratio - 0.707) < 0.05) return "A4";
         return "Custom";
     }
 
     private static string CreateCustomTemplateId() => $"custom-{DateTime.Now:yyyyMMdd-HHmmssfff}";
+
+    /// <summary>
+    /// Shot N is taken while a photo's file name starts with orig_{SessionId}_shotN and no digit
+    /// follows, so mirrored and retouched copies (orig_…_shot3_mirrored.jpg) count as well.
+    /// </summary>
+    private int GetFreeShotNumber()
+    {
+        int shotNumber = Photos.Count + 1;
+        while (Photos.Any(p =>
+               {
+                   string prefix = $"orig_{_currentSession!.SessionId}_shot{shotNumber}";
+                   string name = Path.GetFileName(p.FilePath ?? "");
+                   return name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
+                       && (name.Length == prefix.Length || !char.IsDigit(name[prefix.Length]));
+               }))
+            shotNumber++;
+        return shotNumber;
+    }
 
     private static string SanitizeFileName(string value)
     {
