@@ -199,7 +199,7 @@ namespace LandaLor
             // Only as many copies as the event has cloud printer slots receive a slot Id, Name and
             // Role. With two profiles and one slot, the second copy is returned with its own Id
             // and Name.
-            for (int i = 0; i < Math.Min(assignments.Count, ev.CloudPrinters.Count); i++)
+            for (int i = 0; i < Math.Min(assignments.Count, ev.CloudPrinters?.Count ?? 0); i++)
             {
                 assignments[i].Id = ev.CloudPrinters[i].Id;
                 assignments[i].Name = ev.CloudPrinters[i].Name;
