@@ -387,6 +387,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Waits for all flips together. If any flip throws, the exception goes to the catch
             // below before any model has been changed.
             var flipResults = await Task.WhenAll(flipOps);
+            if (!ReferenceEquals(expectedSession, _currentSession)
+                || Volatile.Read(ref _sessionGeneration) != expectedGen)
+                return;
 
             // Cập nhật tất cả FilePath trên UI-thread (fast — chỉ set property)
             var flipMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
