@@ -198,6 +198,10 @@ public partial class MainWindow
                 }
                 sessionPhotoPaths.Add(path);
             }
+            if (!ReferenceEquals(session, _currentSession))
+            {
+                throw new OperationCanceledException("Lượt chụp đã thay đổi.");
+            }
             _currentSession.PhotoPaths = sessionPhotoPaths;
             _currentSession.CompositePath = _lastCompositePath;
             _currentSession.TemplateId = template.Id;
