@@ -121,10 +121,13 @@ public partial class MainWindow
             {
                 try
                 {
-                    // Matches any file whose name starts with "orig_" followed by the session id,
-                    // in every subfolder. ToList finishes the enumeration before any file is
-                    // deleted.
-                    var origFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, "orig_" + sessionId + "*.*", SearchOption.AllDirectories).ToList();
+                    // Matches any file whose name starts with "orig_" followed by the session id
+                    // and then a non-alphanumeric character, in every subfolder. ToList finishes
+                    // the enumeration before any file is deleted.
+                    var origPrefixLength = ("orig_" + sessionId).Length;
+                    var origFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, "orig_" + sessionId + "*.*", SearchOption.AllDirectories)
+                        .Where(f => { var n = Path.GetFileName(f); return n.Length <= origPrefixLength || !char.IsLetterOrDigit(n[origPrefixLength]); })
+                        .ToList();
                     foreach (var origFile in origFiles)
                     {
                         try { File.Delete(origFile); } catch { }
@@ -327,10 +330,19 @@ public partial class MainWindow
                 {
                     try
                     {
-                        // The "*stem*.*" wildcard, searched through all subfolders, deletes every
-                        // original whose name contains the stem. Edited variants therefore go
-                        // together with their source shot.
-                        var matchingFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, "*" + stem + "*.*", SearchOption.AllDirectories).ToList();
+                        // The "*stem*.*" wildcard, searched through all subfolders, finds originals
+                        // whose name contains the stem, and only those whose own stem equals it are
+                        // deleted. Edited variants therefore go together with their source shot.
+                        var matchingFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, "*" + stem + "*.*", SearchOption.AllDirectories)
+                            .Where(f => string.Equals(
+                                System.Text.RegularExpressions.Regex.Replace(
+                                    Path.GetFileNameWithoutExtension(f),
+                                    @"(_retouched_[0-9a-fA-F]+|_retouched|_mirrored|_smooth|_preview)+$",
+                                    "",
+                                    System.Text.RegularExpressions.RegexOptions.IgnoreCase),
+                                stem,
+                                StringComparison.OrdinalIgnoreCase))
+                            .ToList();
                         foreach (var f in matchingFiles)
                         {
                             GalleryThumbnailManager.Invalidate(f);
