@@ -791,11 +791,11 @@ public partial class MainWindow
         // under UserRoot\Events (nested archived import folders under subfolders are allowed).
         var isEventRootMatch = string.Equals(safeDirectory, eventsRoot, StringComparison.OrdinalIgnoreCase);
         // Deletion is allowed if any one of the three checks holds: an exact match with the
-        // event's root, a path under UserRoot\Events with a separator, or any longer path starting
-        // with that root text.
+        // event's root, a path under UserRoot\Events with a separator, or any longer path under
+        // that root with a separator.
         var isUnderEventsRoot = safeDirectory.StartsWith(userEventsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         var isUnderUserEvents = !string.Equals(safeDirectory, userEventsRoot, StringComparison.OrdinalIgnoreCase) &&
-                                safeDirectory.StartsWith(userEventsRoot, StringComparison.OrdinalIgnoreCase);
+                                safeDirectory.StartsWith(userEventsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
         if (!(isEventRootMatch || isUnderEventsRoot || isUnderUserEvents))
         {
