@@ -71,6 +71,7 @@ public partial class MainWindow
                 }
                 catch
                 {
+                    bitmap = null;
                 }
 
                 if (bitmap == null)
