@@ -482,7 +482,7 @@ namespace LandaLor
             get => _selectedDnpProfile;
             set
             {
-                if (_selectedDnpProfile != null) _selectedDnpProfile.PropertyChanged -= PrinterProfile_PropertyChanged;
+                if (_selectedDnpProfile != null && !Equals(_selectedDnpProfile, value)) _selectedDnpProfile.PropertyChanged -= PrinterProfile_PropertyChanged;
                 if (SetProperty(ref _selectedDnpProfile, value))
                 {
                     if (_selectedDnpProfile != null) _selectedDnpProfile.PropertyChanged += PrinterProfile_PropertyChanged;
@@ -505,7 +505,7 @@ namespace LandaLor
             get => _selectedEpsonProfile;
             set
             {
-                if (_selectedEpsonProfile != null) _selectedEpsonProfile.PropertyChanged -= PrinterProfile_PropertyChanged;
+                if (_selectedEpsonProfile != null && !Equals(_selectedEpsonProfile, value)) _selectedEpsonProfile.PropertyChanged -= PrinterProfile_PropertyChanged;
                 if (SetProperty(ref _selectedEpsonProfile, value))
                 {
                     if (_selectedEpsonProfile != null) _selectedEpsonProfile.PropertyChanged += PrinterProfile_PropertyChanged;
