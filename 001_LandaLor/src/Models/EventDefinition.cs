@@ -963,13 +963,9 @@ public sealed class EventDefinition : NotifyBase
         get => _sessionVideoFrameDuration;
         set
         {
-            // Any change that survives the 1..10 clamp also switches AutoCreateVideo on. Setting
-            // 15 stores 10 and enables video creation. If 10 is already stored, setting 15 changes
-            // nothing and leaves AutoCreateVideo as it was.
-            if (SetProperty(ref _sessionVideoFrameDuration, Math.Clamp(value, 1, 10)))
-            {
-                AutoCreateVideo = true;
-            }
+            // The value is clamped to 1..10, so setting 15 stores 10. AutoCreateVideo is left as
+            // it was, so a loaded file keeps its own setting.
+            SetProperty(ref _sessionVideoFrameDuration, Math.Clamp(value, 1, 10));
         }
     }
     public bool SessionVideoIncludeFrame { get => _sessionVideoIncludeFrame; set => SetProperty(ref _sessionVideoIncludeFrame, value); }
