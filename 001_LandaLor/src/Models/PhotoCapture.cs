@@ -69,6 +69,7 @@ public sealed class PhotoCapture : NotifyBase
         // 220 decodes at that width with the height scaled to match, and Freeze lets the bitmap be
         // used from other threads.
         bitmap.CacheOption = BitmapCacheOption.OnLoad;
+        bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
         bitmap.DecodePixelWidth = 220;
         bitmap.UriSource = new Uri(path, UriKind.Absolute);
         bitmap.EndInit();
