@@ -98,8 +98,8 @@ public sealed class PrinterProfile : NotifyBase
             // Only a real change re-reads the driver, since SetProperty's true result gates both
             // the dependent notifications and RefreshDriverPaperInfo. Null becomes empty, which
             // makes IsConfigured false and sends the refresh to its fallback. The refresh reads
-            // Role and Id, so they should be assigned before this property; when loaded from JSON,
-            // the order of properties in the data decides this.
+            // Role and Id; a later Role change re-runs it, while Id should be assigned before this
+            // property, and when loaded from JSON the order of properties in the data decides this.
             if (SetProperty(ref _windowsPrinterName, value ?? ""))
             {
                 OnPropertyChanged(nameof(IsConfigured));
@@ -113,7 +113,13 @@ public sealed class PrinterProfile : NotifyBase
     public string Role
     {
         get => _role;
-        set => SetProperty(ref _role, value ?? "");
+        set
+        {
+            if (SetProperty(ref _role, value ?? "") && !string.IsNullOrEmpty(_detectedPaperDisplay))
+            {
+                RefreshDriverPaperInfo();
+            }
+        }
     }
 
     public string PaperSize
