@@ -416,19 +416,19 @@ public sealed class SharingScreenLayout : NotifyBase
                 //    RETAKE_2026...), reset về DefaultLayout vuông bundle. Người dùng có thể
                 //    upload lại PNG tuỳ chỉnh bất cứ lúc nào qua editor — không ảnh hưởng.
                 // 2) Nếu geometry là layout cũ (DoneButton thiếu hoặc rộng < 250,
-                //    FiltersStrip rộng > 600 hoặc X < 1000), ép lên preset.
+                //    FiltersStrip rộng > 600 và X < 1000), ép lên preset.
                 // 3) Ngược lại, nút nào chưa có CustomImagePath thì tự fill bundle PNG vuông.
                 bool legacyGeometry = (layout.DoneButton    == null || layout.DoneButton.Width    < 250)
                                    || IsLegacyCircularButton(layout.DoneButton    ?.CustomImagePath)
                                    || IsLegacyCircularButton(layout.RetakeButton  ?.CustomImagePath)
                                    || IsLegacyCircularButton(layout.PrintButton   ?.CustomImagePath)
                                    || IsLegacyCircularButton(layout.QrButton      ?.CustomImagePath)
-                                   || (layout.FiltersStrip  != null && (layout.FiltersStrip.Width > 600 || layout.FiltersStrip.X < 1000));
+                                   || (layout.FiltersStrip  != null && (layout.FiltersStrip.Width > 600 && layout.FiltersStrip.X < 1000));
 
                 // The saved geometry counts as old if any of these hold: Done is missing or
                 // narrower than 250, Done, Retake, Print or QR uses an old image name, or the
-                // filters strip is wider than 600 or has X below 1000. For example, a filters
-                // strip at X 900 resets the whole layout; Flip's image is not checked.
+                // filters strip is wider than 600 and has X below 1000. For example, a filters
+                // strip 1600 wide at X 160 resets the whole layout; Flip's image is not checked.
                 if (legacyGeometry)
                 {
                     // Resetting discards the saved positions and uploaded images; the layout is
