@@ -82,9 +82,13 @@ namespace LandaLor.Services
             {
                 string json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
                 var bytes = Encoding.UTF8.GetBytes(json);
-                // If this first write fails, the outer catch skips the user-folder copy as well; a
-                // failed second write is ignored on its own.
-                JsonFile.WriteBytesCrashSafe(Path.Combine(Path.Combine(AppContext.BaseDirectory, "config"), "account-settings.json"), bytes);
+                // A failure of either write is ignored on its own, so the other copy is still
+                // written.
+                try
+                {
+                    JsonFile.WriteBytesCrashSafe(Path.Combine(Path.Combine(AppContext.BaseDirectory, "config"), "account-settings.json"), bytes);
+                }
+                catch { }
                 try
                 {
                     JsonFile.WriteBytesCrashSafe(Path.Combine(Path.Combine(AppPaths.UserRoot, "Config"), "account-settings.json"), bytes);
