@@ -517,6 +517,7 @@ namespace LandaLor.Services
                 {
                     foreach (var prop in welcomeArr.EnumerateObject())
                     {
+                        if (!WelcomeThemeKeys.Any(k => string.Equals(k, prop.Name.Trim(), StringComparison.OrdinalIgnoreCase))) continue;
                         var key = NormalizeWelcomeThemeKey(prop.Name);
                         var item = prop.Value;
                         if (item.ValueKind != JsonValueKind.Object) continue;
