@@ -332,7 +332,7 @@ namespace LandaLor.Services
             Transform transform = exifOrientation switch
             {
                 2 => new ScaleTransform(-1, 1), 3 => new RotateTransform(180), 4 => new ScaleTransform(1, -1),
-                5 => CreateFlipRotate(-1, 1, 90), 6 => new RotateTransform(90), 7 => CreateFlipRotate(-1, 1, 270),
+                5 => CreateFlipRotate(-1, 1, 270), 6 => new RotateTransform(90), 7 => CreateFlipRotate(-1, 1, 90),
                 8 => new RotateTransform(270), _ => null
             };
             if (transform == null) return bitmap;
