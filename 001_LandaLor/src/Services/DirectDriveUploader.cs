@@ -28,7 +28,7 @@ public static class DirectDriveUploader
     /// </summary>
     private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
     {
-        Timeout = TimeSpan.FromSeconds(90)
+        Timeout = System.Threading.Timeout.InfiniteTimeSpan
     };
 
     private static bool IsTransientStatus(HttpStatusCode statusCode) => statusCode is
@@ -183,7 +183,7 @@ public static class DirectDriveUploader
             if (read <= 0) break;
 
             int attempt = 0;
-            int rangeEnd = (int)(offset + read - 1);
+            long rangeEnd = offset + read - 1;
             while (true)
             {
                 try
