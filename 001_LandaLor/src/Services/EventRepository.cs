@@ -514,19 +514,19 @@ public sealed class EventRepository
                 eventDefinition.SharingLayout.DoneButton.IsVisible = true;
 
             // Bổ sung ảnh mặc định PNG cho các nút cũ chưa có
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.DoneButton.CustomImagePath))
+            if (eventDefinition.SharingLayout.DoneButton != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.DoneButton.CustomImagePath))
                 eventDefinition.SharingLayout.DoneButton.CustomImagePath = "btn_done.png";
             // Each button whose image path is blank gets a fixed PNG file name with no folder. A
             // path the user has already set is kept.
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.RetakeButton.CustomImagePath))
+            if (eventDefinition.SharingLayout.RetakeButton != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.RetakeButton.CustomImagePath))
                 eventDefinition.SharingLayout.RetakeButton.CustomImagePath = "btn_retake.png";
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.FlipButton.CustomImagePath))
+            if (eventDefinition.SharingLayout.FlipButton != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.FlipButton.CustomImagePath))
                 eventDefinition.SharingLayout.FlipButton.CustomImagePath = "btn_flip.png";
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.PrintButton.CustomImagePath))
+            if (eventDefinition.SharingLayout.PrintButton != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.PrintButton.CustomImagePath))
                 eventDefinition.SharingLayout.PrintButton.CustomImagePath = "btn_print.png";
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.QrButton.CustomImagePath))
+            if (eventDefinition.SharingLayout.QrButton != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.QrButton.CustomImagePath))
                 eventDefinition.SharingLayout.QrButton.CustomImagePath = "btn_qr.png";
-            if (string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.FiltersStrip.CustomImagePath))
+            if (eventDefinition.SharingLayout.FiltersStrip != null && string.IsNullOrWhiteSpace(eventDefinition.SharingLayout.FiltersStrip.CustomImagePath))
                 eventDefinition.SharingLayout.FiltersStrip.CustomImagePath = "btn_filters.png";
         }
 
