@@ -202,8 +202,9 @@ public static class PhotoAssetService
             // If WebP is not natively supported on the host OS, copy JPG to WebP path as fallback
             try
             {
-                // Copies only when a JPEG exists and nothing is at the WebP path yet, so the .webp
-                // file then holds JPEG data.
+                // Any partial or older file at the WebP path is removed first; the copy is made only
+                // when a JPEG exists, so the .webp file then holds JPEG data.
+                File.Delete(webpPath);
                 if (File.Exists(jpgPath) && !File.Exists(webpPath))
                 {
                     File.Copy(jpgPath, webpPath, true);
