@@ -174,9 +174,9 @@ public static class PhotoEffectCatalog
 
     /// <summary>
     /// Returns a copy of the cached list when there is one. Otherwise it reads the user file,
-    /// normalises it, caches it, and rewrites the file only if something changed. A missing file,
-    /// an empty list or any exception falls through to the built-in defaults, which are then
-    /// written out and replace whatever file was there.
+    /// normalises it, caches it, and rewrites the file only if something changed. A missing file
+    /// or an empty list falls through to the built-in defaults, which are then written out and
+    /// replace whatever file was there; after an exception the defaults are returned unsaved.
     /// </summary>
     public static List<PhotoEffectDefinition> LoadAll()
     {
@@ -188,6 +188,7 @@ public static class PhotoEffectCatalog
             }
         }
 
+        var loadFailed = false;
         try
         {
             var path = AppPaths.UserFiltersPath;
@@ -294,11 +295,14 @@ public static class PhotoEffectCatalog
                 }
             }
         }
-        catch { }
+        catch { loadFailed = true; }
 
         // Reached when the file is absent, empty or unreadable.
         var defaults = GetDefaultEffects();
-        SaveAll(defaults);
+        if (!loadFailed)
+        {
+            SaveAll(defaults);
+        }
         return defaults;
     }
 
