@@ -93,7 +93,14 @@ namespace LandaLor.Services
             // The value is clamped before it is compared: setting 150 stores 100 and setting -5
             // stores 0. If the field already holds 100, setting 150 counts as no change and raises
             // nothing.
-            set => SetProperty(ref _defaultIntensity, Math.Clamp(value, 0, 100));
+            set
+            {
+                if (SetProperty(ref _defaultIntensity, Math.Clamp(value, 0, 100)))
+                {
+                    OnPropertyChanged(nameof(SubtitleText));
+                    OnPropertyChanged(nameof(DefaultTooltip));
+                }
+            }
         }
 
         /// <summary>
