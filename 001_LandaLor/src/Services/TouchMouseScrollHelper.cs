@@ -287,7 +287,7 @@ public static class TouchMouseScrollHelper
 
     private static void OnLostMouseCapture(object sender, MouseEventArgs e)
     {
-        if (sender is not ScrollViewer sv)
+        if (sender is not ScrollViewer sv || !ReferenceEquals(e.OriginalSource, sv))
         {
             return;
         }
