@@ -1361,7 +1361,7 @@ namespace LandaLor.Services.Xmp
         private static float ApplySmoothContrast(float x, float contrast)
         {
             float cp = contrast * 0.45f;
-            float sCurve = x + cp * MathF.Sin(MathF.PI * 2f * (x - 0.5f)) * (-0.25f);
+            float sCurve = x + cp * MathF.Sin(MathF.PI * 2f * (x - 0.5f)) * 0.25f;
             float cLin = x - 0.5f;
             float linC = x + cp * cLin * (1f - 4f * cLin * cLin);
             return Math.Clamp(sCurve + linC - x, 0f, 1f);
