@@ -223,11 +223,12 @@ public partial class AppUpdateWindow : Window
             await System.Threading.Tasks.Task.Delay(1200);
 
             // Step 3: Hand over to the prepared update and exit
+            _cts.Token.ThrowIfCancellationRequested();
             AppUpdateService.Instance.LaunchPreparedUpdateAndExit(preparedStage);
         }
         catch (OperationCanceledException)
         {
-            // Reached when _cts is cancelled by Later or Close during the download.
+            // Reached when _cts is cancelled by Later or Close before the update is launched.
             MessageBox.Show(this, "Quá trình tải bản cập nhật đã bị hủy bỏ.", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Information);
             ResetToInfoView();
         }
