@@ -312,7 +312,7 @@ namespace LandaLor.Views
                 double parsedValue;
                 // Invariant culture is tried first, then the current culture, so input such as
                 // "2,5" can still be read under a locale that uses a comma decimal.
-                if (!double.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out parsedValue))
+                if (!double.TryParse(cleaned, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedValue))
                 {
                     if (!double.TryParse(cleaned, out parsedValue)) return fallback;
                 }
