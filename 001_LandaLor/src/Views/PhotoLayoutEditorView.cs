@@ -575,15 +575,20 @@ namespace LandaLor.Views
         private void Orientation_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_isUpdatingUi) return;
-            // Only the orientation flag, pills and canvas metrics are refreshed here; item
-            // coordinates are not rescaled.
+            // The old size is read before the orientation changes so that items can be rescaled
+            // to the new canvas, as the pill buttons do.
             if (CmbOrientation.SelectedItem is ComboBoxItem item)
             {
                 var content = item.Content?.ToString() ?? "";
+                int oldW = _design.CanvasWidth;
+                int oldH = _design.CanvasHeight;
                 // Any item text without "Horizontal" maps to Vertical.
                 _design.Orientation = content.Contains("Horizontal") ? "Horizontal" : "Vertical";
+                RescaleDesignItems(oldW, oldH, _design.CanvasWidth, _design.CanvasHeight);
                 UpdateOrientationPills();
+                UpdateTitleDisplay();
                 UpdateCanvasMetrics(false);
+                SyncSelectedPropertiesToUi();
             }
         }
 
