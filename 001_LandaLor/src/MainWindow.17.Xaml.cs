@@ -819,7 +819,7 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     private System.Windows.Media.ImageSource? _recentCapturedThumbnail;
     /// <summary>
     /// Thumbnail presence drives the two mutually exclusive album placeholders, so both are
-    /// re-raised when it changes.
+    /// re-raised when it changes, as is the session's first raw thumbnail that falls back to it.
     /// </summary>
     public System.Windows.Media.ImageSource? RecentCapturedThumbnail
     {
@@ -830,6 +830,8 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
             {
                 OnPropertyChanged(nameof(RecentAlbumHasPhotoVisibility));
                 OnPropertyChanged(nameof(RecentAlbumNoPhotoVisibility));
+                OnPropertyChanged(nameof(SessionFirstRawThumbnail));
+                OnPropertyChanged(nameof(SessionRawPhotosEmptyVisibility));
             }
         }
     }
