@@ -531,11 +531,12 @@ namespace LandaLor
 
             string sessionId = frame.SessionId;
             // Matches every file in any subfolder whose name starts with orig_ plus the session
-            // id, then keeps only jpg, jpeg and png files.
+            // id and then a non-alphanumeric character, then keeps only jpg, jpeg and png files.
             var rawFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, $"orig_{sessionId}*.*", SearchOption.AllDirectories)
                                     .Where(f => f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ||
                                                   f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) ||
                                                   f.EndsWith(".png", StringComparison.OrdinalIgnoreCase))
+                                    .Where(f => !char.IsLetterOrDigit(Path.GetFileName(f)[$"orig_{sessionId}".Length]))
                                     .ToList();
 
             var shotsDict = new Dictionary<int, List<string>>();
