@@ -736,7 +736,7 @@ namespace LandaLor.Views
             // Only a complete value within 8–600 is applied; partial or out-of-range input is left
             // in the box without changing the model. The undo state is not saved here and the text
             // box is not rewritten, so typing is not disturbed.
-            if (double.TryParse(TxtTextFontSize.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double size) && size >= 8.0 && size <= 600.0)
+            if (double.TryParse(TxtTextFontSize.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double size) && size >= 8.0 && size <= 600.0)
             {
                 SetSelectedTextFontSize(size, false, updateTextBox: false, updateSlider: true);
             }

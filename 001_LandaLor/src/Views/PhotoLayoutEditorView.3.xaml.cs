@@ -375,10 +375,10 @@ namespace LandaLor.Views
             {
                 if (_isUpdatingUi || _selectedItem == null || _selectedVisual == null || TxtRotate == null) return;
                 // Parsing uses the invariant culture so "12.5" reads the same on every system
-                // locale. Text that does not parse leaves the rotation unchanged.
-                if (double.TryParse(TxtRotate.Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double val))
+                // locale. Text that does not parse, such as "12,5", leaves the rotation unchanged.
+                if (double.TryParse(TxtRotate.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double val))
                 {
-                    // NumberStyles.Any lets "NaN" and "Infinity" parse, so they are rejected here
+                    // NumberStyles.Float lets "NaN" and "Infinity" parse, so they are rejected here
                     // before they reach the transform.
                     if (double.IsNaN(val) || double.IsInfinity(val)) return;
                     _selectedItem.Rotation = val;
