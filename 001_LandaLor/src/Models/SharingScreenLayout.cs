@@ -442,11 +442,11 @@ public sealed class SharingScreenLayout : NotifyBase
                     if (string.IsNullOrWhiteSpace(layout.DoneButton.CustomImagePath))    { layout.DoneButton.CustomImagePath    = "btn_done.png";    needsSave = true; }
                     // needsSave becomes true only when a path was actually filled, so a layout
                     // that is already complete is not rewritten on every load.
-                    if (string.IsNullOrWhiteSpace(layout.RetakeButton.CustomImagePath))   { layout.RetakeButton.CustomImagePath  = "btn_retake.png";  needsSave = true; }
-                    if (string.IsNullOrWhiteSpace(layout.FlipButton.CustomImagePath))     { layout.FlipButton.CustomImagePath     = "btn_flip.png";     needsSave = true; }
-                    if (string.IsNullOrWhiteSpace(layout.PrintButton.CustomImagePath))    { layout.PrintButton.CustomImagePath    = "btn_print.png";    needsSave = true; }
-                    if (string.IsNullOrWhiteSpace(layout.QrButton.CustomImagePath))       { layout.QrButton.CustomImagePath       = "btn_qr.png";       needsSave = true; }
-                    if (string.IsNullOrWhiteSpace(layout.FiltersStrip.CustomImagePath))   { layout.FiltersStrip.CustomImagePath   = "btn_filters.png";  needsSave = true; }
+                    if (layout.RetakeButton != null && string.IsNullOrWhiteSpace(layout.RetakeButton.CustomImagePath))   { layout.RetakeButton.CustomImagePath  = "btn_retake.png";  needsSave = true; }
+                    if (layout.FlipButton != null && string.IsNullOrWhiteSpace(layout.FlipButton.CustomImagePath))     { layout.FlipButton.CustomImagePath     = "btn_flip.png";     needsSave = true; }
+                    if (layout.PrintButton != null && string.IsNullOrWhiteSpace(layout.PrintButton.CustomImagePath))    { layout.PrintButton.CustomImagePath    = "btn_print.png";    needsSave = true; }
+                    if (layout.QrButton != null && string.IsNullOrWhiteSpace(layout.QrButton.CustomImagePath))       { layout.QrButton.CustomImagePath       = "btn_qr.png";       needsSave = true; }
+                    if (layout.FiltersStrip != null && string.IsNullOrWhiteSpace(layout.FiltersStrip.CustomImagePath))   { layout.FiltersStrip.CustomImagePath   = "btn_filters.png";  needsSave = true; }
                 }
 
                 if (needsSave) SaveDefaultLayout(layout);
