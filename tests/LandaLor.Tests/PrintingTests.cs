@@ -83,4 +83,13 @@ public class PrintingTests
         Assert.Equal(("Giấy 4x6 ngang", "6x4"), (loaded[0].DetectedPaperShortName, loaded[0].PaperSize));
         Assert.Equal(("Giấy A4 dọc", "A4"), (loaded[1].DetectedPaperShortName, loaded[1].PaperSize));
     }
+
+    [Fact]
+    public void SecondaryPrinterReloadedShowsA4WhateverItsId()
+    {
+        using var data = new UserDataFolder();
+        new PrinterProfileRepository().Save(new[] { new PrinterProfile { Id = "backup", Role = "Secondary", WindowsPrinterName = "EPSON L8050 Series" } });
+
+        Assert.Equal("Giấy A4 dọc", Assert.Single(new PrinterProfileRepository().Load()).DetectedPaperShortName);
+    }
 }

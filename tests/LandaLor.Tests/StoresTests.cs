@@ -37,6 +37,8 @@ public class StoresTests
         source.WelcomeTitle = "AN & BÌNH";
         source.FirstShotDelaySeconds = 5;
         source.TemplateIds.Add("custom-1");
+        source.SessionVideoFrameDuration = 3;
+        source.AutoCreateVideo = false;
 
         var copy = repository.Duplicate(source, includeMedia: true);
         repository.Save(new[] { source, copy });
@@ -47,6 +49,7 @@ public class StoresTests
         var loadedCopy = loaded.Single(e => e.Id == copy.Id);
         Assert.Equal(("Tiệc cưới An & Bình - Copy", "AN & BÌNH", 5), (loadedCopy.Name, loadedCopy.WelcomeTitle, loadedCopy.FirstShotDelaySeconds));
         Assert.Equal(new[] { "custom-1" }, loadedCopy.TemplateIds);
+        Assert.Equal((3, false), (loadedCopy.SessionVideoFrameDuration, loadedCopy.AutoCreateVideo));
         Assert.Equal(AppPaths.GetEventDataRoot(copy.Id, copy.Name), loadedCopy.DataDirectory);
         Assert.Equal(source.WelcomeTitle, loaded.Single(e => e.Id == source.Id).WelcomeTitle);
     }
@@ -66,6 +69,18 @@ public class StoresTests
         File.WriteAllText(AppPaths.UserEventsPath, "[ { \"Id\": ");
         File.Delete(AppPaths.UserEventsPath + ".bak");
         Assert.ThrowsAny<JsonException>(() => repository.Load(NoTemplates));
+    }
+
+    [Fact]
+    public void EventWhoseSharingLayoutLacksAButtonStillLoads()
+    {
+        using var data = new UserDataFolder();
+        var repository = new EventRepository();
+        var ev = repository.CreateDefaultEvent(NoTemplates);
+        ev.SharingLayout.FlipButton = null!;
+        repository.Save(new[] { ev });
+
+        Assert.Equal(ev.Id, Assert.Single(new EventRepository().Load(NoTemplates)).Id);
     }
 
     [Fact]

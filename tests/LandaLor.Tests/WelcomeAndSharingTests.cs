@@ -76,6 +76,11 @@ public class WelcomeAndSharingTests
         Assert.Equal((1478, "btn_done.png", "btn_retake.png"), (reset.PrintButton.X, reset.DoneButton.CustomImagePath, reset.RetakeButton.CustomImagePath));
         var written = JsonSerializer.Deserialize<SharingScreenLayout>(File.ReadAllText(SharingScreenLayout.GetDefaultLayoutFilePath()))!;
         Assert.Equal((1478, "btn_done.png"), (written.PrintButton.X, written.DoneButton.CustomImagePath));
+
+        // The bottom-row arrangement is not an old layout: saved as the default, it is kept.
+        reset.ApplyPresetBottom();
+        SharingScreenLayout.SaveDefaultLayout(reset);
+        Assert.Equal(664, SharingScreenLayout.LoadDefaultLayout().FiltersStrip.X);
     }
 
     [Fact]
