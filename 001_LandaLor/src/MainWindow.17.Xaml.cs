@@ -151,7 +151,7 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     {
         if (_isPendingPrintRawPhoto) return 1;
 
-        var currentTpl = SelectedTemplate ?? SelectedTemplateCard?.Template;
+        var currentTpl = !string.IsNullOrWhiteSpace(_pendingGalleryPrintFilePath) ? null : (SelectedTemplate ?? SelectedTemplateCard?.Template);
         var targetProfile = GetTargetPrinterProfile(currentTpl, _pendingGalleryPrintFilePath);
 
         bool isSecondary = targetProfile == SelectedEpsonProfile ||
@@ -819,7 +819,7 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
     private System.Windows.Media.ImageSource? _recentCapturedThumbnail;
     /// <summary>
     /// Thumbnail presence drives the two mutually exclusive album placeholders, so both are
-    /// re-raised when it changes.
+    /// re-raised when it changes, as is the session's first raw thumbnail that falls back to it.
     /// </summary>
     public System.Windows.Media.ImageSource? RecentCapturedThumbnail
     {
@@ -830,6 +830,8 @@ public partial class MainWindow : WPFWindow, INotifyPropertyChanged
             {
                 OnPropertyChanged(nameof(RecentAlbumHasPhotoVisibility));
                 OnPropertyChanged(nameof(RecentAlbumNoPhotoVisibility));
+                OnPropertyChanged(nameof(SessionFirstRawThumbnail));
+                OnPropertyChanged(nameof(SessionRawPhotosEmptyVisibility));
             }
         }
     }
