@@ -22,17 +22,17 @@ namespace LandaLor;
 
 public partial class MainWindow : Window, INotifyPropertyChanged
 {
-    private sealed partial class bz
+    private sealed partial class DashboardDelegates
     {
         /// <summary>
         /// The one instance whose methods the contexts below use as delegates, and those delegates,
         /// each made on first use and then reused.
         /// </summary>
-        internal static readonly bz asw = new bz();
-        internal static System.Func<string, bool>? awb;
-        internal static System.Func<LandaLor.Models.SessionRecord, System.DateTime>? awc;
-        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? awd;
-        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? awe;
+        internal static readonly DashboardDelegates Instance = new DashboardDelegates();
+        internal static System.Func<string, bool>? isImageFile;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.DateTime>? getCreatedAt;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? getMinTimeOfDay;
+        internal static System.Func<LandaLor.Models.SessionRecord, System.TimeSpan>? getMaxTimeOfDay;
         /// <summary>
         /// True for account-default effects except the one whose Id is exactly "normal". The
         /// comparison is ordinal and case-sensitive.
@@ -112,7 +112,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 {
                     // Counts image files in the originals folder that pass the reset filter. A
                     // missing folder leaves the count at 0.
-                    result.realPhotoCount = System.Linq.Enumerable.Count(System.Linq.Enumerable.Where(System.IO.Directory.EnumerateFiles(origDir, "*.*"), bz.awb ??= bz.asw.IsImageFile), photoFilter ??= IsPhotoAfterReset);
+                    result.realPhotoCount = System.Linq.Enumerable.Count(System.Linq.Enumerable.Where(System.IO.Directory.EnumerateFiles(origDir, "*.*"), DashboardDelegates.isImageFile ??= DashboardDelegates.Instance.IsImageFile), photoFilter ??= IsPhotoAfterReset);
                 }
                 if (owner._dashboardRefreshId != currentId) { return; }
                 result.otSessions = 0;
@@ -131,7 +131,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     }
                 }
                 // Takes the five newest sessions by CreatedAt for the activity timeline.
-                List<LandaLor.Models.SessionRecord> recentSessions = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(result.sessions, bz.awc ??= bz.asw.GetCreatedAt), 5));
+                List<LandaLor.Models.SessionRecord> recentSessions = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderByDescending(result.sessions, DashboardDelegates.getCreatedAt ??= DashboardDelegates.Instance.GetCreatedAt), 5));
                 result.activityItems = new System.Collections.Generic.List<LandaLor.Models.TimelineActivityItem>();
                 foreach (LandaLor.Models.SessionRecord sess in recentSessions)
                 {
@@ -168,11 +168,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 }
                 else if (result.sessions.Count > 0)
                 {
-                    double firstHr = Math.Floor( result.sessions.Min( bz.awd ??= bz.asw.GetMinTimeOfDay ).TotalHours );
+                    double firstHr = Math.Floor( result.sessions.Min( DashboardDelegates.getMinTimeOfDay ??= DashboardDelegates.Instance.GetMinTimeOfDay ).TotalHours );
                     // Adds one hour after the last capture. For sessions at 09:15 and 14:40 the
                     // window is 09:00 to 16:00: floor 9, ceiling 15 plus 1. It is kept at least 3
                     // hours long and never past 24:00.
-                    double lastHr = Math.Ceiling( result.sessions.Max( bz.awe ??= bz.asw.GetMaxTimeOfDay ).TotalHours ) + 1;
+                    double lastHr = Math.Ceiling( result.sessions.Max( DashboardDelegates.getMaxTimeOfDay ??= DashboardDelegates.Instance.GetMaxTimeOfDay ).TotalHours ) + 1;
                     start = TimeSpan.FromHours( Math.Max( 0, firstHr ) );
                     end = TimeSpan.FromHours( Math.Min( 24, Math.Max( start.TotalHours + 3, lastHr ) ) );
                 }
@@ -486,7 +486,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         public string retouchedPath;
         internal System.Windows.Media.Imaging.BitmapImage LoadRetouched() => LandaLor.MainWindow.LoadBitmap( retouchedPath, 1600 );
     }
-    private sealed partial class fw
+    private sealed partial class RecordingFlushContext
     {
         public LandaLor.MainWindow owner;
         public LandaLor.Models.SessionRecord targetSession;
