@@ -2,7 +2,7 @@
  * Runs the photo-selection stage that follows a shoot. It builds one slot model for each frame
  * slot and one thumbnail model for each captured photo. The guest then pairs them by tapping a
  * thumbnail and then a slot, or by dragging with a mouse. _selectedThumbnailForPlacement holds the
- * thumbnail waiting to be placed, and every pairing goes through AssitelmeLinToSlot so that a photo
+ * thumbnail waiting to be placed, and every pairing goes through AssignThumbnailToSlot so that a photo
  * sits in at most one slot. Confirming passes the slot paths, in slot order, to
  * ComposeCurrentSession, then either prints automatically or moves on to filter choice or review.
  */
@@ -176,7 +176,7 @@ public partial class MainWindow
     /// to case. Example: thumbnail 2 sits in slot 1 and is dropped on slot 3, which holds thumbnail
     /// 5. Thumbnail 5 is released, slot 1 is emptied, and slot 3 takes thumbnail 2.
     /// </summary>
-    private void AssitelmeLinToSlot(PhotoSlotSelectionModel slotModel, PhotoThumbnailSelectionModel thumb)
+    private void AssignThumbnailToSlot(PhotoSlotSelectionModel slotModel, PhotoThumbnailSelectionModel thumb)
     {
         // If the slot already holds a photo, release that photo's thumbnail first
         if (!string.IsNullOrEmpty(slotModel.AssignedPhotoPath))
@@ -290,7 +290,7 @@ public partial class MainWindow
             // slot.
             if (_selectedThumbnailForPlacement != null)
             {
-                AssitelmeLinToSlot(slotModel, _selectedThumbnailForPlacement);
+                AssignThumbnailToSlot(slotModel, _selectedThumbnailForPlacement);
             }
             else
             {
@@ -325,7 +325,7 @@ public partial class MainWindow
             var thumb = e.Data.GetData(typeof(PhotoThumbnailSelectionModel)) as PhotoThumbnailSelectionModel;
             if (thumb != null)
             {
-                AssitelmeLinToSlot(slotModel, thumb);
+                AssignThumbnailToSlot(slotModel, thumb);
                 e.Handled = true;
             }
         }
@@ -365,7 +365,7 @@ public partial class MainWindow
         {
             if (i < thumbsCount)
             {
-                AssitelmeLinToSlot(PhotoSelectionSlots[i], AvailablePhotoThumbnails[i]);
+                AssignThumbnailToSlot(PhotoSelectionSlots[i], AvailablePhotoThumbnails[i]);
             }
         }
         NotifyPhotoSelectionState();
