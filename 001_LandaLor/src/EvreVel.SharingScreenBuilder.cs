@@ -66,14 +66,14 @@ public partial class MainWindow
         // Screen-centre snapping works on the element's centre. With w = 200 and rawX = 855 the
         // centre is 955, which is 5px from 960, so snappedX becomes round(960 - 100) = 860.
         double rawCenterX = rawX + w / 2.0;
-        const double gameCenterX = 1920 / 2.0;
-        double centerScreenDistX = Math.Abs(rawCenterX - gameCenterX);
-        int gameCenterSnapX = (int)Math.Round(gameCenterX - w / 2.0);
-        if (centerScreenDistX < bestDxDistance && !IsForbiddenStart(gameCenterSnapX, rawY))
+        const double screenCenterX = 1920 / 2.0;
+        double centerScreenDistX = Math.Abs(rawCenterX - screenCenterX);
+        int screenCenterSnapX = (int)Math.Round(screenCenterX - w / 2.0);
+        if (centerScreenDistX < bestDxDistance && !IsForbiddenStart(screenCenterSnapX, rawY))
         {
             bestDxDistance = centerScreenDistX;
-            snappedX = gameCenterSnapX;
-            guideX = gameCenterX;
+            snappedX = screenCenterSnapX;
+            guideX = screenCenterX;
             xGuideMinY = 0; xGuideMaxY = 1080;
             xGuideLabel = "Giữa màn hình";
             xIsCenter = true;
@@ -123,7 +123,7 @@ public partial class MainWindow
         }
 
         // ── Căn cạnh Y ────────────────────────────────────────────────────────
-        const double gameCenterY = 1080 / 2.0;
+        const double screenCenterY = 1080 / 2.0;
         double bestDyDistance = threshold;
         int snappedY = rawY;
         double guideY = -1, yGuideMinX = 0, yGuideMaxX = 1920;
@@ -133,13 +133,13 @@ public partial class MainWindow
         // Vertical centring mirrors the X pass but tests the forbidden start with the already
         // snapped X, so the combined position is what gets checked.
         double rawCenterY = rawY + h / 2.0;
-        double centerDistY = Math.Abs(rawCenterY - gameCenterY);
-        int gameCenterSnapY = (int)Math.Round(gameCenterY - h / 2.0);
-        if (centerDistY < bestDyDistance && !IsForbiddenStart(snappedX, gameCenterSnapY))
+        double centerDistY = Math.Abs(rawCenterY - screenCenterY);
+        int screenCenterSnapY = (int)Math.Round(screenCenterY - h / 2.0);
+        if (centerDistY < bestDyDistance && !IsForbiddenStart(snappedX, screenCenterSnapY))
         {
             bestDyDistance = centerDistY;
-            snappedY = gameCenterSnapY;
-            guideY = gameCenterY;
+            snappedY = screenCenterSnapY;
+            guideY = screenCenterY;
             yGuideMinX = 0; yGuideMaxX = 1920;
             yGuideLabel = "Giữa dọc";
             yIsCenter = true;
