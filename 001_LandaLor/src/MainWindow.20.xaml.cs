@@ -661,7 +661,7 @@ public partial class MainWindow : System.Windows.Window, System.ComponentModel.I
         // than a copy taken at construction.
         _photoShareServer = new LocalPhotoShareServer(
             sessionId => _sessionStore.GetSession(sessionId),
-            UseGuestCompression);
+            ShouldHideBrandOnSharePage);
         // Subscribed before Start further down, so the handler is already in place when the server
         // starts.
         _photoShareServer.SharePageAccessed += OnSharePageAccessed;

@@ -73,7 +73,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// The share server asks this whether an event's guest page hides the brand.
     /// </summary>
-    private bool UseGuestCompression( string eventId ) => ShouldHideBrandInfo( eventId );
+    private bool ShouldHideBrandOnSharePage( string eventId ) => ShouldHideBrandInfo( eventId );
     /// <summary>
     /// Holds everything one dashboard refresh needs. Run computes a DashboardRefreshResult and
     /// posts its Apply to the dispatcher. currentId is compared with the window's
