@@ -31,7 +31,7 @@ namespace LandaLor.Services
         public string ZaloUrl { get; set; } = "https://zalo.me/0900000000";
         public string RenewalUrl { get; set; } = "https://zalo.me/0900000000";
         /// <summary>
-        /// The Drive upload endpoint (PritaNor.Base); empty until set, and uploads refuse to start
+        /// The Drive upload endpoint (DriveUploadEndpoint.Base); empty until set, and uploads refuse to start
         /// while it is.
         /// </summary>
         public string DriveUploadUrl { get; set; } = "";

@@ -120,12 +120,12 @@ public static class DirectDriveUploader
         var license = LicenseService.Current;
         if (!license.IsActive)
             throw new InvalidOperationException("Chỉ nhà phát triển / tài khoản Active mới dùng Drive upload từ máy.");
-        if (string.IsNullOrWhiteSpace(PritaNor.Base))
+        if (string.IsNullOrWhiteSpace(DriveUploadEndpoint.Base))
             throw new InvalidOperationException("Chưa cấu hình địa chỉ tải lên Drive (DriveUploadUrl trong account-settings.json).");
 
         var fi = new FileInfo(file);
         var json = await license.PostAuthenticatedAsync(
-            PritaNor.Base,
+            DriveUploadEndpoint.Base,
             new
             {
                 action = "initMedia",

@@ -5,7 +5,7 @@
  */
 namespace LandaLor.Services;
 
-public static class PritaNor
+public static class DriveUploadEndpoint
 {
     public static string Base => AccountSettings.Current.DriveUploadUrl;
 }
