@@ -45,13 +45,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // flag set.
         if (!CheckLicense()) return;
 
-        // Phase 4: Print reentrancy guard — prevents ReprintCamera_Click and session print
+        // Print reentrancy guard — prevents ReprintCamera_Click and session print
         // from running simultaneously. Only the first caller proceeds.
         if (Interlocked.CompareExchange(ref _isPrintingGuard, 1, 0) != 0) return;
         // Set only just before the handoff, so the finally block knows the flag was already
         // cleared and must not clear it again.
         bool printHandedOff = false;
-        try { // Phase 4: guard ensures _isPrintingGuard is always released
+        try { // guard ensures _isPrintingGuard is always released
 
         // Gán HÉT biến cục bộ bên trong khối try để bắt IndexOutOfRangeException hoặc NullReference nếu người dùng bấm in quá nhanh khi vừa mở Modal
         string path = string.IsNullOrWhiteSpace(_pendingGalleryPrintFilePath)
@@ -456,7 +456,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         printHandedOff = true;
         PrintWithProfile(targetProfile);
         }
-        finally // Phase 4: ensure _isPrintingGuard is released on ALL exit paths except handoff
+        finally // ensure _isPrintingGuard is released on ALL exit paths except handoff
         {
             if (!printHandedOff) Interlocked.Exchange(ref _isPrintingGuard, 0);
         }
