@@ -673,7 +673,7 @@ namespace LandaLor
                             {
                                 return null;
                             }
-                        }) as Func<string, BitmapSource>;
+                        });
 
                         BitmapSource s1Logo = decodeLogoBmp(eventDef.S1Logo);
                         BitmapSource s2Logo = decodeLogoBmp(eventDef.S2Logo);

@@ -129,7 +129,7 @@ public partial class MainWindow
                 // the background check and this callback.
                 Dispatcher.BeginInvoke(
                     DispatcherPriority.Render,
-                    (Action)(() =>
+                    () =>
                     {
                         // Re-check on the UI thread and drop stale results.
                         if (ct.IsCancellationRequested) return;
@@ -137,7 +137,7 @@ public partial class MainWindow
                         if (Volatile.Read(ref _sessionGeneration) != expectedGen) return;
                         if (!ReferenceEquals(expectedSession, _currentSession)) return;
                         PreviewImage = result;
-                    }));
+                    });
             }
             catch
             {
