@@ -292,8 +292,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                     var effectiveRot = ((manualRot % 360) + 360) % 360;
                     if (effectiveRot != 0)
                     {
-                        string galleryRotTempDir = Path.GetTempPath();
-                        rotTempFile = Path.Combine(galleryRotTempDir, $"gn_frame_rot_{Guid.NewGuid():N}.jpg");
+                        rotTempFile = Path.Combine(Path.GetTempPath(), $"gn_frame_rot_{Guid.NewGuid():N}.jpg");
                         string rotOut = rotTempFile;
                         await Task.Run(() =>
                         {
@@ -301,27 +300,18 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                             // gets the same size, quality, DPI, colour, white balance, denoise and
                             // sharpen settings as other manual rotations.
                             var rotSaveOpts = GetManualRotationSaveOptions();
-                            var galleryRotRenderSize = rotSaveOpts.EffectiveSize;
-                            var galleryRotQuality = rotSaveOpts.Quality;
-                            var galleryRotDpi = rotSaveOpts.TargetDpi;
-                            var galleryRotChroma = rotSaveOpts.Chroma;
-                            var galleryRotWbStrength = rotSaveOpts.WbStrength;
-                            var galleryRotWbTint = rotSaveOpts.WbTint;
-                            var galleryRotNlmStrength = rotSaveOpts.NlmStrength;
-                            var galleryRotSharpenStrength = rotSaveOpts.SharpenStrength;
-                            var galleryRotAutoWb = rotSaveOpts.AutoWb;
                             CreateRotatedJpegCopy(pathToPrint, rotOut,
                                 orientationDegrees: effectiveRot,
-                                renderSize: galleryRotRenderSize,
-                                quality: galleryRotQuality,
-                                targetDpiOverride: galleryRotDpi,
-                                chromaBoost: galleryRotChroma,
+                                renderSize: rotSaveOpts.EffectiveSize,
+                                quality: rotSaveOpts.Quality,
+                                targetDpiOverride: rotSaveOpts.TargetDpi,
+                                chromaBoost: rotSaveOpts.Chroma,
                                 orientationSource: "manual-print",
-                                wbStrength: galleryRotWbStrength,
-                                wbTint: galleryRotWbTint,
-                                nlmStrength: galleryRotNlmStrength,
-                                sharpenStrength: galleryRotSharpenStrength,
-                                autoWb: galleryRotAutoWb);
+                                wbStrength: rotSaveOpts.WbStrength,
+                                wbTint: rotSaveOpts.WbTint,
+                                nlmStrength: rotSaveOpts.NlmStrength,
+                                sharpenStrength: rotSaveOpts.SharpenStrength,
+                                autoWb: rotSaveOpts.AutoWb);
                         });
                         // From here on, the rotated copy is the file that gets sent. pathToPrint
                         // still holds the original, which the template matching, QR lookup and

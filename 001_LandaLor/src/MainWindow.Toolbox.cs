@@ -554,13 +554,13 @@ namespace LandaLor
         /// Three states: an unconfigured or missing profile, a configured profile whose tab's
         /// online flag is set, and a configured profile that is offline.
         /// </summary>
-        public string ActiveEditingPrinterStatusText => ActiveEditingPrinterProfile is { IsConfigured: true } p ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? "Đã kết nối (Sẵn sàng)" : "Chưa cắm USB / Tắt nguồn") : "Chưa cấu hình";
+        public string ActiveEditingPrinterStatusText => ActiveEditingPrinterProfile is { IsConfigured: true } ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? "Đã kết nối (Sẵn sàng)" : "Chưa cắm USB / Tắt nguồn") : "Chưa cấu hình";
         /// <summary>
         /// Background and foreground brushes follow the same three states as the status text; a new
         /// brush is created on every read.
         /// </summary>
-        public Brush ActiveEditingPrinterStatusBg => ActiveEditingPrinterProfile is { IsConfigured: true } p ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? new SolidColorBrush(Color.FromRgb(220, 252, 231)) : new SolidColorBrush(Color.FromRgb(255, 228, 230))) : new SolidColorBrush(Color.FromRgb(226, 232, 240));
-        public Brush ActiveEditingPrinterStatusFg => ActiveEditingPrinterProfile is { IsConfigured: true } p ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? new SolidColorBrush(Color.FromRgb(14, 77, 55)) : new SolidColorBrush(Color.FromRgb(159, 18, 57))) : new SolidColorBrush(Color.FromRgb(71, 85, 105));
+        public Brush ActiveEditingPrinterStatusBg => ActiveEditingPrinterProfile is { IsConfigured: true } ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? new SolidColorBrush(Color.FromRgb(220, 252, 231)) : new SolidColorBrush(Color.FromRgb(255, 228, 230))) : new SolidColorBrush(Color.FromRgb(226, 232, 240));
+        public Brush ActiveEditingPrinterStatusFg => ActiveEditingPrinterProfile is { IsConfigured: true } ? (((SelectedPrinterTabIndex == 0) ? IsPrinter1Online : IsPrinter2Online) ? new SolidColorBrush(Color.FromRgb(14, 77, 55)) : new SolidColorBrush(Color.FromRgb(159, 18, 57))) : new SolidColorBrush(Color.FromRgb(71, 85, 105));
 
         public string ActiveEditingPrinterInfoText => SelectedPrinterTabIndex == 0 ? "Máy in chính thực hiện in ảnh tự động và in chính cho khách. Khuyên dùng máy in nhiệt DNP RX1 / Citizen / Hiti." : "Máy in phụ dùng để in luân phiên song song hoặc in dự phòng. Thích hợp cho Epson L8050 / Canon hoặc máy in ảnh màu thứ 2.";
 

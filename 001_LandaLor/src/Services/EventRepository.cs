@@ -412,11 +412,6 @@ public sealed class EventRepository
             eventDefinition.DataDirectory = AppPaths.ResolveEventDataDirectory(eventDefinition.DataDirectory, eventDefinition.Id, eventDefinition.Name);
         }
 
-        if (templates != null)
-        {
-            var template_list = templates.ToList();
-        }
-
         // Guarantees a non-null list, so Load and other callers can read Count and call Clear
         // without checking for null.
         if (eventDefinition.TemplateIds == null)
