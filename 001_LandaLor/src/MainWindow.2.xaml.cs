@@ -166,14 +166,14 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         }
         // Device-change messages are processed whether or not the key logic ran, and on any
         // screen.
-        if (msg == 0x0219) // WM_DEVICECHANGE
+        if (msg == CameraConnectionMonitor.WmDeviceChange)
         {
             int n = wParam.ToInt32();
             // The description of the change is stored on every device message, before the arrival
             // and removal checks, so the latest event always wins.
             _pendingCameraRefreshReason = CameraConnectionMonitor.DescribeDeviceChange(n);
 
-            if (n == 0x8004) // DBT_DEVICEREMOVECOMPLETE
+            if (n == CameraConnectionMonitor.DbtDeviceRemoveComplete)
             {
                 // CompareExchange lets only one removal task run at a time. Removal messages that
                 // arrive while one is in flight start no task, although the rescan timer below
@@ -214,7 +214,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                     });
                 }
             }
-            else if (n == 0x8000) // DBT_DEVICEARRIVAL
+            else if (n == CameraConnectionMonitor.DbtDeviceArrival)
             {
                 if (Interlocked.CompareExchange(ref _isProcessingDeviceArrival, 1, 0) == 0)
                 {

@@ -357,7 +357,7 @@ namespace LandaLor.Services
                     // first has presentTs 20_000_000.
                     long presentTs = TicksTo100ns(f.TimestampTicks - prevTimestamp);
                     // Batasi durasi (safety) — sejalan dengan batas 180 detik rekam
-                    if (presentTs > 180 * 10_000_000L)
+                    if (presentTs > MaxRecordingSeconds * 10_000_000L)
                         break; // diharapkan tidak tercapai; maks 180 detik
 
                     // Isi gap waktu antar frame: pegang/tahan frame terakhir (pemanjangan),

@@ -41,9 +41,9 @@ public static class XmpCloudSyncService
         try
         {
             var bytes = await File.ReadAllBytesAsync(xmpPath);
-            // 2 * 1024 * 1024 is 2,097,152 bytes, so a file of exactly that size passes and a file
+            // MaxXmpFileBytes is 2,097,152 bytes, so a file of exactly that size passes and a file
             // one byte larger is refused, as is an empty one.
-            if (bytes.Length == 0 || bytes.Length > 2 * 1024 * 1024)
+            if (bytes.Length == 0 || bytes.Length > XmpPresetService.MaxXmpFileBytes)
                 return (false, "", "File .XMP không hợp lệ hoặc vượt quá 2 MB.");
 
             var xmlContent = System.Text.Encoding.UTF8.GetString(bytes);
