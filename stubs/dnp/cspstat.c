@@ -1,5 +1,5 @@
 /*
- * Stand-in for cspstat.dll, the DNP printer status library that 002_LandaLorDnpProbe calls.
+ * Stand-in for cspstat.dll, the DNP printer status library that LandaLor.DnpProbe calls.
  * No DNP printer or driver exists on this machine: this library answers the probe's getters from
  * a small state file named by the environment variable DNP_STUB_STATE, one attached printer a
  * line, written as key=value pairs separated by blanks:

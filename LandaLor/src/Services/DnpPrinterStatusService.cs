@@ -1,5 +1,5 @@
 /*
- * Reads the attached DNP printers by running the probe (002_LandaLorDnpProbe) from the dnp folder
+ * Reads the attached DNP printers by running the probe (LandaLor.DnpProbe) from the dnp folder
  * beside the app and turning its one line of JSON into a DnpStatusSnapshot: one DnpPrinterTelemetry
  * per printer, with the status code mapped to a severity and a Vietnamese text, and the media
  * count raising the effective severity when the roll runs low. Only one probe runs at a time. While
