@@ -445,12 +445,12 @@ namespace LandaLor.Views
                             longPixels = 4800;
                         }
 
-                        // The millimetre values are the pixel values halved and floored at 100, so
-                        // the example above yields a custom size of 1600 × 2400.
-                        int widthMm = Math.Max(100, (int)Math.Round(shortPixels / 2.0));
-                        int heightMm = Math.Max(100, (int)Math.Round(longPixels / 2.0));
-                        string customName = $"Tùy chỉnh {widthMm} × {heightMm}";
-                        var customSize = new PaperSizeDefinition(customName, widthMm, heightMm);
+                        // The paper's base size at 300 DPI is the 600-DPI pixel size halved and
+                        // floored at 100, so the example above yields a custom size of 1600 × 2400.
+                        int baseWidth = Math.Max(100, (int)Math.Round(shortPixels / 2.0));
+                        int baseHeight = Math.Max(100, (int)Math.Round(longPixels / 2.0));
+                        string customName = $"Tùy chỉnh {baseWidth} × {baseHeight}";
+                        var customSize = new PaperSizeDefinition(customName, baseWidth, baseHeight);
 
                         _design.PaperSize = customSize;
                         _design.ResolutionDpi = 600;
