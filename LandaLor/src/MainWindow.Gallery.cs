@@ -312,11 +312,12 @@ public partial class MainWindow
                 // The stem strips any run of trailing edit suffixes, so every variant of one shot
                 // shares a stem. For example, IMG_0007_mirrored_retouched_3fa loses the hex-tagged
                 // retouch suffix and then the mirrored suffix, leaving IMG_0007.
-                var stem = System.Text.RegularExpressions.Regex.Replace(
-                    Path.GetFileNameWithoutExtension(targetPath),
+                static string StemOf(string path) => System.Text.RegularExpressions.Regex.Replace(
+                    Path.GetFileNameWithoutExtension(path),
                     @"(_retouched_[0-9a-fA-F]+|_retouched|_mirrored|_smooth|_preview)+$",
                     "",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var stem = StemOf(targetPath);
 
                 // The thumbnail cache is invalidated before each delete so the cache holds no
                 // handle on the file being removed.
@@ -334,14 +335,7 @@ public partial class MainWindow
                         // whose name contains the stem, and only those whose own stem equals it are
                         // deleted. Edited variants therefore go together with their source shot.
                         var matchingFiles = Directory.EnumerateFiles(_sessionStore.OriginalsDirectory, "*" + stem + "*.*", SearchOption.AllDirectories)
-                            .Where(f => string.Equals(
-                                System.Text.RegularExpressions.Regex.Replace(
-                                    Path.GetFileNameWithoutExtension(f),
-                                    @"(_retouched_[0-9a-fA-F]+|_retouched|_mirrored|_smooth|_preview)+$",
-                                    "",
-                                    System.Text.RegularExpressions.RegexOptions.IgnoreCase),
-                                stem,
-                                StringComparison.OrdinalIgnoreCase))
+                            .Where(f => string.Equals(StemOf(f), stem, StringComparison.OrdinalIgnoreCase))
                             .ToList();
                         foreach (var f in matchingFiles)
                         {

@@ -790,14 +790,11 @@ public partial class MainWindow
         // Allow deleting only the event-specific folder (case-insensitive check) or any folder
         // under UserRoot\Events (nested archived import folders under subfolders are allowed).
         var isEventRootMatch = string.Equals(safeDirectory, eventsRoot, StringComparison.OrdinalIgnoreCase);
-        // Deletion is allowed if any one of the three checks holds: an exact match with the
-        // event's root, a path under UserRoot\Events with a separator, or any longer path under
-        // that root with a separator.
+        // Deletion is allowed if either check holds: an exact match with the event's root, or a
+        // path under UserRoot\Events with a separator.
         var isUnderEventsRoot = safeDirectory.StartsWith(userEventsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-        var isUnderUserEvents = !string.Equals(safeDirectory, userEventsRoot, StringComparison.OrdinalIgnoreCase) &&
-                                safeDirectory.StartsWith(userEventsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
-        if (!(isEventRootMatch || isUnderEventsRoot || isUnderUserEvents))
+        if (!(isEventRootMatch || isUnderEventsRoot))
         {
             return;
         }

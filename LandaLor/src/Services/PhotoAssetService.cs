@@ -205,7 +205,7 @@ public static class PhotoAssetService
                 // Any partial or older file at the WebP path is removed first; the copy is made only
                 // when a JPEG exists, so the .webp file then holds JPEG data.
                 File.Delete(webpPath);
-                if (File.Exists(jpgPath) && !File.Exists(webpPath))
+                if (File.Exists(jpgPath))
                 {
                     File.Copy(jpgPath, webpPath, true);
                 }
