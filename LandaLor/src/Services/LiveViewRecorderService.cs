@@ -404,10 +404,11 @@ namespace LandaLor.Services
                             prevTimestamp += (long)(over * (Stopwatch.Frequency / 10_000_000.0));
                             presentTs = lastSampleTime + MaxSingleGapFill100ns;
                         }
+                        lastSampleTime = presentTs;
                     }
 
-                    // When decoding or conversion fails, the held frame and lastSampleTime stay
-                    // unchanged, so the next gap also covers the failed frame's time.
+                    // When decoding or conversion fails, the held frame stays, and the next gap
+                    // runs on from where its fill ended.
                     if (processor.ProcessJpegToNv12(
                             f.JpegBytes,
                             target.Width,

@@ -739,9 +739,9 @@ public sealed class SonyCameraRemoteSdkAdapter : ICameraAdapter, IDisposable
                 {
                     try
                     {
-                        // Sleeps 100 ms only after an IOException, so 25 locked-file retries add
-                        // up to about 2.5 s; the path is returned after the loop whether or not
-                        // the size test passed.
+                        // Sleeps 100 ms after a locked file or one of at most 1 KB, so 25
+                        // retries add up to about 2.5 s; the path is returned after the loop
+                        // whether or not the size test passed.
                         var fi = new FileInfo(filePath);
                         if (fi.Exists && fi.Length > 1024)
                         {
@@ -754,8 +754,8 @@ public sealed class SonyCameraRemoteSdkAdapter : ICameraAdapter, IDisposable
                     }
                     catch (IOException)
                     {
-                        Thread.Sleep(100);
                     }
+                    Thread.Sleep(100);
                 }
 
                 return filePath;
