@@ -210,8 +210,9 @@ public partial class MainWindow
             return;
         }
 
-        // Falls back to a built-in default PIN when no event is selected or its AdminPin is null.
-        var pin = SelectedEvent?.AdminPin ?? "1234";
+        // Falls back to a built-in default PIN when no event is selected or its AdminPin is empty
+        // (the setter stores null as empty), as the four pin dots do.
+        var pin = string.IsNullOrEmpty(SelectedEvent?.AdminPin) ? "1234" : SelectedEvent.AdminPin;
 
         if (_securityPinInput.Length < pin.Length)
         {
